@@ -1,0 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+
+namespace CYLABEX;
+
+public partial class MainWindow
+{
+}

@@ -1,0 +1,233 @@
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CYLABEX.Services;
+
+/// <summary>
+/// Bot API: kanalga xabar va fayl yuborish (HTML parse-mode + xato matnini tarjima
+/// qilish) va bot bilan suhbatlashganlarni aniqlash. HttpClient berilmasa —
+/// o'zinikini 15 soniyalik taymaut bilan yaratadi.
+/// </summary>
+public sealed class TelegramBotApi
+{
+    /// <summary>
+    /// Web defaults match property names without regard to case, so "ok" and "description" bind to
+    /// Ok and Description.
+    /// </summary>
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient _http;
+    private readonly string _baseUrl;
+
+    public TelegramBotApi(HttpClient http = null, string baseUrl = "https://api.telegram.org")
+    {
+        // A client made here is owned by this instance. A client passed in keeps the caller's
+        // timeout.
+        _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        // Trimming the trailing slash avoids a "//bot" path when the base URL ends with '/'.
+        _baseUrl = baseUrl.TrimEnd('/');
+    }
+
+    /// <summary>
+    /// Kanalga zip fayl yuboradi (<c>sendDocument</c>, multipart/form-data).
+    /// </summary>
+    public async Task SendDocumentAsync(string token, string chatId, string filePath,
+        string caption, CancellationToken ct = default)
+    {
+        // Format checks run before any network call, so a bad token or chat never leaves the
+        // machine.
+        if (!TelegramSecrets.IsValidToken(token))
+            throw new TelegramSendException("Bot tokeni noto'g'ri formatda (BotFather bergan tokenni to'liq nusxalang).");
+        if (!TelegramSecrets.IsValidChatId(chatId))
+            throw new TelegramSendException("Oluvchi noto'g'ri tanlangan.");
+
+        HttpResponseMessage response;
+        try
+        {
+            // Content is disposed when the try block ends. The response is read after that, so
+            // only the request body is released early.
+            using var content = new MultipartFormDataContent();
+            content.Add(new StringContent(chatId.Trim()), "chat_id");
+            content.Add(new StringContent(caption), "caption");
+            // The whole file is read into memory before it is uploaded.
+            var file = new ByteArrayContent(await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false));
+            file.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+            content.Add(file, "document", Path.GetFileName(filePath));
+            // The token is part of the URL path, as the Bot API requires.
+            response = await _http.PostAsync(
+                $"{_baseUrl}/bot{token.Trim()}/sendDocument", content, ct).ConfigureAwait(false);
+        }
+        catch (HttpRequestException)
+        {
+            // Network failures become one user-facing message, and the inner exception is not
+            // kept.
+            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            // A cancellation that was not asked for by ct is the HttpClient timeout. Real
+            // cancellation still propagates as cancellation.
+            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
+        }
+
+        using (response)
+        {
+            TgResponse body = null;
+            // A body that is not JSON is ignored, and the status code alone decides the message.
+            try { body = await response.Content.ReadFromJsonAsync<TgResponse>(Json, ct).ConfigureAwait(false); }
+            catch (JsonException) { }
+
+            // Success needs both an HTTP 2xx status and ok=true in the body.
+            if (response.IsSuccessStatusCode && (body?.Ok ?? false)) return;
+            throw new TelegramSendException(
+                Explain(response.StatusCode, body?.Description), body?.Parameters?.RetryAfter);
+        }
+    }
+
+    /// <exception cref="TelegramSendException">Yuborib bo'lmadi (foydalanuvchiga tarjima qilingan xato).</exception>
+    public async Task SendMessageAsync(string token, string chatId, string html, CancellationToken ct = default)
+    {
+        if (!TelegramSecrets.IsValidToken(token))
+            throw new TelegramSendException("Bot tokeni noto'g'ri formatda (BotFather bergan tokenni to'liq nusxalang).");
+        if (!TelegramSecrets.IsValidChatId(chatId))
+            throw new TelegramSendException("Kanal noto'g'ri: @kanal_nomi yoki -100... ko'rinishidagi ID kiriting.");
+
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.PostAsJsonAsync(
+                $"{_baseUrl}/bot{token.Trim()}/sendMessage",
+                new { chat_id = chatId.Trim(), text = html, parse_mode = "HTML", disable_web_page_preview = true },
+                ct).ConfigureAwait(false);
+        }
+        catch (HttpRequestException)
+        {
+            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
+        }
+
+        using (response)
+        {
+            TgResponse body = null;
+            try { body = await response.Content.ReadFromJsonAsync<TgResponse>(Json, ct).ConfigureAwait(false); }
+            catch (JsonException) { /* tana JSON bo'lmasa — quyida status kodiga qaraymiz */ }
+
+            if (response.IsSuccessStatusCode && (body?.Ok ?? false)) return;
+            throw new TelegramSendException(
+                Explain(response.StatusCode, body?.Description), body?.Parameters?.RetryAfter);
+        }
+    }
+
+    /// <summary>
+    /// Bot bilan suhbatlashgan odamlar — faqat SHAXSIY chatlar, oxirgi
+    /// <c>getUpdates</c> javobidan (eng ko'pi 100 ta). Eng oxirgisi ro'yxat
+    /// boshida, har bir chat bir marta.
+    /// </summary>
+    public async Task<List<Chat>> GetRecentPrivateChatsAsync(string token, CancellationToken ct = default)
+    {
+        if (!TelegramSecrets.IsValidToken(token))
+            throw new TelegramSendException("Bot tokeni noto'g'ri formatda.");
+        HttpResponseMessage response;
+        try
+        {
+            // Only message updates are fetched, at most 100, so older chats may not appear.
+            response = await _http.PostAsJsonAsync(
+                $"{_baseUrl}/bot{token.Trim()}/getUpdates",
+                new { limit = 100, allowed_updates = new[] { "message" } }, ct).ConfigureAwait(false);
+        }
+        catch (HttpRequestException)
+        {
+            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
+        }
+        using (response)
+        {
+            // The body is read as a string because it is parsed twice: once for the error
+            // description and once for the result.
+            var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                string desc = null;
+                try { desc = JsonDocument.Parse(body).RootElement.GetProperty("description").GetString(); }
+                catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException) { }
+                // 409 is returned when the bot has a webhook set, and getUpdates is then refused.
+                if (response.StatusCode == HttpStatusCode.Conflict)
+                    throw new TelegramSendException("Bu bot boshqa tizimga (webhook) ulangan. Hisobot uchun alohida bot oching yoki chat ID'ni qo'lda kiriting.");
+                throw new TelegramSendException(Explain(response.StatusCode, desc));
+            }
+            var list = new List<Chat>();
+            try
+            {
+                var el = JsonDocument.Parse(body).RootElement.GetProperty("result");
+                foreach (var u in el.EnumerateArray())
+                {
+                    if (!u.TryGetProperty("message", out var msg) || !msg.TryGetProperty("chat", out var chat)) continue;
+                    // A missing "type" or "id" property throws KeyNotFoundException, which is
+                    // turned into the "unclear reply" error below.
+                    if (chat.GetProperty("type").GetString() != "private") continue;
+                    string Name(string n) => chat.TryGetProperty(n, out var v) ? (v.GetString() ?? "") : "";
+                    string id = chat.GetProperty("id").GetInt64().ToString(CultureInfo.InvariantCulture);
+                    string title = (Name("first_name") + " " + Name("last_name")).Trim();
+                    var user = Name("username");
+                    // Example: "Ali Valiyev (@ali)". With no name it becomes just "@ali", and with
+                    // neither it falls back to the numeric id.
+                    if (user.Length > 0) title = title.Length > 0 ? title + " (@" + user + ")" : "@" + user;
+                    // Updates come oldest first. Removing the old entry and inserting at the front
+                    // leaves each chat once, with the latest at the top.
+                    list.RemoveAll(c => c.Id == id);
+                    list.Insert(0, new Chat(id, title.Length > 0 ? title : id));
+                }
+            }
+            catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException)
+            {
+                throw new TelegramSendException("Telegram javobi tushunarsiz.");
+            }
+            return list;
+        }
+    }
+
+    /// <summary>Telegram javobi (<c>ok</c>, <c>description</c>, <c>parameters</c>).</summary>
+    private sealed class TgResponse
+    {
+        public bool Ok { get; set; }
+        public string Description { get; set; }
+        public TgParameters Parameters { get; set; }
+    }
+
+    private sealed class TgParameters
+    {
+        [JsonPropertyName("retry_after")] public int? RetryAfter { get; set; }
+    }
+
+    /// <summary>Bir suhbatdosh — chat ID (yuborish uchun) va foydalanuvchiga ko'rinadigan nom.</summary>
+    public sealed record Chat(string Id, string Title);
+
+    /// <summary>
+    /// 404 is grouped with 401 because the token sits in the URL path, so a wrong token gives a
+    /// "Not Found" reply.
+    /// </summary>
+    private static string Explain(HttpStatusCode code, string description)
+    {
+        var d = description ?? "";
+        return code switch
+        {
+            HttpStatusCode.Unauthorized or HttpStatusCode.NotFound => "Bot tokeni noto'g'ri yoki bekor qilingan.",
+            HttpStatusCode.Forbidden => "Bot kanalga xabar yoza olmaydi: botni kanalga ADMIN qilib qo'shing (\"Post messages\" huquqi bilan).",
+            HttpStatusCode.BadRequest when d.Contains("chat not found", StringComparison.OrdinalIgnoreCase)
+                => "Kanal topilmadi: nomini tekshiring, bot kanalga qo'shilgan bo'lishi kerak.",
+            HttpStatusCode.TooManyRequests => "Telegram juda ko'p xabar deb chekladi — biroz kutib qayta yuboriladi.",
+            _ => "Telegram xatosi: " + (string.IsNullOrWhiteSpace(d) ? ((int)code).ToString(CultureInfo.InvariantCulture) : d),
+        };
+    }
+}
