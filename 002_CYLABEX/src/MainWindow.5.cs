@@ -21,4 +21,10 @@ public partial class MainWindow
             typeof(ImageSource),
             typeof(MainWindow),
             new PropertyMetadata(null));
+
+    public ImageSource? RestaurantLogoSource
+    {
+        get => (ImageSource?)GetValue(RestaurantLogoSourceProperty);
+        set => SetValue(RestaurantLogoSourceProperty, value);
+    }
 }

@@ -13,10 +13,7 @@ using System.Windows.Threading;
 using CYLABEX.Dialogs;
 using CYLABEX.Models;
 using CYLABEX.Services;
-using CYLABEX.UI.Design;
 using QRCoder;
-using CYLABEX.UI;
-using CYLABEX.UI.Pages;
 using MenuItem = CYLABEX.Models.MenuItem;
 
 namespace CYLABEX;

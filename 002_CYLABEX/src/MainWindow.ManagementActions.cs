@@ -1,7 +1,5 @@
 using CYLABEX.Dialogs;
 using CYLABEX.Models;
-using CYLABEX.Printing;
-using CYLABEX.Serialization;
 using CYLABEX.Services;
 using Microsoft.Win32;
 using System;

@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using CYLABEX.Class;
 
 namespace CYLABEX;
 
@@ -442,11 +441,11 @@ public sealed class PreviewSettingsData
 
     public bool TelegramReportAlertsEnabled { get; set; } = true;
 
-    public List<StockItemData> Stocks { get; set; } = new();
+    public List<CYLABEX.Models.Ingredient> Stocks { get; set; } = new();
 
-    public List<StockCategoryData> StockCategories { get; set; } = new();
+    public List<CYLABEX.Models.IngredientCategory> StockCategories { get; set; } = new();
 
-    public List<RecipeData> Recipes { get; set; } = new();
+    public List<CYLABEX.Models.RecipeDefinition> Recipes { get; set; } = new();
 
     public List<PreviewUser> Users { get; set; } = new();
 }

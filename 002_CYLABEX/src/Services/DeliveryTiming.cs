@@ -2,8 +2,6 @@ using CYLABEX.Models;
 
 namespace CYLABEX.Services;
 
-public enum DeliveryUrgency { None, Normal, Warn, Late }
-
 /// <summary>
 /// Buyurtma (dostavka / olib ketadigan) uchun o'tgan vaqt va kechikish darajasi.
 /// Vaqt `CreatedAt` dan hisoblanadi. U bo'lmasa, elapsed `null` bo'ladi — tizim vaqt to'qimaydi.

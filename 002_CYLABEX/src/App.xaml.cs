@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CYLABEX;
+
+public partial class App : Application
+{
+}
