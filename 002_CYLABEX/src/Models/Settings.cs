@@ -158,6 +158,16 @@ public sealed class NodeSettings
     /// <summary>"HH:mm".</summary>
     public string TelegramReportDailyTime { get; set; } = "23:30";
     public bool TelegramReportAlerts { get; set; } = true;
+    // Report markers (TelegramReportNotifier.StartFromNow): what is already sent or was there before
+    // a report was switched on.
+    /// <summary>Number of the last shift whose Z report is done.</summary>
+    public int TelegramReportZShift { get; set; }
+    /// <summary>"yyyy-MM-dd" of the last day whose daily report is done.</summary>
+    public string TelegramReportDailyDate { get; set; } = "";
+    /// <summary>Audit records up to this time are done; null until the reports first start.</summary>
+    public DateTime? TelegramReportAlertsAfter { get; set; }
+    /// <summary>Number of the last shift whose cash shortage is done.</summary>
+    public int TelegramReportShortageShift { get; set; }
     public bool TelegramBackup { get; set; }
     /// <summary>"yyyy-MM-dd" of the last backup sent to Telegram.</summary>
     public string TelegramLastBackupDate { get; set; } = "";

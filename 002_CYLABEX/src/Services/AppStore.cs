@@ -348,6 +348,7 @@ public sealed class AppStore
         Directory.CreateDirectory(_root);
         _legacyJson = Path.Combine(_root, "data.json");
         Node = NodeSettingsService.Load();
+        TelegramBotApi.DefaultBaseUrl = Node.TelegramApiBaseUrl;
         if (IsServer)
         {
             EnsureServerApiKey();

@@ -24,13 +24,16 @@ public sealed class TelegramBotApi
     private readonly HttpClient _http;
     private readonly string _baseUrl;
 
-    public TelegramBotApi(HttpClient http = null, string baseUrl = "https://api.telegram.org")
+    /// <summary>Bot API address used when none is passed: NodeSettings.TelegramApiBaseUrl, set where node.json is loaded.</summary>
+    public static string DefaultBaseUrl { get; set; } = "https://api.telegram.org";
+
+    public TelegramBotApi(HttpClient http = null, string baseUrl = null)
     {
         // A client made here is owned by this instance. A client passed in keeps the caller's
         // timeout.
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         // Trimming the trailing slash avoids a "//bot" path when the base URL ends with '/'.
-        _baseUrl = baseUrl.TrimEnd('/');
+        _baseUrl = (string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl).TrimEnd('/');
     }
 
     /// <summary>
