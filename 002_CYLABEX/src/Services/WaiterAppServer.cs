@@ -157,7 +157,13 @@ public sealed class WaiterAppServer : IAsyncDisposable
             return error == null ? Results.Ok(new { ok = true }) : Fail(StatusCodes.Status502BadGateway, "Hisob chiqmadi: " + error);
         });
 
-        await app.StartAsync();
+        try { await app.StartAsync(); }
+        catch
+        {
+            // Port band bo'lsa — yarim ishga tushgan host qoldirilmaydi.
+            await app.DisposeAsync();
+            throw;
+        }
         _app = app;
     }
 
