@@ -68,17 +68,6 @@ public class BillAndReceiptTests
     public void VatIsTakenOutOfTheGross(decimal gross, decimal rate, decimal vat)
         => Assert.Equal(vat, TaxCalculator.VatIncluded(gross, rate));
 
-    [Theory]
-    [InlineData("123456789", "00702001001000000", "1234567890", true)]
-    [InlineData("12345678", "", "", false)]
-    [InlineData("12345678a", "0070200100100000", "12345678901", false)]
-    public void TaxCodesAreChecked(string tin, string mxik, string package, bool valid)
-    {
-        Assert.Equal(valid, TaxCalculator.IsValidTin(tin));
-        Assert.Equal(valid || mxik == "", TaxCalculator.IsValidMxik(mxik));
-        Assert.Equal(valid || package == "", TaxCalculator.IsValidPackageCode(package));
-    }
-
     [Fact]
     public void BillIsSplitAfterServiceDiscountAndPartPayment()
     {

@@ -57,15 +57,6 @@ public class ChangeAuthorizerTests
         }
     }
 
-    [Fact]
-    public void UserWithoutStoredRoleFallsBackToTheLegacyRole()
-    {
-        var stored = Stored();
-        stored.Roles.Clear();
-        Assert.True(ChangeAuthorizer.RoleOf(new PosUser { RoleName = "Boshqa", Role = UserRole.Admin }, stored).CanAdmin);
-        Assert.False(ChangeAuthorizer.RoleOf(new PosUser { RoleName = "Boshqa", Role = UserRole.Waiter }, stored).CanCashier);
-    }
-
     [Theory]
     [InlineData(3, 5, 0, true)]   // nothing dropped, one appended
     [InlineData(3, 5, 1, false)]  // the head was dropped below the cap

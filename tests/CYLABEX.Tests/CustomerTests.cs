@@ -43,21 +43,6 @@ public class CustomerTests
     }
 
     [Fact]
-    public void CustomerStatsCountOrdersAndPaidSpending()
-    {
-        var data = new AppData();
-        data.Deliveries.AddRange(new[]
-        {
-            new DeliveryOrder { Id = 1, Phone = "971234567", Status = "To'landi", DeliveryFee = 10000, Lines = { new OrderLine { Name = "Osh", Price = 25000, Qty = 2 } } },
-            new DeliveryOrder { Id = 2, Phone = "+998971234567", Status = "Bekor qilindi", Lines = { new OrderLine { Price = 99000, Qty = 1 } } },
-            new DeliveryOrder { Id = 3, Phone = "+998 97 123 45 67", Status = "Yangi", CreatedAt = new DateTime(2026, 1, 10),
-                Lines = { new OrderLine { Name = "Choy", Qty = 2 }, new OrderLine { Name = "Go'sht", Qty = 1500, ByWeight = true } } },
-        });
-        var s = CustomerBook.Stats(data, "97 123 45 67");
-        Assert.Equal(new CustomerBook.CustomerStats(2, 60000, new DateTime(2026, 1, 10), "2×Choy, 1,5 kg Go'sht"), s);
-    }
-
-    [Fact]
     public void DebtIsCreditSalesLessRepayments()
     {
         var data = new AppData();

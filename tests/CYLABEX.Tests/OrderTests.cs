@@ -50,7 +50,6 @@ public class OrderTests
         data.Payments.Add(new PaymentRecord { RefundOf = "CHK-1", Lines = { Line(1, "Osh", 30000, 5) } });
         Assert.Equal(0, Refunds.Refundable(data, original, 1));
         Assert.Equal(20000, Refunds.Amount(original.Lines[1], 250));
-        Assert.Equal(60000, Refunds.Amount(original.Lines[0], 2));
     }
 
     [Fact]

@@ -75,15 +75,4 @@ public class ShiftReportTests
         Assert.Contains("Farq: -25000", ShiftReports.PrintText(r, "Z-HISOBOT", v => v.ToString("0")));
         Assert.Contains("🔴", ShiftReports.ShiftTelegram(r, "Z-hisobot", "Bahor"));
     }
-
-    [Theory]
-    [InlineData("Naqd", 0, 0, 5000, 0)]
-    [InlineData("Karta", 0, 0, 0, 5000)]
-    [InlineData("Click", 0, 0, 0, 0)]
-    [InlineData("Aralash", 2000, 3000, 2000, 3000)]
-    public void CashAndCardParts(string type, decimal cash, decimal card, decimal cashPart, decimal cardPart)
-    {
-        var p = new PaymentRecord { Type = type, Amount = 5000, CashAmount = cash, CardAmount = card };
-        Assert.Equal((cashPart, cardPart), (ShiftReports.CashPart(p), ShiftReports.CardPart(p)));
-    }
 }

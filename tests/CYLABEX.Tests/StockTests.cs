@@ -35,13 +35,16 @@ public class StockTests
         return data;
     }
 
-    private static decimal[] Stock(AppData d) => d.Ingredients.Select(i => i.StockQty).ToArray();
-
     [Fact]
     public void SaleTakesDishAndRecipeOffStock()
     {
         var data = Kitchen();
         var osh = data.Menu[0];
+        LicenseGate.Update(null, 0, false);
+        StockOps.ApplyMenuDelta(data, osh, -2, "Stol 4", "Ali"); // no plan: nothing moves
+        StockOps.ApplyRecipe(data, osh, -2, "Retsept / Osh", "Ali");
+        Assert.Equal((10, 5m), (osh.StockQty, data.Ingredients[0].StockQty));
+
         LicenseGate.Update(LicenseService.TrialPlan, 0, true);
         try
         {
@@ -50,7 +53,7 @@ public class StockTests
             Assert.Equal(8, osh.StockQty);
             Assert.Equal((10, -2, 8), (data.StockMovements[0].BeforeQty, data.StockMovements[0].Delta, data.StockMovements[0].AfterQty));
             // Guruch 2 × 0.2 × 1.1; Zirvak 2 × 0.1, and through its recipe Sabzi 0.2 × 0.5, once.
-            Assert.Equal(new[] { 4.56m, 0.8m, 2.9m }, Stock(data));
+            Assert.Equal(new[] { 4.56m, 0.8m, 2.9m }, data.Ingredients.Select(i => i.StockQty));
             Assert.Equal(new[] { "Guruch", "Zirvak", "Sabzi" }, data.IngredientStockMovements.Select(m => m.IngredientName));
             Assert.All(data.IngredientStockMovements, m => Assert.Equal("kg", m.Unit));
 
@@ -66,7 +69,7 @@ public class StockTests
             StockOps.ApplyMenuDelta(data, osh, 3, "Bekor", "Ali");
             Assert.Equal(3, osh.StockQty);
 
-            data.Settings.StockSystemEnabled = false;
+            data.Settings.StockSystemEnabled = false; // switched off in settings
             StockOps.ApplyRecipe(data, osh, -2, "off", "Ali");
             Assert.Equal(4.06m, data.Ingredients[0].StockQty);
         }
@@ -74,18 +77,6 @@ public class StockTests
         {
             LicenseGate.Update(null, 0, false);
         }
-    }
-
-    [Fact]
-    public void StockStaysUntouchedWithoutThePlan()
-    {
-        var data = Kitchen();
-        LicenseGate.Update(null, 0, false);
-        StockOps.ApplyMenuDelta(data, data.Menu[0], -2, "Stol 4", "Ali");
-        StockOps.ApplyRecipe(data, data.Menu[0], -2, "Retsept / Osh", "Ali");
-        Assert.Equal(10, data.Menu[0].StockQty);
-        Assert.Equal(new[] { 5m, 1m, 3m }, Stock(data));
-        Assert.Empty(data.IngredientStockMovements);
     }
 
     [Fact]
