@@ -81,6 +81,61 @@ public sealed class MiniAppImageSync
             return true;
         }
 
+        /// <summary>Photo hashes the site is known to hold, so unchanged photos are not asked about again.</summary>
+        private readonly Dictionary<int, string> _siteHashes = new();
+
+        /// <summary>
+        /// Uploads the changed dish photos: asks the site which hashes it holds and sends the
+        /// others, at most <see cref="MaxUploadsPerRun"/> per run (the rest on the next run).
+        /// </summary>
+        /// <returns>False when the site rejected the secret.</returns>
+        public async Task<bool> PushImagesAsync(AppData data, string secret, CancellationToken ct = default)
+        {
+            var ep = MiniAppSite.Get(data.Settings, secret);
+            var wanted = WantedImages(data);
+            if (ep is null || wanted.All(w => _siteHashes.TryGetValue(w.Key, out var h) && h == w.Value.sourceHash))
+            {
+                return true;
+            }
+            var json = await MiniAppSite.SendAsync(_http, HttpMethod.Get, ep, Endpoint, null, ct).ConfigureAwait(false);
+            if (json is null)
+            {
+                return false;
+            }
+            var held = ParseHashes(json);
+            var uploads = 0;
+            foreach (var (id, (hash, content)) in wanted)
+            {
+                if (held.TryGetValue(id, out var h) && h == hash)
+                {
+                    _siteHashes[id] = hash;
+                    continue;
+                }
+                if (uploads == MaxUploadsPerRun)
+                {
+                    break;
+                }
+                byte[]? jpeg;
+                try { jpeg = PrepareJpeg(Convert.FromBase64String(content)); }
+                catch (FormatException) { jpeg = null; }
+                if (jpeg is null)
+                {
+                    // Not a usable picture: remembered so it is not retried every run.
+                    AppLog.Warn($"Mini App: taom #{id} rasmi tayyorlanmadi");
+                    _siteHashes[id] = hash;
+                    continue;
+                }
+                var body = JsonSerializer.Serialize(new { id, hash, jpeg = Convert.ToBase64String(jpeg) });
+                if (await MiniAppSite.SendAsync(_http, HttpMethod.Post, ep, Endpoint, body, ct).ConfigureAwait(false) is null)
+                {
+                    return false;
+                }
+                _siteHashes[id] = hash;
+                uploads++;
+            }
+            return true;
+        }
+
         /// <summary>
         /// Photo per menu item id for the site: the source photo's hash and the photo itself.
         /// Dishes sold by weight are left out.
