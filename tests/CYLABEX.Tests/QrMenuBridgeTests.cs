@@ -9,6 +9,7 @@ using Xunit;
 namespace CYLABEX.Tests;
 
 /// <summary>The QR-menu bridge against the site stand-in, with a guest's phone on the site's guest side.</summary>
+[Collection("LicenseGate")]
 public sealed class QrMenuBridgeTests : IAsyncLifetime
 {
     private WebApplication _site = null!;
@@ -117,6 +118,19 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
         Assert.Empty(_tickets);
     }
 
+    private static async Task Until(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "kutish muddati tugadi");
+            await Task.Delay(50);
+        }
+    }
+}
+
+public sealed class QrMenuUrlTests
+{
     [Theory]
     [InlineData("https://menu.uz", "https://menu.uz/")]
     [InlineData(" http://menu.uz/qr/ ", "http://menu.uz/qr/")]
@@ -127,14 +141,4 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     [InlineData(null, null)]
     public void NormalizeUrl_gives_the_base_ending_in_slash(string? url, string? expected) =>
         Assert.Equal(expected, QrMenuBridgeService.NormalizeUrl(url));
-
-    private static async Task Until(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "kutish muddati tugadi");
-            await Task.Delay(50);
-        }
-    }
 }
