@@ -146,8 +146,9 @@ public static class SiteApp
                 foreach (var row in body!["items"] as JsonArray ?? [])
                 {
                     // Only dishes of the pushed menu that are not on stop, 1..50 each.
-                    var id = row?[0]?.GetValue<int>() ?? 0;
-                    var qty = row?[1]?.GetValue<int>() ?? 0;
+                    int id, qty;
+                    try { (id, qty) = (row?[0]?.GetValue<int>() ?? 0, row?[1]?.GetValue<int>() ?? 0); }
+                    catch (Exception e) when (e is InvalidOperationException or FormatException) { (id, qty) = (0, 0); }
                     var dish = x.R.Menu!["categories"]!.AsArray().SelectMany(c => c!["items"]!.AsArray()).FirstOrDefault(i => (int)i!["id"]! == id);
                     if (dish == null || (bool)dish["stop"]! || qty is < 1 or > 50) return Results.BadRequest(new { error = $"Taom #{id} buyurtma qilib bo'lmaydi" });
                     items.Add(new JsonArray(id, qty));

@@ -115,14 +115,14 @@ public sealed class QrMenuBridgeService : IDisposable
             _images = new MiniAppImageSync(_http);
         }
         var node = _node();
-        // A rejected secret is only replaced when the user asks to reconnect.
-        var reRegister = resync && _rejected;
-        if (reRegister || string.IsNullOrWhiteSpace(node.QrMenuSecret))
+        // A rejected secret is only replaced when the user asks to reconnect; a new secret registers anew.
+        var newSecret = (resync && _rejected) || string.IsNullOrWhiteSpace(node.QrMenuSecret);
+        if (newSecret)
         {
             node.QrMenuSecret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
             _saveNode();
         }
-        if (reRegister || string.IsNullOrWhiteSpace(data.Settings.QrMenuRestaurantCode))
+        if (newSecret || string.IsNullOrWhiteSpace(data.Settings.QrMenuRestaurantCode))
             data = await RegisterAsync(baseUrl, node.QrMenuSecret, data, ct).ConfigureAwait(false);
         var ep = MiniAppSite.Get(data.Settings, node.QrMenuSecret)!;
 
