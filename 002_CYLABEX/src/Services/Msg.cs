@@ -16,6 +16,6 @@ public static class Msg
     public static MessageBoxResult Show(string text) => MessageBox.Show(T(text), "CYLABEX");
     public static MessageBoxResult Show(string text, string caption) => MessageBox.Show(T(text), T(caption));
     public static MessageBoxResult Show(string text, string caption, MessageBoxButton button) => MessageBox.Show(T(text), T(caption), button);
-    public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) => MessageBox.Show(T(text), T(caption), button, icon);
+    public static MessageBoxResult Show(string text, string caption = "CYLABEX", MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None) => MessageBox.Show(T(text), T(caption), button, icon);
     public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => MessageBox.Show(T(text), T(caption), button, icon, defaultResult);
 }
