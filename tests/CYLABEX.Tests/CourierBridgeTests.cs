@@ -122,22 +122,6 @@ public sealed class CourierBridgeTests : IAsyncLifetime
         Assert.Equal(0, _sent.Count);
     }
 
-    [Theory]
-    [InlineData("on_the_way", "on_the_way", "Ali", true)]
-    [InlineData("cancelled", "", "", true)]
-    [InlineData("accepted", "accepted", "Ali", false)]
-    [InlineData("lost", "accepted", "Ali", false)]
-    public void ApplyEvents_SetsCourierStateByRule(string status, string state, string name, bool changed)
-    {
-        var data = new AppData { Couriers = { new CourierProfile { Id = 1, Name = "Ali" } } };
-        data.Deliveries.Add(new DeliveryOrder { Id = 5, CourierState = "accepted", CourierName = "Ali" });
-        var e = new BridgeEvent { Id = 9, Courier = new BridgeCourier { Id = 1 }, Change = new StatusRequest { OrderId = 5, Status = status } };
-
-        Assert.Equal(changed, CourierBridgeSync.ApplyEvents(data, new[] { e }));
-
-        Assert.Equal((state, name), (data.Deliveries[0].CourierState, data.Deliveries[0].CourierName));
-    }
-
     private sealed class CountingHandler() : DelegatingHandler(new HttpClientHandler())
     {
         public int Count;
@@ -146,5 +130,27 @@ public sealed class CourierBridgeTests : IAsyncLifetime
             Interlocked.Increment(ref Count);
             return base.SendAsync(request, ct);
         }
+    }
+}
+
+/// <summary>CourierBridgeSync's rules for courier events.</summary>
+public sealed class CourierBridgeSyncTests
+{
+    [Theory]
+    [InlineData("on_the_way", 1, "on_the_way", "Ali", true)]
+    [InlineData("on_the_way", 2, "on_the_way", "Vali", true)]
+    [InlineData("cancelled", 1, "", "", true)]
+    [InlineData("cancelled", 2, "accepted", "Ali", false)]
+    [InlineData("accepted", 1, "accepted", "Ali", false)]
+    [InlineData("lost", 1, "accepted", "Ali", false)]
+    public void ApplyEvents_SetsCourierStateByRule(string status, int courierId, string state, string name, bool changed)
+    {
+        var data = new AppData { Couriers = { new CourierProfile { Id = 1, Name = "Ali" }, new CourierProfile { Id = 2, Name = "Vali" } } };
+        data.Deliveries.Add(new DeliveryOrder { Id = 5, CourierState = "accepted", CourierName = "Ali" });
+        var e = new BridgeEvent { Id = 9, Courier = new BridgeCourier { Id = courierId }, Change = new StatusRequest { OrderId = 5, Status = status } };
+
+        Assert.Equal(changed, CourierBridgeSync.ApplyEvents(data, new[] { e }));
+
+        Assert.Equal((state, name), (data.Deliveries[0].CourierState, data.Deliveries[0].CourierName));
     }
 }

@@ -23,17 +23,15 @@ public static class CourierBridgeSync
             var order = data.Deliveries.FirstOrDefault(d => d.Id == e.Change.OrderId);
             // Unknown orders and states are skipped; the cursor still moves past them.
             if (order == null || (state != Cancelled && !States.Contains(state))) continue;
+            var courier = RememberCourier(data, e.Courier ?? new BridgeCourier(), ref changed);
+            var name = courier?.Name ?? order.CourierName;
             if (state == Cancelled)
             {
-                // The courier gave the order back: it waits for another courier.
-                if (order.CourierState == "" && order.CourierName == "") continue;
-                order.CourierState = "";
-                order.CourierName = "";
-                changed = true;
-                continue;
+                // The order's own courier gave it back: it waits for another courier.
+                if (order.CourierName != name) continue;
+                state = "";
+                name = "";
             }
-            var courier = RememberCourier(data, e.Courier, ref changed);
-            var name = courier?.Name ?? order.CourierName;
             if (order.CourierState == state && order.CourierName == name) continue;
             order.CourierState = state;
             order.CourierName = name;
