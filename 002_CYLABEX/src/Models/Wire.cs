@@ -55,6 +55,9 @@ public sealed class CourierPairCodeResponse
 {
     public bool Success { get; set; }
     public string Error { get; set; } = "";
+    /// <summary>The one-time code, shown once; only its hash is stored.</summary>
+    public string Code { get; set; } = "";
+    public DateTime? ExpiresUtc { get; set; }
 }
 
 /// <summary>GET api/revision, and the answer of a saved POST api/data.</summary>
