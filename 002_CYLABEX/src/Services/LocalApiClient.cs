@@ -279,9 +279,9 @@ public sealed class LocalApiClient
         try
         {
             using var doc = JsonDocument.Parse(body);
-            // Returns null when the body is not JSON or has no "detail", so callers fall back to
+            // Returns null when the body is not JSON or has no "message", so callers fall back to
             // their own message.
-            return doc.RootElement.TryGetProperty("detail", out var d) ? d.GetString() : null;
+            return doc.RootElement.TryGetProperty("message", out var d) ? d.GetString() : null;
         }
         catch (JsonException)
         {

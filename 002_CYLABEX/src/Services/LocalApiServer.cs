@@ -227,7 +227,7 @@ public sealed class LocalApiServer : IAsyncDisposable
             var state = LicenseService.LoadCached();
             return Results.Ok(new
             {
-                active = LicenseService.IsUsableOffline(state),
+                valid = LicenseService.IsUsableOffline(state),
                 restaurant = state.Restaurant,
                 plan = state.Plan,
                 expiresAt = state.ExpiresAt,
