@@ -26,4 +26,13 @@ namespace CYLABEX.Services
     /// </summary>
     public sealed record BotEditMarkup(long ChatId, int MessageId,
         object? Markup) : BotOutgoing(ChatId);
+
+    /// <summary>
+    /// Answers a button press (stops the client's loading clock); a text shows as a toast, or as
+    /// a dialog when ShowAlert. No chat is named, so ChatId stays 0.
+    /// </summary>
+    public sealed record BotAnswerCallback(string? CallbackId, string? Text = null,
+        bool ShowAlert = false) : BotOutgoing(0);
+
+    public sealed record BotDelete(long ChatId, int MessageId) : BotOutgoing(ChatId);
 }

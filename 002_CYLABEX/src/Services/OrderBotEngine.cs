@@ -252,7 +252,7 @@ public sealed class OrderBotEngine
     private void AskName(List<BotOutgoing> o, BotSession s, BotIncoming u)
     {
         s.Step = OrderStep.Name;
-        o.Add(new BotSendText(s.ChatId, OrderBotUi.AskName, OrderBotUi.NameKeyboard(s.Name, u.FirstName)));
+        o.Add(new BotSendText(s.ChatId, OrderBotUi.AskName, OrderBotUi.NameKeyboard([s.Name, u.FirstName])));
     }
 
     private static void AskPhone(List<BotOutgoing> o, BotSession s)

@@ -197,6 +197,158 @@ public sealed class TelegramBotApi
         }
     }
 
+    /// <summary>
+    /// Buyurtma boti uchun yangilanishlar (<c>getUpdates</c>, long polling): faqat xabar va tugma
+    /// bosishlari, <paramref name="offset"/> dan boshlab. Boshqa turdagi yangilanish ChatType
+    /// bo'sh holda qaytadi (faqat offset uchun).
+    /// </summary>
+    public async Task<List<BotIncoming>> GetUpdatesAsync(string token, long offset, int timeoutSeconds,
+        CancellationToken ct = default)
+    {
+        var result = await CallAsync(token, "getUpdates", JsonContent.Create(new
+        {
+            offset,
+            timeout = timeoutSeconds,
+            allowed_updates = new[] { "message", "callback_query" }
+        }), ct).ConfigureAwait(false);
+        try
+        {
+            return result.EnumerateArray().Select(Incoming).ToList();
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw new TelegramSendException("Telegram javobi tushunarsiz.");
+        }
+    }
+
+    private static BotIncoming Incoming(JsonElement u)
+    {
+        long updateId = u.GetProperty("update_id").GetInt64();
+        static string Str(JsonElement e, string name) =>
+            e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        static JsonElement Obj(JsonElement e, string name) =>
+            e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : default;
+        // A button press carries its message (chat and id) inside; a message is the update itself.
+        var cq = Obj(u, "callback_query");
+        var msg = cq.ValueKind == JsonValueKind.Object ? Obj(cq, "message") : Obj(u, "message");
+        var chat = Obj(msg, "chat");
+        if (chat.ValueKind != JsonValueKind.Object) return new BotIncoming(updateId, 0, "", 0, "");
+        var from = cq.ValueKind == JsonValueKind.Object ? Obj(cq, "from") : Obj(msg, "from");
+        var location = Obj(msg, "location");
+        return new BotIncoming(
+            updateId,
+            chat.GetProperty("id").GetInt64(),
+            Str(chat, "type") ?? "",
+            from.ValueKind == JsonValueKind.Object ? from.GetProperty("id").GetInt64() : 0,
+            Str(from, "first_name") ?? "",
+            Text: cq.ValueKind == JsonValueKind.Object ? null : Str(msg, "text"),
+            ContactPhone: Str(Obj(msg, "contact"), "phone_number"),
+            Latitude: location.ValueKind == JsonValueKind.Object ? location.GetProperty("latitude").GetDouble() : null,
+            Longitude: location.ValueKind == JsonValueKind.Object ? location.GetProperty("longitude").GetDouble() : null,
+            CallbackId: Str(cq, "id"),
+            CallbackData: Str(cq, "data"),
+            MessageId: msg.TryGetProperty("message_id", out var mid) ? mid.GetInt32() : null,
+            WebAppData: Str(Obj(msg, "web_app_data"), "data"));
+    }
+
+    /// <summary>
+    /// Buyurtma botining bitta chiquvchi amalini bajaradi: matn yoki rasm yuborish, matn yoki
+    /// tugmalarni tahrirlash, tugma bosishga javob, xabarni o'chirish.
+    /// </summary>
+    /// <exception cref="TelegramSendException">Telegram rad etdi yoki ulanib bo'lmadi.</exception>
+    public Task SendAsync(string token, BotOutgoing message, CancellationToken ct = default)
+    {
+        // reply_markup is left out when null: an edit without it takes the buttons away.
+        Dictionary<string, object> Payload(long chatId, object markup, params (string Key, object Value)[] fields)
+        {
+            var p = new Dictionary<string, object> { ["chat_id"] = chatId };
+            foreach (var (k, v) in fields) p[k] = v;
+            if (markup is not null) p["reply_markup"] = markup;
+            return p;
+        }
+        return message switch
+        {
+            BotSendText t => CallAsync(token, "sendMessage", JsonContent.Create(Payload(t.ChatId, t.Markup,
+                ("text", t.Html), ("parse_mode", "HTML"), ("disable_web_page_preview", true))), ct),
+            BotSendPhoto p => CallAsync(token, "sendPhoto", PhotoContent(p), ct),
+            BotEditText e => CallAsync(token, "editMessageText", JsonContent.Create(Payload(e.ChatId, e.Markup,
+                ("message_id", e.MessageId), ("text", e.Html), ("parse_mode", "HTML"), ("disable_web_page_preview", true))), ct),
+            BotEditMarkup m => CallAsync(token, "editMessageReplyMarkup", JsonContent.Create(Payload(m.ChatId, m.Markup,
+                ("message_id", m.MessageId))), ct),
+            // A press without an id (never from Telegram) has nothing to answer.
+            BotAnswerCallback { CallbackId: null } => Task.CompletedTask,
+            BotAnswerCallback a => CallAsync(token, "answerCallbackQuery", JsonContent.Create(new Dictionary<string, object>
+            {
+                ["callback_query_id"] = a.CallbackId,
+                ["text"] = a.Text ?? "",
+                ["show_alert"] = a.ShowAlert
+            }), ct),
+            BotDelete d => CallAsync(token, "deleteMessage", JsonContent.Create(Payload(d.ChatId, null,
+                ("message_id", d.MessageId))), ct),
+            _ => throw new ArgumentException("Noma'lum bot amali: " + message.GetType().Name, nameof(message))
+        };
+    }
+
+    /// <summary>sendPhoto: the picture goes as a file in multipart/form-data, the buttons as JSON text.</summary>
+    private static MultipartFormDataContent PhotoContent(BotSendPhoto p)
+    {
+        var content = new MultipartFormDataContent
+        {
+            { new StringContent(p.ChatId.ToString(CultureInfo.InvariantCulture)), "chat_id" },
+            { new StringContent(p.CaptionHtml), "caption" },
+            { new StringContent("HTML"), "parse_mode" }
+        };
+        if (p.Markup is not null) content.Add(new StringContent(JsonSerializer.Serialize(p.Markup)), "reply_markup");
+        var photo = new ByteArrayContent(p.Photo);
+        photo.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
+        content.Add(photo, "photo", "photo.jpg");
+        return content;
+    }
+
+    /// <summary>
+    /// One Bot API call; returns <c>result</c>. Failures become <see cref="TelegramSendException"/>
+    /// with the same user-facing texts as the channel messages.
+    /// </summary>
+    private async Task<JsonElement> CallAsync(string token, string method, HttpContent content, CancellationToken ct)
+    {
+        using (content)
+        {
+            if (!TelegramSecrets.IsValidToken(token))
+                throw new TelegramSendException("Bot tokeni noto'g'ri formatda.");
+            HttpResponseMessage response;
+            try
+            {
+                response = await _http.PostAsync($"{_baseUrl}/bot{token.Trim()}/{method}", content, ct).ConfigureAwait(false);
+            }
+            catch (HttpRequestException)
+            {
+                throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
+            }
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+            {
+                throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
+            }
+            using (response)
+            {
+                var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                JsonElement root = default;
+                try { root = JsonDocument.Parse(body).RootElement.Clone(); }
+                catch (JsonException) { }
+                bool isObject = root.ValueKind == JsonValueKind.Object;
+                if (response.IsSuccessStatusCode && isObject
+                    && root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True
+                    && root.TryGetProperty("result", out var result))
+                    return result;
+                string desc = isObject && root.TryGetProperty("description", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
+                int? retry = isObject && root.TryGetProperty("parameters", out var prm) && prm.ValueKind == JsonValueKind.Object
+                    && prm.TryGetProperty("retry_after", out var ra) && ra.TryGetInt32(out var sec) ? sec : null;
+                if (response.StatusCode == HttpStatusCode.Conflict)
+                    throw new TelegramSendException("Bu bot boshqa tizimga (webhook) ulangan. Buyurtma uchun alohida bot oching.");
+                throw new TelegramSendException(Explain(response.StatusCode, desc), retry);
+            }
+        }
+    }
+
     /// <summary>Telegram javobi (<c>ok</c>, <c>description</c>, <c>parameters</c>).</summary>
     private sealed class TgResponse
     {
