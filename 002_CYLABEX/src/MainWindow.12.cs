@@ -331,6 +331,7 @@ public partial class MainWindow
             NavAdminButton = LayoutButton("Admin", NavAdmin_Click),
             NavStockButton = LayoutButton("Ombor", NavStock_Click),
             NavReportsButton = LayoutButton("Hisobotlar", NavReports_Click),
+            LayoutButton("Qidiruv", NavSearch_Click),
             NavSettingsButton = LayoutButton("Sozlamalar", NavSettings_Click));
 
         NavScroll = new ScrollViewer
@@ -557,7 +558,7 @@ public partial class MainWindow
             LayoutButton("Kassadan chiqim", CashOut_Click),
             LayoutButton("X-hisobot", XReport_Click),
             LayoutButton("Z-hisobot", ZReport_Click),
-            LayoutButton("Fiskal Z-hisobot", ShiftTelegram_Click));
+            LayoutButton("Hisobotni Telegramga yuborish", ShiftTelegram_Click));
 
         ShiftPayments = new ListView();
 
@@ -572,6 +573,7 @@ public partial class MainWindow
     private Grid LayoutReportsPage()
     {
         ReportTypeInput = new ComboBox { MinWidth = 160, Margin = new Thickness(4) };
+        LayoutChoices(ReportTypeInput, ReportTypes);
         ReportTypeInput.SelectionChanged += ReportTypeInput_SelectionChanged;
 
         var filters = LayoutRow(
@@ -631,16 +633,16 @@ public partial class MainWindow
         var menu = LayoutStack(
             LayoutButton("Saqlash", SaveSettings_Click),
             NodeStatusText = LayoutText("", 12),
-            SettingsMenuRestaurant = LayoutButton("Restoran", SettingsSection_Click, "restaurant"),
-            SettingsMenuPrinters = LayoutButton("Printerlar", SettingsSection_Click, "printers"),
-            SettingsMenuReceipt = LayoutButton("Chek", SettingsSection_Click, "receipt"),
-            SettingsMenuTv = LayoutButton("TV ekran", SettingsSection_Click, "tv"),
-            SettingsMenuNetwork = LayoutButton("Tarmoq", SettingsSection_Click, "network"),
-            SettingsMenuUpdate = LayoutButton("Yangilanish", SettingsSection_Click, "update"),
-            SettingsMenuTax = LayoutButton("Soliq", SettingsSection_Click, "tax"),
-            SettingsMenuQr = LayoutButton("QR Menyu", SettingsSection_Click, "qrmenu"),
-            SettingsMenuTelegram = LayoutButton("Telegram", SettingsSection_Click, "telegram"),
-            SettingsMenuWaiter = LayoutButton("Ofitsiant ilovasi", SettingsSection_Click, "waiter"));
+            SettingsMenuRestaurant = LayoutButton("Restoran", SettingsSection_Click, "Restaurant"),
+            SettingsMenuPrinters = LayoutButton("Printerlar", SettingsSection_Click, "Printers"),
+            SettingsMenuReceipt = LayoutButton("Chek", SettingsSection_Click, "Receipt"),
+            SettingsMenuTv = LayoutButton("TV ekran", SettingsSection_Click, "Tv"),
+            SettingsMenuNetwork = LayoutButton("Tarmoq", SettingsSection_Click, "Network"),
+            SettingsMenuUpdate = LayoutButton("Yangilanish", SettingsSection_Click, "Update"),
+            SettingsMenuTax = LayoutButton("Soliq", SettingsSection_Click, "Tax"),
+            SettingsMenuQr = LayoutButton("QR Menyu", SettingsSection_Click, "Qr"),
+            SettingsMenuTelegram = LayoutButton("Telegram", SettingsSection_Click, "Telegram"),
+            SettingsMenuWaiter = LayoutButton("Ofitsiant ilovasi", SettingsSection_Click, "Waiter"));
 
         SettingsRestaurantSection = LayoutSection(
             "Restoran",
@@ -652,7 +654,7 @@ public partial class MainWindow
             LayoutField("Ofitsiant foizi", WaiterCommissionInput = LayoutInput()),
             LayoutField("Bonus foizi", BonusPercentInput = LayoutInput()),
             LayoutField("Tezkor izohlar", QuickNotesInput = LayoutInput()),
-            LayoutField("Til", LanguageInput = LayoutCombo("uz", "ru")),
+            LayoutField("Til", LanguageInput = LayoutChoice(("O'zbekcha", "uz-Latn"), ("Ўзбекча", "uz-Cyrl"), ("Русский", "ru-RU"))),
             LayoutField("Mavzu", ThemeInput = LayoutCombo("light", "dark")),
             LayoutField("Logotip", LayoutRow(
                 LogoPathInput = LayoutInput(),
@@ -682,15 +684,14 @@ public partial class MainWindow
             RequireShiftInput = LayoutCheck("Sotuvdan oldin smena ochilishi shart"),
             LayoutField("Chek nusxalari", ReceiptCopiesInput = LayoutInput()));
 
-        // The combo boxes are editable, so values outside these lists can be typed and saved as
-        // they are.
-        ReceiptPaperWidthInput = LayoutCombo("58", "80");
+        // Closed lists: the settings read the chosen item (its index or its text).
+        ReceiptPaperWidthInput = LayoutCombo("80 mm", "58 mm");
         ReceiptFontFamilyInput = LayoutCombo("Times New Roman", "Arial", "Consolas");
         ReceiptFontSizeInput = LayoutCombo("11", "12", "13", "14", "16");
         ReceiptFontWeightInput = LayoutCombo("normal", "bold");
-        ReceiptTextAlignInput = LayoutCombo("left", "center", "right");
-        ReceiptLineSpacingInput = LayoutCombo("2", "4", "6", "8");
-        ReceiptBackgroundInput = LayoutCombo("white", "transparent");
+        ReceiptTextAlignInput = LayoutChoice(("Chapga", "Left"), ("Markazga", "Center"));
+        ReceiptLineSpacingInput = LayoutChoice(("Zich", "Compact"), ("Oddiy", "Normal"), ("Keng", "Wide"));
+        ReceiptBackgroundInput = LayoutChoice(("Oq", "White"), ("Och kulrang", "LightGray"));
         ReceiptLogoSizeInput = LayoutCombo("small", "medium", "large");
 
         foreach (var combo in new[]
@@ -742,11 +743,11 @@ public partial class MainWindow
             check.Click += ReceiptStyle_Changed;
         }
 
-        KitchenPaperWidthInput = LayoutCombo("58", "80");
+        KitchenPaperWidthInput = LayoutCombo("80 mm", "58 mm");
         KitchenFontFamilyInput = LayoutCombo("Times New Roman", "Arial", "Consolas");
         KitchenFontSizeInput = LayoutCombo("14", "16", "18", "20", "24");
         KitchenFontWeightInput = LayoutCombo("normal", "bold");
-        KitchenLineSpacingInput = LayoutCombo("2", "4", "6", "8");
+        KitchenLineSpacingInput = LayoutChoice(("Zich", "Compact"), ("Oddiy", "Normal"), ("Keng", "Wide"));
 
         foreach (var combo in new[]
                  {
@@ -839,7 +840,7 @@ public partial class MainWindow
 
         SettingsNetworkSection = LayoutSection(
             "Tarmoq",
-            LayoutField("Rejim", NodeModeInput = LayoutCombo("Standalone", "Server", "Client")),
+            LayoutField("Rejim", NodeModeInput = LayoutCombo("Server", "Client")),
             LayoutField("Server manzili", ServerHostInput = LayoutInput()),
             LayoutField("API porti", ApiPortInput = LayoutInput()),
             AutoDiscoverInput = LayoutCheck("Serverni avtomatik topish"),
@@ -1125,6 +1126,8 @@ public partial class MainWindow
 
         // Employees is the first admin section shown.
         AdminEmployeesSection.Visibility = Visibility.Visible;
+        foreach (var list in new[] { AdminCategoriesList, AdminIngredientsList, AdminRecipesList, AdminPaymentsList, AdminHallsList }) list.DisplayMemberPath = "Text";
+        AdminRolesList.DisplayMemberPath = "Name";
 
         return AdminPage = LayoutSide(LayoutScroll(menu), content);
     }
@@ -1202,14 +1205,14 @@ public partial class MainWindow
     {
         var combo = new ComboBox
         {
-            IsEditable = true,
+            IsEditable = items.Length == 0,
             MinWidth = 180,
             Margin = new Thickness(4)
         };
 
         foreach (var item in items)
         {
-            combo.Items.Add(item);
+            combo.Items.Add(LayoutValueItem(item));
         }
 
         return combo;

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     /// Reads and validates the tax inputs. It returns null after showing a warning on the first
     /// failing rule.
     /// </summary>
-    private (bool enabled, string company, string tin, string fiscalModule, bool vatPayer, decimal vatRate, string mxik, string packageCode)? ReadTaxInputs()
+    private (bool enabled, string company, string stir, string module, bool vatPayer, decimal vatRate, string mxik, string package)? ReadTaxInputs()
     {
         var enabled = TaxEnabledInput.IsChecked == true;
         var tin = TaxTinInput.Text.Trim();

@@ -451,7 +451,7 @@ public partial class MainWindow : Window
     // Chegirma matni: 0 bo'lsa "0 so'm", aks holda minus belgisi bilan summa.
     private string DiscountText(decimal v) => v > 0 ? "−" + Money(v) : "0 so'm";
 
-    private (DateTime from, DateTime to) CurrentReportRange()
+    private (DateTime From, DateTime To) CurrentReportRange()
     {
         int type = ReportTypeInput?.SelectedIndex ?? 0;
         if (type == 1)
