@@ -1,3 +1,4 @@
+#if MAINWINDOW_JOINED // until MainWindow joins the build (removed then)
 using System.Windows;
 using System.Windows.Controls;
 using CYLABEX.Dialogs;
@@ -193,3 +194,4 @@ public partial class MainWindow
         RefreshAdmin();
     }
 }
+#endif

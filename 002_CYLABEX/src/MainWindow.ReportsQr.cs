@@ -1,3 +1,4 @@
+#if MAINWINDOW_JOINED // until MainWindow joins the build (removed then)
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -173,3 +174,4 @@ public partial class MainWindow
         QrMenuStatusText.Text = store.QrMenuStatus;
     }
 }
+#endif
