@@ -80,4 +80,16 @@ public sealed class UpdateManifest
 {
     public string Version { get; set; } = "";
     public string Notes { get; set; } = "";
+    /// <summary>Files to copy over the install folder, each with its SHA-256.</summary>
+    public List<UpdateFile> Files { get; set; } = new();
+    /// <summary>Address the manifest came from; the files are fetched beside it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string BaseUrl { get; set; } = "";
+}
+
+/// <summary>One file of an update: its path inside the install folder and its SHA-256 (hex).</summary>
+public sealed class UpdateFile
+{
+    public string Path { get; set; } = "";
+    public string Sha256 { get; set; } = "";
 }

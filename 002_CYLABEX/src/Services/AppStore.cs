@@ -52,6 +52,9 @@ public sealed class AppStore
     public bool NeedsApiKey { get; private set; }
     public event Action? DataReplaced;
 
+    /// <summary>The open order of table tableNo, or null.</summary>
+    public TableOrder? FindTable(int tableNo) => Data.Tables.FirstOrDefault(t => t.IsOpen && t.TableNo == tableNo);
+
     public string CourierBridgeStatus => _courierBridge?.Status ?? "Kuryer ko'prigi faqat SERVER kompyuterida ishlaydi";
 
     public string QrMenuStatus => _qrMenu?.Status ?? "QR menyu faqat SERVER kompyuterida ishlaydi";
@@ -874,7 +877,7 @@ public sealed class AppStore
         return result;
     }
 
-    public async Task<string?> SetPinAsync(int userId, string newPin, bool mustChange, CancellationToken ct = default)
+    public async Task<string?> SetPinAsync(int userId, string newPin, bool mustChange = true, CancellationToken ct = default)
     {
         var request = new SetPinRequest { Token = _sessionToken, UserId = userId, NewPin = newPin, MustChange = mustChange };
         SetPinResponse response;
