@@ -705,14 +705,18 @@ public sealed class AppStore
 
     private bool MigrateLegacyData() => DataMigrator.Migrate(Data);
 
+    /// <summary>Shows Save's messages (text, warning rather than error); tests, where WPF cannot load, record them instead.</summary>
+    internal static Action<string, bool> SaveMessage { get; set; } = (text, warning) =>
+        MessageBox.Show(text, "CYLABEX", MessageBoxButton.OK, warning ? MessageBoxImage.Warning : MessageBoxImage.Error);
+
     public bool Save()
     {
         // _dataLoaded is false when loading failed or a newer DataVersion was found. Saving then
         // would overwrite the real database with an empty or partial AppData.
         if (!_dataLoaded)
         {
-            MessageBox.Show("Ma'lumot to'g'ri yuklanmagani uchun saqlash bloklangan.\n" + LastError, "CYLABEX",
-                MessageBoxButton.OK, MessageBoxImage.Error);
+            SaveMessage("Ma'lumot to'g'ri yuklanmagani uchun saqlash bloklangan.\n" + LastError,
+                false);
             return false;
         }
         // After a failed reload the in-memory Data may hold changes the server never accepted.
@@ -723,10 +727,10 @@ public sealed class AppStore
             // _needsReload is read again after RevertUnsavedChanges. It is still true only if the
             // reload failed, which selects the "connection not restored" message instead of the
             // "data refreshed" one.
-            MessageBox.Show(_needsReload
+            SaveMessage(_needsReload
                     ? "Server bilan aloqa tiklanmadi. Amal saqlanmadi."
                     : "Ma'lumot yangilandi (oldingi saqlanmagan amal bekor qilindi). Amalni qayta bajaring.",
-                "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
+                true);
             return false;
         }
         try
@@ -778,10 +782,10 @@ public sealed class AppStore
             // therefore warned to check the table/order before repeating the action.
             var uncertain = IsClient && ex is not ServerApiException;
             RevertUnsavedChanges();
-            MessageBox.Show(uncertain
+            SaveMessage(uncertain
                     ? "Server javob bermadi. Amal serverda saqlangan BO'LISHI MUMKIN — ma'lumotlar qayta yuklandi.\n\nQAYTA BAJARISHDAN OLDIN stol/buyurtma holatini tekshiring.\n\n" + ex.Message
                     : "Ma'lumot saqlanmadi:\n" + ex.Message + "\n\nOxirgi amal bekor qilindi, ma'lumotlar qayta yuklandi.",
-                "CYLABEX", MessageBoxButton.OK, uncertain ? MessageBoxImage.Warning : MessageBoxImage.Error);
+                uncertain);
             return false;
         }
     }
