@@ -40,7 +40,7 @@ public partial class MainWindow
         payment.ReceiptText = ReceiptFormatter.CustomerReceipt(store.Data.Settings, receiptNo, payment.Reference, payment.Cashier, order.Waiter, type,
             first ? payment.Lines : new(), first ? subtotal : amount, first ? pct : 0, first ? service : 0, amount,
             store.Data.Settings.ReceiptTableHeader, store.Data.Settings.ReceiptTableFooter, first ? order.DiscountAmount : 0, 0,
-            mxikLine: MxikOf);
+            mxikOf: MxikOf);
         payment.VatAmount = VatOf(amount);
         // Must run before the payment is added and saved, since it stamps the debt customer and
         // bonus onto this record.

@@ -164,6 +164,8 @@ public sealed class QrCall
     public string Type { get; set; } = "";
     public DateTime Time { get; set; }
     public string Text { get; set; } = "";
+    /// <summary>Set when staff clicks the call in the strip under the header; it then leaves the strip.</summary>
+    public bool Handled { get; set; }
 }
 
 /// <summary>
