@@ -8,19 +8,13 @@ namespace CYLABEX.Services;
 /// Har <see cref="Interval"/>da <c>TelegramLastDeliveryId</c>dan keyingi buyurtmalarni yuboradi;
 /// Telegram rad etsa — holatda ko'rsatadi va keyingi safar qayta urinadi, buyurtma tashlab ketilmaydi.
 /// </summary>
-public sealed class TelegramDeliveryNotifier : IDisposable
+public sealed class TelegramDeliveryNotifier : TelegramNotifierLoop
 {
     private readonly SqliteStateRepository _repo;
     private readonly Func<NodeSettings> _node;
     private readonly Action _saveNode;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private CancellationTokenSource? _cts;
     private int _lastSent;
-
-    /// <summary>5 s — tsikl oralig'i (sozlama saqlangach holat shuncha vaqtda yangilanadi).</summary>
-    public static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
-
-    public string Status { get; private set; } = "O'chirilgan";
 
     public TelegramDeliveryNotifier(SqliteStateRepository repo, Func<NodeSettings> node, Action saveNode)
     {
@@ -29,39 +23,10 @@ public sealed class TelegramDeliveryNotifier : IDisposable
         _saveNode = saveNode;
     }
 
-    public void Start()
-    {
-        if (_cts != null) return;
-        _cts = new CancellationTokenSource();
-        var ct = _cts.Token;
-        _ = Task.Run(() => LoopAsync(ct), ct);
-    }
-
-    private async Task LoopAsync(CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            var delay = Interval;
-            try { await TickAsync(ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (TelegramSendException ex)
-            {
-                // Kursor joyida qoladi: o'sha buyurtma keyingi safar qayta yuboriladi.
-                Status = "Yuborilmadi: " + ex.Message + (ex.RetryAfterSeconds is { } s ? $" ({s} soniyadan keyin qayta urinadi)" : " (qayta urinadi)");
-                if (ex.RetryAfterSeconds is { } wait && TimeSpan.FromSeconds(wait) > delay) delay = TimeSpan.FromSeconds(wait);
-            }
-            catch (Exception ex)
-            {
-                Status = "Xato: " + ex.Message;
-                AppLog.Error("Telegram kanaliga dastavka yuborishda xato", ex);
-            }
-            try { await Task.Delay(delay, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { break; }
-        }
-    }
+    protected override string ErrorLogText => "Telegram kanaliga dastavka yuborishda xato";
 
     /// <summary>Bir tik: yangi buyurtmalarni tartib bilan yuboradi, har biridan keyin kursorni saqlaydi.</summary>
-    internal async Task TickAsync(CancellationToken ct = default)
+    internal override async Task TickAsync(CancellationToken ct = default)
     {
         var node = _node();
         if (!node.TelegramEnabled) { Status = "O'chirilgan"; return; }
@@ -89,12 +54,5 @@ public sealed class TelegramDeliveryNotifier : IDisposable
         Status = _lastSent > 0
             ? $"Ishlayapti • oxirgi e'lon: #{_lastSent}"
             : "Ishlayapti • yangi buyurtma kutilmoqda";
-    }
-
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _cts?.Dispose();
-        _cts = null;
     }
 }

@@ -9,20 +9,14 @@ namespace CYLABEX.Services;
 /// belgilangan vaqtda kunlik hisobot, shubhali kassir amallari va kassadagi kamomad haqida ogohlantirish.
 /// Har biri bir marta: nima yuborilgani NodeSettings'dagi belgilarda saqlanadi.
 /// </summary>
-public sealed class TelegramReportNotifier : IDisposable
+public sealed class TelegramReportNotifier : TelegramNotifierLoop
 {
     private readonly SqliteStateRepository _repo;
     private readonly Func<NodeSettings> _node;
     private readonly Action _saveNode;
     private readonly Func<DateTime> _now;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private CancellationTokenSource? _cts;
     private DateTime? _lastSent;
-
-    /// <summary>5 s — smena yopilgach Z hisobot shuncha vaqtda ketadi.</summary>
-    private static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
-
-    public string Status { get; private set; } = "O'chirilgan";
 
     public TelegramReportNotifier(SqliteStateRepository repo, Func<NodeSettings> node, Action saveNode, Func<DateTime>? now = null)
     {
@@ -57,39 +51,10 @@ public sealed class TelegramReportNotifier : IDisposable
     /// <summary>Kunlik hisobot vaqti eng so'nggi bo'lib o'tgan kun: bugun (vaqti o'tgan bo'lsa) yoki kecha.</summary>
     private static DateTime LastDailyDay(DateTime now, TimeSpan at) => now.TimeOfDay >= at ? now.Date : now.Date.AddDays(-1);
 
-    public void Start()
-    {
-        if (_cts != null) return;
-        _cts = new CancellationTokenSource();
-        var ct = _cts.Token;
-        _ = Task.Run(() => LoopAsync(ct), ct);
-    }
-
-    private async Task LoopAsync(CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            var delay = Interval;
-            try { await TickAsync(ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (TelegramSendException ex)
-            {
-                // Belgi joyida qoladi: o'sha hisobot keyingi safar qayta yuboriladi.
-                Status = "Yuborilmadi: " + ex.Message + (ex.RetryAfterSeconds is { } s ? $" ({s} soniyadan keyin qayta urinadi)" : " (qayta urinadi)");
-                if (ex.RetryAfterSeconds is { } wait && TimeSpan.FromSeconds(wait) > delay) delay = TimeSpan.FromSeconds(wait);
-            }
-            catch (Exception ex)
-            {
-                Status = "Xato: " + ex.Message;
-                AppLog.Error("Telegram hisobotini yuborishda xato", ex);
-            }
-            try { await Task.Delay(delay, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { break; }
-        }
-    }
+    protected override string ErrorLogText => "Telegram hisobotini yuborishda xato";
 
     /// <summary>Bir tik: navbatdagi hisobotlarni yuboradi, har biridan keyin belgini saqlaydi.</summary>
-    internal async Task TickAsync(CancellationToken ct = default)
+    internal override async Task TickAsync(CancellationToken ct = default)
     {
         var node = _node();
         if (string.IsNullOrWhiteSpace(node.TelegramReportChatId) || !(node.TelegramReportZ || node.TelegramReportDaily || node.TelegramReportAlerts))
@@ -146,12 +111,5 @@ public sealed class TelegramReportNotifier : IDisposable
         }
 
         Status = _lastSent is { } t ? $"Ishlayapti • oxirgi xabar: {t:dd.MM HH:mm}" : "Ishlayapti";
-    }
-
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _cts?.Dispose();
-        _cts = null;
     }
 }
