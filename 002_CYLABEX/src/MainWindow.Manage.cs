@@ -1,4 +1,3 @@
-#if MAINWINDOW_JOINED // until MainWindow joins the build (removed then)
 using System.Windows;
 using System.Windows.Controls;
 using CYLABEX.Dialogs;
@@ -194,4 +193,3 @@ public partial class MainWindow
         RefreshAdmin();
     }
 }
-#endif

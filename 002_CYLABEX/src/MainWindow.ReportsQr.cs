@@ -1,4 +1,3 @@
-#if MAINWINDOW_JOINED // until MainWindow joins the build (removed then)
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -174,4 +173,3 @@ public partial class MainWindow
         QrMenuStatusText.Text = store.QrMenuStatus;
     }
 }
-#endif
