@@ -624,6 +624,7 @@ public partial class MainWindow
             ReportBreakdown = LayoutText());
 
         ReportPaymentsList = new ListView();
+        ReportPaymentsList.View = ReportPaymentColumns();
 
         return ReportsPage = LayoutGrid(5, filters, titles, metrics, chart, details, ReportPaymentsList);
     }

@@ -39,6 +39,25 @@ public partial class MainWindow
 
     private static string Csv(string? value) => PosHelpers.Csv(value);
 
+    /// <summary>Columns of the report's receipt list (refund, cancel and fiscal sign pick a row there).</summary>
+    private static GridView ReportPaymentColumns()
+    {
+        var view = new GridView();
+        foreach (var (header, path, format) in new[]
+                 {
+                     ("Vaqt", nameof(PaymentRecord.Time), "dd.MM HH:mm"),
+                     ("Chek", nameof(PaymentRecord.ReceiptNo), null),
+                     ("Manba", nameof(PaymentRecord.Reference), null),
+                     ("To'lov", nameof(PaymentRecord.Type), null),
+                     ("Summa", nameof(PaymentRecord.Amount), "N0"),
+                     ("Kassir", nameof(PaymentRecord.Cashier), null),
+                     ("Qaytarilgan chek", nameof(PaymentRecord.RefundOf), null),
+                     ("Fiskal belgi", nameof(PaymentRecord.FiscalSign), null)
+                 })
+            view.Columns.Add(new GridViewColumn { Header = header, DisplayMemberBinding = new Binding(path) { StringFormat = format } });
+        return view;
+    }
+
     // ---- View helpers for the settings combo boxes ----
 
     /// <summary>
