@@ -118,6 +118,15 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
         Assert.Empty(_tickets);
     }
 
+    [Fact]
+    public void A_call_after_the_site_numbers_anew_keeps_its_own_id()
+    {
+        var data = _repo.Load()!;
+        data.QrCalls.Add(new QrCall { Id = 1, TableNo = 5, Type = "waiter" });
+        QrMenuBridgeService.Apply(data, new QrMenuBridgeService.GuestEvent(1, "bill", "tok5", []));
+        Assert.Equal([1L, 2L], data.QrCalls.Select(c => c.Id));
+    }
+
     private static async Task Until(Func<bool> done)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);

@@ -67,7 +67,8 @@ public class TelegramNotifierTests : IClassFixture<BotApiFixture>
         var notifier = new TelegramDeliveryNotifier(_repo, () => node, () => saved = node.TelegramLastDeliveryId);
 
         await notifier.TickAsync();
-        Store(d => d.Deliveries.Add(Order(2)));
+        // A takeaway (Saboy) order is no delivery: the channel does not hear of it.
+        Store(d => { d.Deliveries.Add(Order(2)); d.Deliveries.Add(new DeliveryOrder { Id = 3, Type = "Saboy", Customer = "Saboy #3", CreatedAt = DateTime.Now }); });
         await notifier.TickAsync();
         await notifier.TickAsync();
 

@@ -266,9 +266,10 @@ public sealed class QrMenuBridgeService : IDisposable
         }
         if (e.Type is "waiter" or "bill")
         {
+            // Numbered in the till, not by the site: a site registered anew numbers its events from 1 again.
             d.QrCalls.Add(new QrCall
             {
-                Id = e.Id, TableNo = table.Number, Type = e.Type, Time = DateTime.Now,
+                Id = d.QrCalls.Count == 0 ? 1 : d.QrCalls.Max(c => c.Id) + 1, TableNo = table.Number, Type = e.Type, Time = DateTime.Now,
                 Text = e.Type == "bill" ? "Hisob so'raldi" : "Ofitsiant chaqirildi",
             });
             return null;

@@ -4,7 +4,7 @@ using CYLABEX.Models;
 namespace CYLABEX.Services;
 
 /// <summary>
-/// Yangi Saboy/Dastavka buyurtmalarini Telegram kanaliga e'lon qiladi (faqat SERVER'da).
+/// Yangi Dastavka buyurtmalarini Telegram kanaliga e'lon qiladi (faqat SERVER'da); Saboy (olib ketish) e'lon qilinmaydi.
 /// Har <see cref="Interval"/>da <c>TelegramLastDeliveryId</c>dan keyingi buyurtmalarni yuboradi;
 /// Telegram rad etsa — holatda ko'rsatadi va keyingi safar qayta urinadi, buyurtma tashlab ketilmaydi.
 /// </summary>
@@ -44,7 +44,7 @@ public sealed class TelegramDeliveryNotifier : TelegramNotifierLoop
             _saveNode();
         }
         var api = new TelegramBotApi(_http, node.TelegramApiBaseUrl);
-        foreach (var order in data.Deliveries.Where(d => d.Id > node.TelegramLastDeliveryId).OrderBy(d => d.Id).ToList())
+        foreach (var order in data.Deliveries.Where(d => d.Id > node.TelegramLastDeliveryId && d.Type == "Dastavka").OrderBy(d => d.Id).ToList())
         {
             await api.SendMessageAsync(token, node.TelegramChatId,
                 TelegramMessages.NewDelivery(order, data.Settings.RestaurantName, order.CreatedAt ?? DateTime.Now), ct).ConfigureAwait(false);
