@@ -318,6 +318,13 @@ public partial class MainWindow
             if (!WeightInput.TryParseGrams(prompt.Value, out qty)) { Msg.Show("Og'irlik noto'g'ri (masalan: 450 g yoki 0,5 kg)."); return; }
         }
         var line = draftLines.FirstOrDefault(l => l.MenuItemId == menu.Id);
+        // The same stock check as the save, told at the tile rather than after the whole order is taken.
+        int change = (line?.Qty ?? 0) + qty - (line?.StockAppliedQty ?? 0);
+        if (StockOps.IsActive(store.Data.Settings) && !menu.SoldByWeight && menu.StockQty < change)
+        {
+            Msg.Show(menu.Name + " omborda yetarli emas.\nMavjud: " + menu.StockQty + " dona", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         if (line == null)
             draftLines.Add(new OrderLine { MenuItemId = menu.Id, Name = menu.Name, Price = menu.Price, Qty = qty, ByWeight = menu.SoldByWeight });
         else if (line.Qty + qty > (line.ByWeight ? WeightInput.MaxGrams : 999)) { Msg.Show("Miqdor juda katta."); return; }
