@@ -616,9 +616,6 @@ public partial class MainWindow
         var table = unsavedNewTable ? null : selectedTable;
         if (table == null && selectedDelivery == null) { Msg.Show("Avval buyurtmani tanlang."); return; }
         decimal amount = table != null ? Remaining(table) : OrderMath.Payable(selectedDelivery!);
-        string what = table != null ? TableTitle(table.TableNo) : $"{LocalizationService.T(selectedDelivery!.Type)} #{selectedDelivery.Id}";
-        if (Msg.Show($"{what}\n{LocalizationService.T("To'lov turi")}: {type}\n{LocalizationService.T("Summa")}: {Money(amount)}", "To'lovni tasdiqlang", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
         decimal cash = method == "Naqd" ? amount : 0, card = method == "Karta" ? amount : 0;
         if (table != null) PayTableAmount(amount, type, cash, card, true);
         else PayDelivery(selectedDelivery!, type, cash, card);
