@@ -25,6 +25,7 @@ public class InputTests
     [InlineData("1 250 000", 1250000)]
     [InlineData("10.5", 10.5)]
     [InlineData("5.00", 5)]
+    [InlineData("0,125", 0.125)] // no thousands group starts with 0
     public void MoneyAcceptsThousandsGroups(string text, decimal value)
     {
         Assert.True(NumberParser.TryParseMoney(text, out var v));

@@ -8,7 +8,7 @@ namespace CYLABEX.Services;
 /// <summary>Raqam/vaqt maydonlarini foydalanuvchi yozganidagidek o'qiydi.</summary>
 public static class NumberParser
 {
-    private static readonly Regex ThousandsGrouped = new(@"^-?\d{1,3}([.,]\d{3})+$", RegexOptions.Compiled);
+    private static readonly Regex ThousandsGrouped = new(@"^-?[1-9]\d{0,2}([.,]\d{3})+$", RegexOptions.Compiled);
 
     public static bool TryParseDecimal(string? text, out decimal value)
     {
