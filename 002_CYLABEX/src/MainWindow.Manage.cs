@@ -168,7 +168,8 @@ public partial class MainWindow
     {
         if (AdminRolesList.SelectedItem is not RoleProfile role) { Msg.Show("Rolni tanlang.", "CYLABEX"); return; }
         var dlg = new RolePermissionsDialog(role) { Owner = this };
-        if (dlg.ShowDialog() != true) return;
+        var index = store.Data.Roles.IndexOf(role);
+        if (dlg.ShowDialog() != true || index < 0) return;
         if (PosHelpers.LosesLastAdmin(store.Data, role, dlg.Result))
         {
             Msg.Show("Bu yagona Admin huquqli rol: Admin huquqini olib bo'lmaydi.", "CYLABEX", icon: MessageBoxImage.Warning);
@@ -176,7 +177,7 @@ public partial class MainWindow
         }
         // The dialog hands back a copy; it takes the role's place, keeping fields this version doesn't know.
         dlg.Result.ExtraFields = role.ExtraFields;
-        store.Data.Roles[store.Data.Roles.IndexOf(role)] = dlg.Result;
+        store.Data.Roles[index] = dlg.Result;
         Audit("ROLE_EDIT", "ROLE", role.Name);
         store.Save();
         RefreshAdmin();
