@@ -419,6 +419,7 @@ public partial class MainWindow
         footer.Children.Add(StatusText);
 
         Content = LayoutGrid(3, header, QrCallsPanel, ConnectionBanner, pages, footer);
+        AddAutoColumns();
     }
 
     private Grid LayoutTablesPage()

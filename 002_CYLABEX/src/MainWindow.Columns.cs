@@ -1,0 +1,32 @@
+using System.ComponentModel;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace CYLABEX;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// The code-built lists that the kept code fills with anonymous rows (employees, dishes, audit,
+    /// cancelled orders, stock, shift payments, search) get one column per property of the row,
+    /// headed by the property's name, whenever rows arrive.
+    /// </summary>
+    private void AddAutoColumns()
+    {
+        var itemsSource = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ListView));
+        foreach (var list in new[] { AdminUsersList, AdminMenuList, AdminAuditList, AdminCancelledList, StockList, ShiftPayments, GlobalSearchList })
+            itemsSource.AddValueChanged(list, (_, _) => ShowColumns(list));
+    }
+
+    private static void ShowColumns(ListView list)
+    {
+        var first = list.ItemsSource?.Cast<object>().FirstOrDefault();
+        if (first == null || !first.GetType().Name.Contains("AnonymousType")) return;
+        var names = first.GetType().GetProperties().Select(p => p.Name).ToList();
+        if (list.View is GridView current && current.Columns.Select(c => c.Header as string).SequenceEqual(names)) return;
+        var view = new GridView();
+        foreach (var name in names)
+            view.Columns.Add(new GridViewColumn { Header = name, DisplayMemberBinding = new Binding(name) });
+        list.View = view;
+    }
+}
