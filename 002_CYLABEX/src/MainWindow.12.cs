@@ -419,7 +419,7 @@ public partial class MainWindow
         footer.Children.Add(StatusText);
 
         Content = LayoutGrid(3, header, QrCallsPanel, ConnectionBanner, pages, footer);
-        AddAutoColumns();
+        SetListDisplay();
     }
 
     private Grid LayoutTablesPage()

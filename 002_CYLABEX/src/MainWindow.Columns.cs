@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Data;
+using CYLABEX.Services;
 
 namespace CYLABEX;
 
@@ -9,10 +10,11 @@ public partial class MainWindow
     /// <summary>
     /// The code-built lists that the kept code fills with anonymous rows (employees, dishes, audit,
     /// cancelled orders, stock, shift payments, search) get one column per property of the row,
-    /// headed by the property's name, whenever rows arrive.
+    /// headed by the property's name, whenever rows arrive; the report chat shows its title.
     /// </summary>
-    private void AddAutoColumns()
+    private void SetListDisplay()
     {
+        TelegramReportChatInput.DisplayMemberPath = nameof(TelegramBotApi.Chat.Title);
         var itemsSource = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ListView));
         foreach (var list in new[] { AdminUsersList, AdminMenuList, AdminAuditList, AdminCancelledList, StockList, ShiftPayments, GlobalSearchList })
             itemsSource.AddValueChanged(list, (_, _) => ShowColumns(list));
