@@ -17,7 +17,12 @@ public partial class MainWindow
         TelegramReportChatInput.DisplayMemberPath = nameof(TelegramBotApi.Chat.Title);
         var itemsSource = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ListView));
         foreach (var list in new[] { AdminUsersList, AdminMenuList, AdminAuditList, AdminCancelledList, StockList, ShiftPayments, GlobalSearchList })
-            itemsSource.AddValueChanged(list, (_, _) => ShowColumns(list));
+        {
+            EventHandler show = (_, _) => ShowColumns(list);
+            itemsSource.AddValueChanged(list, show);
+            // The descriptor keeps its handlers statically: without this every closed window (one per login) stays in memory.
+            Closed += (_, _) => itemsSource.RemoveValueChanged(list, show);
+        }
     }
 
     private static void ShowColumns(ListView list)

@@ -420,12 +420,7 @@ public partial class MainWindow
 
     private void BackFromOrder_Click(object sender, RoutedEventArgs e)
     {
-        // Unsaved edits are confirmed before they are dropped; an untouched draft just leaves.
-        bool changed = orderContext == "Table" && selectedTable != null && !unsavedNewTable
-            ? DraftSignature(draftLines) != DraftSignature(selectedTable.Lines)
-            : draftLines.Count > 0;
-        if (changed && Msg.Show("Saqlanmagan o'zgarishlar bekor qilinsinmi?", "CYLABEX", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
+        // Unsaved edits are dropped, as leaving through the navigation does.
         draftLines.Clear();
         voidReasons.Clear();
         if (orderContext != "Table")
@@ -439,9 +434,6 @@ public partial class MainWindow
         if (orderFromCashier) { ShowPage(CashierPage); RefreshCashier(); }
         else { if (!unsavedNewTable) selectedTable = null; ShowPage(TablesPage); RenderTables(); }
     }
-
-    private static string DraftSignature(IEnumerable<OrderLine> lines) =>
-        string.Join(";", lines.Select(l => $"{l.MenuItemId}:{l.Qty}:{l.Note}").OrderBy(x => x, StringComparer.Ordinal));
 
     // ===== KASSA =====
 

@@ -61,13 +61,22 @@ public class FormDialog : Window
     /// </summary>
     public Func<decimal> AddNumber(string label, decimal value, decimal min, decimal max, bool required = false, string hint = "")
     {
-        var box = new TextBox { Text = value.ToString("0.#####", CultureInfo.InvariantCulture), Padding = new Thickness(4) };
+        var shown = value.ToString("0.#####", CultureInfo.InvariantCulture);
+        var box = new TextBox { Text = shown, Padding = new Thickness(4) };
         Add(label, box, hint);
-        decimal Read() => NumberParser.TryParseMoney(box.Text, out var v) ? v : 0;
+        // A field whose minimum has a fraction takes quantities (kg, l): "2,250" is 2.25 there, not
+        // 2 250 as a sum would be. The value shown at first reads back as itself (1.125 kg too).
+        bool quantity = min != decimal.Truncate(min);
+        bool Parse(out decimal v)
+        {
+            v = value;
+            return box.Text == shown || (quantity ? NumberParser.TryParseDecimal(box.Text, out v) : NumberParser.TryParseMoney(box.Text, out v));
+        }
+        decimal Read() => Parse(out var v) ? v : 0;
         _checks.Add(() =>
         {
             var name = LocalizationService.T(label) + ": ";
-            if (!string.IsNullOrWhiteSpace(box.Text) && !NumberParser.TryParseMoney(box.Text, out _))
+            if (!string.IsNullOrWhiteSpace(box.Text) && !Parse(out _))
                 return name + LocalizationService.T("son kiriting.");
             var v = Read();
             if (required && v == 0) return name + LocalizationService.T("to'ldirilishi shart.");
@@ -83,7 +92,8 @@ public class FormDialog : Window
     {
         var list = items.ToList();
         var combo = new ComboBox();
-        foreach (var item in list) combo.Items.Add(display(item));
+        // The window's translation does not reach plain combo items; the choice is read by index.
+        foreach (var item in list) combo.Items.Add(LocalizationService.T(display(item)));
         var index = selected is null ? -1 : list.FindIndex(x => EqualityComparer<T>.Default.Equals(x, selected));
         combo.SelectedIndex = list.Count == 0 ? -1 : Math.Max(index, 0);
         Add(label, combo, hint);
