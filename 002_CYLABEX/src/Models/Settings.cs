@@ -42,7 +42,7 @@ public sealed class AppSettings
     /// <summary>"80mm" or "58mm".</summary>
     public string ReceiptPaperWidth { get; set; } = "80mm";
     public string ReceiptFontFamily { get; set; } = "Consolas";
-    public double ReceiptFontSize { get; set; } = 10;
+    public double ReceiptFontSize { get; set; } = 13;
     public bool ReceiptBold { get; set; }
     /// <summary>"Left" or "Center".</summary>
     public string ReceiptTextAlignment { get; set; } = "Left";
