@@ -24,8 +24,18 @@ public sealed class TelegramBotApi
     private readonly HttpClient _http;
     private readonly string _baseUrl;
 
-    /// <summary>Bot API address used when none is passed: NodeSettings.TelegramApiBaseUrl, set where node.json is loaded.</summary>
-    public static string DefaultBaseUrl { get; set; } = "https://api.telegram.org";
+    private const string TelegramUrl = "https://api.telegram.org";
+    private static string _defaultBaseUrl = TelegramUrl;
+
+    /// <summary>
+    /// Bot API address used when none is passed: NodeSettings.TelegramApiBaseUrl, set where node.json
+    /// is loaded; a blank one means Telegram's own.
+    /// </summary>
+    public static string DefaultBaseUrl
+    {
+        get => _defaultBaseUrl;
+        set => _defaultBaseUrl = string.IsNullOrWhiteSpace(value) ? TelegramUrl : value;
+    }
 
     public TelegramBotApi(HttpClient http = null, string baseUrl = null)
     {

@@ -129,7 +129,7 @@ public sealed class TelegramOrderBotService : IOrderBotBackend
         var baseUrl = _node().TelegramApiBaseUrl;
         if (_api is null || _apiBase != baseUrl)
         {
-            _api = new TelegramBotApi(_http, string.IsNullOrWhiteSpace(baseUrl) ? "https://api.telegram.org" : baseUrl);
+            _api = new TelegramBotApi(_http, baseUrl);
             _apiBase = baseUrl;
         }
         return _api;
