@@ -390,7 +390,7 @@ public sealed class OrderBotEngine
         catch (JsonException) { return null; }
     }
 
-    private static int ActiveOrders(AppData data, BotSession s) => data.Deliveries.Count(d =>
+    internal static int ActiveOrders(AppData data, BotSession s) => data.Deliveries.Count(d =>
         d.TelegramChatId == s.ChatId && OrderBotStatus.Stage(d) is >= 0 and < 4);
 
     private void HandleCallback(List<BotOutgoing> o, BotSession s, BotIncoming u, AppData data)

@@ -233,7 +233,7 @@ public sealed class TelegramOrderBotService : IOrderBotBackend
             if (qty > max) return $"«{item.Name}» ko'pi bilan {max} ta qolgan. Savatni yangilang.";
         }
         if (!OrderBotCatalog.AcceptsOrders(data)) return "Hozir buyurtma qabul qilinmayapti.";
-        int active = data.Deliveries.Count(d => d.TelegramChatId == s.ChatId && OrderBotStatus.Stage(d) is >= 0 and < 4);
+        int active = OrderBotEngine.ActiveOrders(data, s);
         if (active >= OrderBotEngine.MaxActiveOrdersPerChat)
             return $"Sizda {active} ta faol buyurtma bor. Ular yetkazilgach yangisini bering.";
         if ((s.Name ?? "").Trim().Length < OrderBotEngine.MinNameLength) return "Ism ko'rsatilmagan.";
