@@ -43,7 +43,7 @@ public static class UpdatePreparer
         foreach (var file in manifest.Files)
         {
             var path = StagedPath(manifest.Version, file.Path);
-            if (!File.Exists(path) || !HashOf(path).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)) return null;
+            if (!IsStaged(path, file.Sha256)) return null;
             paths.Add(path);
         }
         return paths;
@@ -63,7 +63,7 @@ public static class UpdatePreparer
         {
             var file = manifest.Files[i];
             var target = StagedPath(manifest.Version, file.Path);
-            if (!File.Exists(target) || !HashOf(target).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!IsStaged(target, file.Sha256))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var part = target + ".part";
@@ -110,10 +110,12 @@ public static class UpdatePreparer
         return path;
     }
 
-    private static string HashOf(string path)
+    /// <summary>The file is there with the manifest's SHA-256.</summary>
+    private static bool IsStaged(string path, string sha256)
     {
+        if (!File.Exists(path)) return false;
         using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream));
+        return Convert.ToHexString(SHA256.HashData(stream)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     private static void SetProgress(double value)
