@@ -15,6 +15,7 @@ public class ChangeAuthorizerTests
         data.Tables.Add(new TableOrder { TableNo = 4, OpenedAt = new DateTime(2026, 1, 10, 12, 0, 0) });
         data.Payments.Add(new PaymentRecord { ReceiptNo = "CHK-1", Type = "Naqd", Amount = 30000 });
         data.AuditLog.Add(new AuditRecord { User = "Admin", Action = "LOGIN" });
+        data.QrCalls.Add(new QrCall { Id = 7, TableNo = 5, Type = "bill", Time = new DateTime(2026, 1, 10, 12, 0, 0), Text = "Hisob so'raldi" });
         return data;
     }
 
@@ -29,6 +30,8 @@ public class ChangeAuthorizerTests
     [InlineData("Kassir", "editPayment", "to'lovni o'zgartirish")]
     [InlineData("Admin", "dropAudit", "Audit")]
     [InlineData("Ofitsiant", "settings", "sozlamalar")]
+    [InlineData("Ofitsiant", "qrHandled", null)]      // a QR call marked handled from the strip
+    [InlineData("Ofitsiant", "qrAltered", "QR menyu chaqiruvlarini")]
     public void RoleDecidesWhatAClientMayChange(string role, string change, string? refusal)
     {
         var stored = Stored();
@@ -42,6 +45,8 @@ public class ChangeAuthorizerTests
             case "editPayment": incoming.Payments[0].Amount = 1; break;
             case "dropAudit": incoming.AuditLog.Clear(); break;
             case "settings": incoming.Settings.ServicePercent = 20; break;
+            case "qrHandled": incoming.QrCalls[0].Handled = true; break;
+            case "qrAltered": (incoming.QrCalls[0].Handled, incoming.QrCalls[0].TableNo) = (true, 6); break;
         }
         var actor = new PosUser { Name = "X", RoleName = role };
 

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using CYLABEX.Models;
 using CYLABEX.Services;
 using Xunit;
@@ -7,7 +6,7 @@ namespace CYLABEX.Tests;
 
 /// <summary>
 /// Rules under the main window's service floor: the tax figures a payment stores beside its
-/// receipt (VatOf, MxikOf) and a QR call marked handled from the strip.
+/// receipt (VatOf, MxikOf). A QR call marked handled from the strip: ChangeAuthorizerTests.
 /// </summary>
 public class FloorRulesTests
 {
@@ -31,22 +30,5 @@ public class FloorRulesTests
         data.Menu.Add(new MenuItem { Id = 1, Name = "Osh", MxikCode = "00702001001000000" });
         data.Menu.Add(new MenuItem { Id = 2, Name = "Choy" });
         Assert.Equal(mxik, TaxCalculator.MxikOf(data, menuItemId));
-    }
-
-    [Theory]
-    [InlineData(false, null)]
-    [InlineData(true, "QR menyu chaqiruvlarini")]
-    public void StaffMayMarkAQrCallHandledButNotChangeIt(bool alterCall, string? refusal)
-    {
-        var stored = new AppData();
-        stored.Roles.AddRange(DataMigrator.DefaultRoles());
-        stored.QrCalls.Add(new QrCall { Id = 7, TableNo = 5, Type = "bill", Time = new DateTime(2026, 1, 10, 12, 0, 0), Text = "Hisob so'raldi" });
-        var incoming = JsonSerializer.Deserialize<AppData>(JsonSerializer.Serialize(stored))!;
-        incoming.QrCalls[0].Handled = true;
-        if (alterCall) incoming.QrCalls[0].TableNo = 6;
-
-        var check = ChangeAuthorizer.Check(stored, incoming, new PosUser { Name = "Ali", RoleName = "Ofitsiant" });
-        if (refusal is null) Assert.Null(check);
-        else Assert.Contains(refusal, check);
     }
 }
