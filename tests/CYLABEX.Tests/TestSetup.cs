@@ -9,13 +9,20 @@ namespace CYLABEX.Tests;
 /// </summary>
 internal static class TestSetup
 {
-    public static string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "cylabex-tests-" + Environment.ProcessId);
+    // A new folder each run: named by the process id alone, a later run given a reused id found
+    // the earlier run's database (changed PINs, settings) and its AppStore tests would fail.
+    public static string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "cylabex-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(DataRoot);
         AppPaths.DataRoot = DataRoot;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(DataRoot, true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        };
     }
 
     /// <summary>A fresh folder under the test data folder.</summary>
