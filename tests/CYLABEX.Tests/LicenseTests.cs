@@ -7,7 +7,9 @@ using CYLABEX.Stubs.LicenseServer;
 namespace CYLABEX.Tests;
 
 /// <summary>Licence rules: the signed reply (with a key this test makes, through the
-/// ActivePublicKey seam), the offline cache rules, and the refusing licence server stand-in.</summary>
+/// ActivePublicKey seam), the offline cache rules, and the refusing licence server stand-in.
+/// A checked or trial licence updates LicenseGate (on Windows): apart from the gate's other tests.</summary>
+[Collection(LicenseGateCollection.Name)]
 public sealed class LicenseTests : IDisposable
 {
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
