@@ -203,6 +203,9 @@ public partial class MainWindow
     internal Border ClientKeyPanel;
     internal TextBox ClientApiKeyText;
     internal TextBlock ServerIpText;
+    internal CheckBox CourierBridgeEnabledInput;
+    internal TextBox CourierBridgeUrlInput;
+    internal TextBlock CourierBridgeStatusText;
     internal TextBlock SettingsDataPathText;
     internal Border SettingsTaxSection;
     internal CheckBox TaxEnabledInput;
@@ -850,6 +853,9 @@ public partial class MainWindow
             ClientKeyPanel,
             ServerIpText = LayoutText(),
             LayoutButton("Firewall sozlash", FirewallSetup_Click),
+            CourierBridgeEnabledInput = LayoutCheck("Kuryer ko'prigi yoqilgan"),
+            LayoutField("Kuryer ko'prigi manzili", CourierBridgeUrlInput = LayoutInput()),
+            CourierBridgeStatusText = LayoutText(),
             SettingsDataPathText = LayoutText("", 12));
 
         SettingsTaxSection = LayoutSection(
@@ -891,7 +897,7 @@ public partial class MainWindow
             LayoutButton("Saqlash", OrderBotSave_Click),
             OrderBotStatusText = LayoutText(),
             LayoutField("Hisobot chati", LayoutRow(
-                TelegramReportChatInput = new ComboBox { MinWidth = 180, Margin = new Thickness(4) },
+                TelegramReportChatInput = new ComboBox { MinWidth = 180, IsEditable = true, Margin = new Thickness(4) },
                 LayoutButton("Chatlarni topish", TelegramFindChats_Click))),
             TelegramReportZInput = LayoutCheck("Z-hisobot"),
             TelegramReportDailyInput = LayoutCheck("Kunlik hisobot"),

@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         var s = store.Data.Settings;
         LoadQrMenuSettings();
         RestaurantNameInput.Text = s.RestaurantName;
-        ServicePercentInput.Text = s.ServicePercent.ToString("N0");
+        ServicePercentInput.Text = s.ServicePercent.ToString("0.##");
         DeliveryFeeInput.Text = s.DefaultDeliveryFee.ToString("N0");
         DeliveryWarnInput.Text = s.DeliveryWarnMinutes.ToString();
         DeliveryLateInput.Text = s.DeliveryLateMinutes.ToString();
@@ -236,6 +236,9 @@ public partial class MainWindow : Window
         ServerHostInput.Text = store.Node.ServerHost;
         ApiPortInput.Text = store.Node.ApiPort.ToString();
         AutoDiscoverInput.IsChecked = store.Node.AutoDiscover;
+        CourierBridgeEnabledInput.IsChecked = s.CourierBridgeEnabled;
+        CourierBridgeUrlInput.Text = s.CourierBridgeUrl;
+        CourierBridgeStatusText.Text = store.CourierBridgeStatus;
         UpdateUrlInput.Text = store.Node.UpdateBaseUrl;
         NodeStatusText.Text = store.StatusLabel;
         // A server shows its local database path. A client shows the server URL instead.

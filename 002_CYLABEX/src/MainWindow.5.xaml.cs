@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         // A shift cannot close while any table or remote order is still open, since their payments
         // would fall outside the Z report.
         var openTables = store.Data.Tables.Count(x => x.IsOpen);
-        var openRemote = store.Data.Deliveries.Count(IsDeliveryOpen);
+        var openRemote = store.Data.Deliveries.Count(IsDeliveryUnpaid);
         if (openTables + openRemote > 0)
         {
             Msg.Show($"Smena yopilmadi. {openTables} ta ochiq stol va {openRemote} ta Saboy/Dastavka buyurtmasi bor.",
@@ -133,11 +133,11 @@ public partial class MainWindow : Window
         // 000.
         store.Data.Shift.Difference = closing - expected;
         store.Data.Shift.ClosedAt = DateTime.Now;
-        // The report is built before IsOpen is cleared so it reflects the closing counts just
-        // stored.
-        var report = BuildShiftReport("Z HISOBOT");
         Audit("SHIFT_CLOSE", "SHIFT", $"Smena #{store.Data.Shift.Number}; Kutilgan {Money(expected)}; Real {Money(closing)}; Farq {Money(closing - expected)}");
         store.Data.Shift.IsOpen = false;
+        // The report is built after IsOpen is cleared, so it shows the real cash and the
+        // difference just stored.
+        var report = BuildShiftReport("Z HISOBOT");
         // Printing and showing the report happen only after the closed state has been saved; if
         // saving fails, the screen is refreshed from the current in-memory state and nothing is
         // printed.

@@ -64,6 +64,8 @@ public partial class MainWindow
         data.ReceiptDeliveryHeader = ReceiptDeliveryHeaderInput.Text.Trim();
         data.ReceiptDeliveryFooter = ReceiptDeliveryFooterInput.Text.Trim();
         data.ReceiptPhone = ReceiptPhoneInput.Text.Trim();
+        data.CourierBridgeEnabled = CourierBridgeEnabledInput.IsChecked == true;
+        data.CourierBridgeUrl = CourierBridgeUrlInput.Text.Trim();
         data.TaxEnabled = ex.enabled;
         data.TaxCompanyName = ex.company;
         data.TaxPayerTin = ex.stir;

@@ -21,8 +21,8 @@ namespace CYLABEX
             AdminMenuList.ItemsSource = store.Data.Menu.Select(m => new { m.Id, m.Name, Category = m.Category + " • " + m.PrinterGroup, Price = m.SoldByWeight ? Money(m.Price) + " / kg" : Money(m.Price), Status = m.Active ? "ACTIVE" : "STOP" }).ToList();
             AdminMenuCount.Text = $"{store.Data.Menu.Count} ta taom";
             AdminOpenTables.Text = store.Data.Tables.Count(t => t.IsOpen).ToString();
-            // Only payments dated today by local clock are summed.
-            AdminPaymentsToday.Text = Money(store.Data.Payments.Where(x => x.Time.Date == DateTime.Today).Sum(x => x.Amount));
+            // Only payments dated today by local clock and not cancelled are summed.
+            AdminPaymentsToday.Text = Money(store.Data.Payments.Where(x => x.Time.Date == DateTime.Today && !x.Cancelled).Sum(x => x.Amount));
             AdminAuditList.ItemsSource = store.Data.AuditLog.OrderByDescending(x => x.Time).Take(20).Select(x => new { Vaqt = x.Time.ToString("HH:mm"), Xodim = x.User, Amal = x.Action, Tafsilot = x.Detail }).ToList();
             AdminCancelledList.ItemsSource = store.Data.CancelledOrders.OrderByDescending(x => x.Time).Take(10).Select(x => new { Vaqt = x.Time.ToString("dd.MM HH:mm"), Stol = $"Stol {x.TableNo}", Sabab = x.Reason, Summa = Money(x.Amount) }).ToList();
             AdminHallsList.ItemsSource = store.Data.Halls.OrderBy(x => x.Id).Select(x => new { x.Id, Text = $"{x.Name}   •   xizmat {x.ServicePercent:0.##}%" }).ToList();

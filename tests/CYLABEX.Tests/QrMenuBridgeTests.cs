@@ -119,6 +119,19 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Reconnect_after_a_refused_secret_registers_anew_and_restarts_the_mini_app_cursor()
+    {
+        await TickAsync();
+        _node.OrderBotSiteLastId = 3;
+        _node.QrMenuSecret = new string('0', 64);
+        await TickAsync();
+        _bridge.RequestResync();
+        await TickAsync();
+        Assert.StartsWith("Ulangan", _bridge.Status);
+        Assert.Equal(0, _node.OrderBotSiteLastId);
+    }
+
+    [Fact]
     public void A_call_after_the_site_numbers_anew_keeps_its_own_id()
     {
         var data = _repo.Load()!;

@@ -154,13 +154,15 @@ public sealed class QrMenuBridgeService : IDisposable
         using var doc = JsonDocument.Parse(json);
         var code = doc.RootElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString()?.Trim() : null;
         if (string.IsNullOrEmpty(code)) throw new QrMenuApiException("Sayt restoran kodini bermadi");
-        // A new restaurant on the site numbers its events from the start again.
+        // A new restaurant on the site numbers its events and mini-app orders from the start again.
         var stored = _repo.Update(d =>
         {
             d.Settings.QrMenuRestaurantCode = code;
             d.QrLastEventId = 0;
             return true;
         }) ?? throw new QrMenuApiException("Restoran kodi saqlanmadi");
+        _node().OrderBotSiteLastId = 0;
+        _saveNode();
         _pushedMenu = null;
         _images = new MiniAppImageSync(_http);
         return stored;
