@@ -62,16 +62,16 @@ public static class PosHelpers
 
     // ---- QR menu ----
 
-    /// <summary>A new table token: 24 random hex characters, safe in a URL.</summary>
-    public static string NewQrToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-
-    /// <summary>Gives a token to every table without one (all tables when renew); returns how many changed.</summary>
+    /// <summary>
+    /// Gives a token (24 random hex characters, safe in a URL) to every table without one (all
+    /// tables when renew); returns how many changed.
+    /// </summary>
     public static int AssignQrTokens(IEnumerable<TableDefinition> tables, bool renew)
     {
         var changed = 0;
         foreach (var table in tables.Where(t => renew || string.IsNullOrWhiteSpace(t.QrToken)))
         {
-            table.QrToken = NewQrToken();
+            table.QrToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
             changed++;
         }
         return changed;

@@ -59,47 +59,14 @@ public sealed class TelegramBotApi
         if (!TelegramSecrets.IsValidChatId(chatId))
             throw new TelegramSendException("Oluvchi noto'g'ri tanlangan.");
 
-        HttpResponseMessage response;
-        try
-        {
-            // Content is disposed when the try block ends. The response is read after that, so
-            // only the request body is released early.
-            using var content = new MultipartFormDataContent();
-            content.Add(new StringContent(chatId.Trim()), "chat_id");
-            content.Add(new StringContent(caption), "caption");
-            // The whole file is read into memory before it is uploaded.
-            var file = new ByteArrayContent(await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false));
-            file.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
-            content.Add(file, "document", Path.GetFileName(filePath));
-            // The token is part of the URL path, as the Bot API requires.
-            response = await _http.PostAsync(
-                $"{_baseUrl}/bot{token.Trim()}/sendDocument", content, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException)
-        {
-            // Network failures become one user-facing message, and the inner exception is not
-            // kept.
-            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
-        }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-        {
-            // A cancellation that was not asked for by ct is the HttpClient timeout. Real
-            // cancellation still propagates as cancellation.
-            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
-        }
-
-        using (response)
-        {
-            TgResponse body = null;
-            // A body that is not JSON is ignored, and the status code alone decides the message.
-            try { body = await response.Content.ReadFromJsonAsync<TgResponse>(Json, ct).ConfigureAwait(false); }
-            catch (JsonException) { }
-
-            // Success needs both an HTTP 2xx status and ok=true in the body.
-            if (response.IsSuccessStatusCode && (body?.Ok ?? false)) return;
-            throw new TelegramSendException(
-                Explain(response.StatusCode, body?.Description), body?.Parameters?.RetryAfter);
-        }
+        using var content = new MultipartFormDataContent();
+        content.Add(new StringContent(chatId.Trim()), "chat_id");
+        content.Add(new StringContent(caption), "caption");
+        // The whole file is read into memory before it is uploaded.
+        var file = new ByteArrayContent(await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false));
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+        content.Add(file, "document", Path.GetFileName(filePath));
+        await ReadOkAsync(await PostAsync(token, "sendDocument", content, ct).ConfigureAwait(false), ct).ConfigureAwait(false);
     }
 
     /// <exception cref="TelegramSendException">Yuborib bo'lmadi (foydalanuvchiga tarjima qilingan xato).</exception>
@@ -110,33 +77,9 @@ public sealed class TelegramBotApi
         if (!TelegramSecrets.IsValidChatId(chatId))
             throw new TelegramSendException("Kanal noto'g'ri: @kanal_nomi yoki -100... ko'rinishidagi ID kiriting.");
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.PostAsJsonAsync(
-                $"{_baseUrl}/bot{token.Trim()}/sendMessage",
-                new { chat_id = chatId.Trim(), text = html, parse_mode = "HTML", disable_web_page_preview = true },
-                ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException)
-        {
-            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
-        }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-        {
-            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
-        }
-
-        using (response)
-        {
-            TgResponse body = null;
-            try { body = await response.Content.ReadFromJsonAsync<TgResponse>(Json, ct).ConfigureAwait(false); }
-            catch (JsonException) { /* tana JSON bo'lmasa — quyida status kodiga qaraymiz */ }
-
-            if (response.IsSuccessStatusCode && (body?.Ok ?? false)) return;
-            throw new TelegramSendException(
-                Explain(response.StatusCode, body?.Description), body?.Parameters?.RetryAfter);
-        }
+        await ReadOkAsync(await PostAsync(token, "sendMessage", JsonContent.Create(
+                new { chat_id = chatId.Trim(), text = html, parse_mode = "HTML", disable_web_page_preview = true }),
+            ct).ConfigureAwait(false), ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -148,22 +91,9 @@ public sealed class TelegramBotApi
     {
         if (!TelegramSecrets.IsValidToken(token))
             throw new TelegramSendException("Bot tokeni noto'g'ri formatda.");
-        HttpResponseMessage response;
-        try
-        {
-            // Only message updates are fetched, at most 100, so older chats may not appear.
-            response = await _http.PostAsJsonAsync(
-                $"{_baseUrl}/bot{token.Trim()}/getUpdates",
-                new { limit = 100, allowed_updates = new[] { "message" } }, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException)
-        {
-            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
-        }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-        {
-            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
-        }
+        // Only message updates are fetched, at most 100, so older chats may not appear.
+        var response = await PostAsync(token, "getUpdates",
+            JsonContent.Create(new { limit = 100, allowed_updates = new[] { "message" } }), ct).ConfigureAwait(false);
         using (response)
         {
             // The body is read as a string because it is parsed twice: once for the error
@@ -328,37 +258,54 @@ public sealed class TelegramBotApi
         {
             if (!TelegramSecrets.IsValidToken(token))
                 throw new TelegramSendException("Bot tokeni noto'g'ri formatda.");
-            HttpResponseMessage response;
-            try
-            {
-                response = await _http.PostAsync($"{_baseUrl}/bot{token.Trim()}/{method}", content, ct).ConfigureAwait(false);
-            }
-            catch (HttpRequestException)
-            {
-                throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
-            }
-            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-            {
-                throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
-            }
-            using (response)
-            {
-                var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                JsonElement root = default;
-                try { root = JsonDocument.Parse(body).RootElement.Clone(); }
-                catch (JsonException) { }
-                bool isObject = root.ValueKind == JsonValueKind.Object;
-                if (response.IsSuccessStatusCode && isObject
-                    && root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True
-                    && root.TryGetProperty("result", out var result))
-                    return result;
-                string desc = isObject && root.TryGetProperty("description", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
-                int? retry = isObject && root.TryGetProperty("parameters", out var prm) && prm.ValueKind == JsonValueKind.Object
-                    && prm.TryGetProperty("retry_after", out var ra) && ra.TryGetInt32(out var sec) ? sec : null;
-                if (response.StatusCode == HttpStatusCode.Conflict)
-                    throw new TelegramSendException("Bu bot boshqa tizimga (webhook) ulangan. Buyurtma uchun alohida bot oching.");
-                throw new TelegramSendException(Explain(response.StatusCode, desc), retry);
-            }
+            var reply = await ReadOkAsync(await PostAsync(token, method, content, ct).ConfigureAwait(false), ct,
+                "Bu bot boshqa tizimga (webhook) ulangan. Buyurtma uchun alohida bot oching.").ConfigureAwait(false);
+            return reply.Result;
+        }
+    }
+
+    /// <summary>Posts one Bot API call; a network failure or a timeout becomes <see cref="TelegramSendException"/>.</summary>
+    private async Task<HttpResponseMessage> PostAsync(string token, string method, HttpContent content, CancellationToken ct)
+    {
+        try
+        {
+            // The token is part of the URL path, as the Bot API requires.
+            return await _http.PostAsync($"{_baseUrl}/bot{token.Trim()}/{method}", content, ct).ConfigureAwait(false);
+        }
+        catch (HttpRequestException)
+        {
+            // Network failures become one user-facing message, and the inner exception is not
+            // kept.
+            throw new TelegramSendException("Telegram'ga ulanib bo'lmadi (internetni tekshiring).");
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            // A cancellation that was not asked for by ct is the HttpClient timeout. Real
+            // cancellation still propagates as cancellation.
+            throw new TelegramSendException("Telegram javob bermadi (vaqt tugadi).");
+        }
+    }
+
+    /// <summary>
+    /// Telegram's reply to a call that must succeed; anything else becomes
+    /// <see cref="TelegramSendException"/> with a user-facing text (<paramref name="conflict"/>, when
+    /// given, for a 409).
+    /// </summary>
+    private static async Task<TgResponse> ReadOkAsync(HttpResponseMessage response, CancellationToken ct, string conflict = null)
+    {
+        using (response)
+        {
+            TgResponse body = null;
+            // A body that is not JSON is ignored, and the status code alone decides the message.
+            try { body = await response.Content.ReadFromJsonAsync<TgResponse>(Json, ct).ConfigureAwait(false); }
+            catch (JsonException) { }
+
+            // Success needs both an HTTP 2xx status and ok=true in the body.
+            if (response.IsSuccessStatusCode && (body?.Ok ?? false)) return body;
+            if (conflict != null && response.StatusCode == HttpStatusCode.Conflict)
+                throw new TelegramSendException(conflict);
+            throw new TelegramSendException(
+                Explain(response.StatusCode, body?.Description), body?.Parameters?.RetryAfter);
         }
     }
 
@@ -366,6 +313,7 @@ public sealed class TelegramBotApi
     private sealed class TgResponse
     {
         public bool Ok { get; set; }
+        public JsonElement Result { get; set; }
         public string Description { get; set; }
         public TgParameters Parameters { get; set; }
     }
