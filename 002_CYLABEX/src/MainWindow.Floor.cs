@@ -51,9 +51,22 @@ public partial class MainWindow
 
     private static string R(string text) => LocalizationService.T(text);
 
-    private decimal VatOf(decimal amount) => TaxCalculator.PaymentVat(store.Data.Settings, amount);
+    /// <summary>
+    /// QQS of a payment as stored with it: only a VAT payer with tax receipts on has one, the same
+    /// case in which the receipt prints "shu jumladan QQS".
+    /// </summary>
+    private decimal VatOf(decimal amount)
+    {
+        var s = store.Data.Settings;
+        return s.TaxEnabled && s.TaxVatPayer ? TaxCalculator.VatIncluded(amount, s.TaxVatRate) : 0m;
+    }
 
-    private string MxikOf(int menuItemId) => TaxCalculator.MxikOf(store.Data, menuItemId);
+    /// <summary>MXIK printed for a receipt line: the dish's own code, else the default from the tax settings.</summary>
+    private string MxikOf(int menuItemId)
+    {
+        var own = store.Data.Menu.FirstOrDefault(m => m.Id == menuItemId)?.MxikCode;
+        return string.IsNullOrWhiteSpace(own) ? store.Data.Settings.TaxDefaultMxik : own;
+    }
 
     /// <summary>Kitchen, dashboard and delivery screens count an order as open until it is delivered, paid, closed or cancelled.</summary>
     private static bool IsDeliveryOpen(DeliveryOrder order) => DeliveryTiming.IsActive(order);

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using CYLABEX.Models;
@@ -14,6 +15,8 @@ namespace CYLABEX.Tests;
 public sealed class AppStoreFixture : IAsyncLifetime
 {
     public BotApiServer Api { get; private set; } = null!;
+    /// <summary>The day the store started, named by its daily backup.</summary>
+    public DateTime StartDay { get; } = DateTime.Today;
     public AppStore Store => AppStore.Current;
     public static string DbPath => Path.Combine(AppPaths.DataRoot, "cylabex.db");
     /// <summary>What Save would show in a message box.</summary>
@@ -79,6 +82,7 @@ public sealed class AppStoreTests
         Assert.Null(await Store.SetPinAsync(waiter.Id, "3958"));
         Store.Logout();
         Assert.True((await Store.LoginAsync("3958")).User!.MustChangePin);
+        Assert.Equal(new[] { "PIN_CHANGE", "PIN_RESET" }, Store.Data.AuditLog.TakeLast(2).Select(a => a.Action));
     }
 
     [Fact]
@@ -129,6 +133,10 @@ public sealed class AppStoreTests
     }
 
     [Fact]
+    public void ServerStart_WritesTheDailyBackup() =>
+        Assert.True(File.Exists(Path.Combine(AppPaths.BackupRoot, "Auto", $"CYLABEX_{_fx.StartDay:yyyyMMdd}.db")));
+
+    [Fact]
     public void Diagnostics_ReportModeDatabaseAndShift()
     {
         var text = Store.RunDiagnostics();
@@ -151,5 +159,21 @@ public sealed class AppStoreTests
         Assert.Null(Store.SaveTelegramReportSettings("712345678", "Direktor", false, false, "23:30", false));
         Assert.Null(await Store.SendShiftReportNowAsync());
         Assert.Contains(_fx.Api.World.Messages(token, "712345678"), m => ((string)m["text"]!).Contains("HISOBOT"));
+    }
+
+    [Fact]
+    public async Task BackupToTelegram_ReachesTheReportChat_DatabaseReadsBack()
+    {
+        var token = (string)_fx.Api.World.CreateBot()["token"]!;
+        _fx.Api.World.UserMessage(token, 712345679, "/start", "Direktor");
+        Assert.Null(Store.SaveTelegramSettings(false, token, ""));
+        Assert.Null(Store.SaveTelegramReportSettings("712345679", "Direktor", false, false, "23:30", false));
+        Assert.Null(await Store.SendBackupToTelegramAsync());
+
+        var document = Assert.Single(_fx.Api.World.Messages(token, "712345679"), m => m["document"] != null)["document"]!;
+        using var zip = new ZipArchive(new MemoryStream(_fx.Api.World.FileBytes((string)document["file_id"]!)!));
+        var db = Path.Combine(TestSetup.NewFolder(), "backup.db");
+        zip.Entries.Single().ExtractToFile(db);
+        Assert.Equal(Store.Data.Settings.RestaurantName, new SqliteStateRepository(db).Load()!.Settings.RestaurantName);
     }
 }

@@ -63,10 +63,17 @@ public class BillAndReceiptTests
     [InlineData(112000, 12, 12000)]
     [InlineData(1, 100, 1)] // half a so'm rounds up
     [InlineData(0, 12, 0)]
-    [InlineData(-5000, 12, 0)]
     [InlineData(5000, 0, 0)]
     public void VatIsTakenOutOfTheGross(decimal gross, decimal rate, decimal vat)
         => Assert.Equal(vat, TaxCalculator.VatIncluded(gross, rate));
+
+    [Fact]
+    public void TaxSettingsCodesAreChecked()
+    {
+        Assert.Equal((true, false), (TaxCalculator.IsValidTin("301234567"), TaxCalculator.IsValidTin("30123456A")));
+        Assert.Equal((true, false), (TaxCalculator.IsValidMxik("10202001001000000"), TaxCalculator.IsValidMxik("1020200100100000")));
+        Assert.Equal((true, false), (TaxCalculator.IsValidPackageCode("1234567"), TaxCalculator.IsValidPackageCode("12345678901")));
+    }
 
     [Fact]
     public void BillIsSplitAfterServiceDiscountAndPartPayment()

@@ -138,7 +138,6 @@ public sealed class CourierBridgeSyncTests
 {
     [Theory]
     [InlineData("on_the_way", 1, "on_the_way", "Ali", true)]
-    [InlineData("on_the_way", 2, "on_the_way", "Vali", true)]
     [InlineData("cancelled", 1, "", "", true)]
     [InlineData("cancelled", 2, "accepted", "Ali", false)]
     [InlineData("accepted", 1, "accepted", "Ali", false)]

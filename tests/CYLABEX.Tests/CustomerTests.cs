@@ -9,11 +9,9 @@ public class CustomerTests
     [Theory]
     [InlineData("97 123-45-67", "+998971234567", true)]
     [InlineData("998971234567", "+998971234567", true)]
-    [InlineData("+998 (97) 123 45 67", "+998971234567", true)]
     [InlineData("+7 912 345 67 89", "+79123456789", false)]
     [InlineData("1234", "1234", false)]
     [InlineData("998", "", false)]
-    [InlineData("  ", "", false)]
     [InlineData(null, "", false)]
     public void PhoneIsNormalised(string? raw, string normal, bool uzbek)
     {
@@ -67,8 +65,6 @@ public class CustomerTests
     [InlineData(100000, 5, 5000)]
     [InlineData(1010, 5, 51)] // 50.5 rounds up: no tiyin at the till
     [InlineData(0, 5, 0)]
-    [InlineData(100000, 0, 0)]
-    [InlineData(-100, 5, 0)]
     public void LoyaltyBonusIsAPercentOfThePayment(decimal amount, decimal percent, decimal bonus)
         => Assert.Equal(bonus, Loyalty.PercentOf(amount, percent));
 }

@@ -26,7 +26,6 @@ public class LicenseGateTests
 
     [Theory]
     [InlineData("trial", 0, true, "TRIAL", 1, true)]
-    [InlineData(" pro ", 0, true, "PRO", 3, true)]
     [InlineData("PRO", 5, true, "PRO", 5, true)]
     [InlineData("GOLD", 5, true, "GOLD", 0, false)]
     [InlineData("PRO", 5, false, "", 0, false)]

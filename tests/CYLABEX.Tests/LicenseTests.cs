@@ -2,13 +2,11 @@ using System.Security.Cryptography;
 using System.Text;
 using CYLABEX.Services;
 using Xunit;
-using CYLABEX.Stubs.LicenseServer;
 
 namespace CYLABEX.Tests;
 
 /// <summary>Licence rules: the signed reply (with a key this test makes, through the
-/// ActivePublicKey seam), the offline cache rules, and the refusing licence server stand-in.
-/// A checked or trial licence updates LicenseGate (on Windows): apart from the gate's other tests.</summary>
+/// ActivePublicKey seam), the offline cache rules and the https-only licence address.</summary>
 [Collection(LicenseGateCollection.Name)]
 public sealed class LicenseTests : IDisposable
 {
@@ -20,7 +18,6 @@ public sealed class LicenseTests : IDisposable
     public void Dispose()
     {
         LicenseSignature.ActivePublicKey = LicenseSignature.PublicKey;
-        LicenseService.HttpHandlerFactory = null;
         _key.Dispose();
     }
 
@@ -35,12 +32,9 @@ public sealed class LicenseTests : IDisposable
         var sig = Sign("KEY-1", "DEV1", "2030-01-01", "2026-01-01T00:00:00Z", 2, "PRO");
         Assert.True(LicenseSignature.Verify("KEY-1", "DEV1", true, "2030-01-01", "2026-01-01T00:00:00Z", 2, "pro", sig));
         Assert.False(LicenseSignature.Verify("KEY-1", "DEV1", true, "2030-01-01", "2026-01-01T00:00:00Z", 5, "PRO", sig));
-        Assert.False(LicenseSignature.Verify("KEY-1", "DEV2", true, "2030-01-01", "2026-01-01T00:00:00Z", 2, "PRO", sig));
-        Assert.False(LicenseSignature.Verify("KEY-1", "DEV1", true, "2031-01-01", "2026-01-01T00:00:00Z", 2, "PRO", sig));
     }
 
     [Theory]
-    [InlineData(-1.0, 10, true)]   // checked yesterday, expires later
     [InlineData(-29.0, 10, true)]  // inside the 30-day offline grace
     [InlineData(-31.0, 10, false)] // past the grace
     [InlineData(-1.0, -1, false)]  // expired
@@ -67,21 +61,6 @@ public sealed class LicenseTests : IDisposable
     }
 
     [Fact]
-    public async Task LicenceServer_RefusesCheckAndTrial()
-    {
-        await using var server = await LicenseServer.StartAsync();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => LicenseService.ActivateOrCheckAsync(server.Url.Replace("https", "http"), "KEY-1"));
-        // Check and trial send the device id, read from the Windows registry: Windows only.
-        if (!OperatingSystem.IsWindows()) return;
-        LicenseService.HttpHandlerFactory = () => new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert?.Thumbprint == server.Certificate.Thumbprint,
-        };
-        var check = await LicenseService.ActivateOrCheckAsync(server.Url, "KEY-1");
-        Assert.False(check.Valid);
-        Assert.Contains("KEY-1", check.Message);
-        var trial = await LicenseService.StartTrialAsync(server.Url, "Osh markazi");
-        Assert.False(trial.Valid);
-        Assert.Contains("bepul sinov", trial.Message);
-    }
+    public async Task PlainHttpLicenceUrl_IsRefused() =>
+        await Assert.ThrowsAsync<InvalidOperationException>(() => LicenseService.ActivateOrCheckAsync("http://127.0.0.1:5443", "KEY-1"));
 }

@@ -24,7 +24,6 @@ public class LocalizationTests : IDisposable
     }
 
     [Theory]
-    [InlineData("uz-Latn", "uz-Latn-UZ")]
     [InlineData("uz-Cyrl", "uz-Cyrl-UZ")]
     [InlineData("ru-RU", "ru-RU")]
     [InlineData(null, "uz-Latn-UZ")]

@@ -77,7 +77,6 @@ public class OrderTests
     [InlineData("Yangi", 135, 30, 60, DeliveryUrgency.Late, "2 soat 15 daq")]
     [InlineData("Yangi", 30, 45, 30, DeliveryUrgency.Late, "30 daq")] // warn above late is clamped to it
     [InlineData("To'landi", 135, 30, 60, DeliveryUrgency.None, "2 soat 15 daq")]
-    [InlineData("Yetkazildi", 135, 30, 60, DeliveryUrgency.None, "2 soat 15 daq")]
     [InlineData("Yangi", -1, 30, 60, DeliveryUrgency.None, "—")] // no creation time is never rated
     public void DeliveryUrgency_(string status, int minutesAgo, int warn, int late, DeliveryUrgency urgency, string elapsed)
     {

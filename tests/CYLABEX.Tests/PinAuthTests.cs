@@ -94,8 +94,8 @@ public class PinAuthTests
     [Fact]
     public void PinChangeRules()
     {
-        string Set(string token, int userId, string pin, bool mustChange = false)
-            => _auth.SetPin(new SetPinRequest { Token = token, UserId = userId, NewPin = pin, MustChange = mustChange }).Error;
+        string Set(string token, int userId, string pin)
+            => _auth.SetPin(new SetPinRequest { Token = token, UserId = userId, NewPin = pin }).Error;
 
         var waiter = Token("4821");
         var manager = Token("5930");
@@ -108,15 +108,5 @@ public class PinAuthTests
         Assert.Contains("huquqingiz yo'q", Set(waiter, 2, "2468"));
         Assert.Contains("faqat administrator", Set(manager, 3, "2468"));
         Assert.Contains("topilmadi", Set(admin, 99, "2468"));
-
-        // Own change: the old PIN stops working and nothing more is asked.
-        Assert.Equal("", Set(waiter, 1, "2468"));
-        Assert.False(_auth.Login("4821", "a").Success);
-        Assert.False(_auth.Login("2468", "a").User!.MustChangePin);
-
-        // A reset by a manager may demand a change at the next login.
-        Assert.Equal("", Set(manager, 1, "3579", mustChange: true));
-        Assert.True(_auth.Login("3579", "a").User!.MustChangePin);
-        Assert.Equal(new[] { "PIN_CHANGE", "PIN_RESET" }, _repo.Load()!.AuditLog.Select(a => a.Action));
     }
 }

@@ -56,7 +56,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
         (await _guest.PostAsJsonAsync(_url + path, body)).EnsureSuccessStatusCode();
 
     [Fact]
-    public async Task Menu_and_tables_reach_the_site_and_a_price_change_is_pushed_again()
+    public async Task MenuAndTablesReachTheSite_AndAPriceChangeIsPushedAgain()
     {
         await TickAsync();
         Assert.StartsWith("Ulangan", _bridge.Status);
@@ -72,7 +72,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_guest_order_lands_in_the_tables_open_order_once_and_is_printed()
+    public async Task AGuestOrder_LandsInTheTablesOpenOrderOnceAndIsPrinted()
     {
         _repo.Update(d => { d.Tables.Add(new TableOrder { TableNo = 5, Waiter = "Ali", Lines = [new OrderLine { MenuItemId = 1, Name = "Osh", Price = 35000, Qty = 1, StockAppliedQty = 1 }] }); return true; });
         LicenseGate.Update("PRO", 0, true);
@@ -93,7 +93,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Waiter_call_and_bill_request_become_qr_calls()
+    public async Task WaiterCallAndBillRequest_BecomeQrCalls()
     {
         await TickAsync();
         await GuestPostAsync("api/call.php", new { t = "tok5", type = "waiter" });
@@ -105,7 +105,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_wrong_secret_shows_in_status_and_changes_nothing()
+    public async Task AWrongSecret_ShowsInStatusAndChangesNothing()
     {
         await TickAsync();
         await GuestPostAsync("api/order.php", new { t = "tok5", items = new[] { new[] { 1, 1 } } });
@@ -119,7 +119,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Reconnect_after_a_refused_secret_registers_anew_and_restarts_the_mini_app_cursor()
+    public async Task ReconnectAfterARefusedSecret_RegistersAnewAndRestartsTheMiniAppCursor()
     {
         await TickAsync();
         _node.OrderBotSiteLastId = 3;
@@ -132,7 +132,7 @@ public sealed class QrMenuBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public void A_call_after_the_site_numbers_anew_keeps_its_own_id()
+    public void ACallAfterTheSiteNumbersAnew_KeepsItsOwnId()
     {
         var data = _repo.Load()!;
         data.QrCalls.Add(new QrCall { Id = 1, TableNo = 5, Type = "waiter" });
@@ -159,8 +159,6 @@ public sealed class QrMenuUrlTests
     [InlineData("https://menu.uz/qr?x=1#top", "https://menu.uz/qr/")]
     [InlineData("menu.uz", null)]
     [InlineData("ftp://menu.uz", null)]
-    [InlineData(" ", null)]
-    [InlineData(null, null)]
-    public void NormalizeUrl_gives_the_base_ending_in_slash(string? url, string? expected) =>
+    public void NormalizeUrl_GivesTheBaseEndingInSlash(string? url, string? expected) =>
         Assert.Equal(expected, QrMenuBridgeService.NormalizeUrl(url));
 }

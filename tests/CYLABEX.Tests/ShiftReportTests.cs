@@ -75,4 +75,16 @@ public class ShiftReportTests
         Assert.Contains("Farq: -25000", ShiftReports.PrintText(r, "Z-HISOBOT", v => v.ToString("0")));
         Assert.Contains("🔴", ShiftReports.ShiftTelegram(r, "Z-hisobot", "Bahor"));
     }
+
+    [Fact]
+    public void ReportChart_HoursGrowToTakeInEarlySales_DaysCoverTheRange()
+    {
+        var day = new DateTime(2026, 1, 10);
+        var sales = new[] { (day.AddHours(6).AddMinutes(10), 20000m), (day.AddHours(13), 50000m), (day.AddDays(1).AddHours(13), 30000m) };
+        var hours = ReportChart.ByHour(sales);
+        Assert.Equal(("06", "23"), (hours[0].Label, hours[^1].Label));
+        Assert.Equal(new ChartBar("13", 80000), ReportChart.Peak(hours));
+        Assert.Equal([70000m, 30000m, 0m], ReportChart.ByDay(sales, day, day.AddDays(3)).Select(b => b.Amount));
+        Assert.Null(ReportChart.Peak(ReportChart.ByHour([])));
+    }
 }

@@ -9,8 +9,7 @@ namespace CYLABEX.Tests;
 /// </summary>
 internal static class TestSetup
 {
-    // A new folder each run: named by the process id alone, a later run given a reused id found
-    // the earlier run's database (changed PINs, settings) and its AppStore tests would fail.
+    // A new folder each run, so no run finds another run's database.
     public static string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "cylabex-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]

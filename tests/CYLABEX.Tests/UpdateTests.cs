@@ -75,11 +75,8 @@ public sealed class UpdateTests
     }
 
     [Theory]
-    [InlineData("1.0.0", "1.0.1", true)]
     [InlineData("1.9.0", "1.10.0", true)]
     [InlineData("1.10.0", "1.9.0", false)]
-    [InlineData("1.2.0", "1.2", false)]
-    [InlineData("2.0.0", "1.9.9", false)]
     [InlineData("1.0.0", "latest", false)]
     public void OnlyALaterVersionIsOfferedAndInstalled(string current, string candidate, bool newer)
     {

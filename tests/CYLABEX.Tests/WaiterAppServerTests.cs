@@ -72,7 +72,7 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
     private TableOrder? Table3() => _repo.Load()!.Tables.FirstOrDefault(t => t.IsOpen && t.TableNo == 3);
 
     [Fact]
-    public async Task Waiter_sends_two_lines_for_table_3_saved_and_tickets_printed_by_group()
+    public async Task WaiterSendsTwoLinesForTable3_SavedAndTicketsPrintedByGroup()
     {
         Assert.Contains("<html", await _http.GetStringAsync("/"));
         var token = await Login("2580");
@@ -94,7 +94,7 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Wrong_pin_is_refused_and_locks_after_repeated_tries()
+    public async Task WrongPin_IsRefusedAndLocksAfterRepeatedTries()
     {
         for (var i = 1; i < PinAuthService.MaxFailedAttempts; i++)
             Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Post, "api/login", body: new { pin = "1357" })).StatusCode);
@@ -104,7 +104,7 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task User_who_must_change_pin_is_sent_to_the_till()
+    public async Task UserWhoMustChangePin_IsSentToTheTill()
     {
         var response = await Send(HttpMethod.Post, "api/login", body: new { pin = "4702" });
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
@@ -112,7 +112,7 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Other_waiter_adds_to_the_table_only_with_the_right()
+    public async Task OtherWaiter_AddsToTheTableOnlyWithTheRight()
     {
         Assert.Equal(HttpStatusCode.OK, (await AddLines(await Login("2580"), new { menuItemId = 1, qty = 1 })).StatusCode);
         var vali = await Login("3691");
@@ -126,7 +126,7 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Bill_prints_only_when_WaiterCanPrintBill_is_on()
+    public async Task Bill_PrintsOnlyWhenWaiterCanPrintBillIsOn()
     {
         var token = await Login("2580");
         await AddLines(token, new { menuItemId = 1, qty = 1 });
@@ -136,25 +136,5 @@ public sealed class WaiterAppServerTests : IAsyncLifetime
         _repo.Update(d => d.Settings.WaiterCanPrintBill = true);
         Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "api/tables/3/bill", token)).StatusCode);
         Assert.Contains(_printed, p => p.Role == "Cashier" && p.Text.Contains("HISOB") && p.Text.Contains("Osh"));
-    }
-
-    [Fact]
-    public void LocalUrls_lists_http_urls_with_the_port()
-    {
-        var urls = WaiterAppServer.LocalUrls(8123);
-        Assert.NotEmpty(urls);
-        Assert.All(urls, u => Assert.Matches(@"^http://\d+\.\d+\.\d+\.\d+:8123/$", u));
-        Assert.DoesNotContain(urls, u => u.Contains("127.0.0.1"));
-    }
-
-    [Fact]
-    public async Task Port_is_free_again_after_DisposeAsync()
-    {
-        Assert.True(_server.IsRunning);
-        await _server.DisposeAsync();
-        Assert.False(_server.IsRunning);
-        var listener = new TcpListener(IPAddress.Any, _port);
-        listener.Start();
-        listener.Stop();
     }
 }

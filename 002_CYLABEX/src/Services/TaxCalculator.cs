@@ -25,20 +25,6 @@ public static class TaxCalculator
             MidpointRounding.AwayFromZero);
     }
 
-    /// <summary>
-    /// QQS of a payment as stored with it: only a VAT payer with tax receipts on has one, the same
-    /// case in which the receipt prints "shu jumladan QQS".
-    /// </summary>
-    public static decimal PaymentVat(CYLABEX.Models.AppSettings s, decimal amount)
-        => s.TaxEnabled && s.TaxVatPayer ? VatIncluded(amount, s.TaxVatRate) : 0m;
-
-    /// <summary>MXIK printed for a receipt line: the dish's own code, else the default from the tax settings.</summary>
-    public static string MxikOf(CYLABEX.Models.AppData data, int menuItemId)
-    {
-        var own = data.Menu.FirstOrDefault(m => m.Id == menuItemId)?.MxikCode;
-        return string.IsNullOrWhiteSpace(own) ? data.Settings.TaxDefaultMxik : own;
-    }
-
     /// <summary>STIR — 9 xonali raqam.</summary>
     public static bool IsValidTin(string tin)
         => tin is { Length: 9 } && tin.All(char.IsAsciiDigit);
