@@ -9,7 +9,7 @@ namespace CYLABEX.Stubs.CourierBridge;
 
 public static class CourierBridgeServer
 {
-    public const string DefaultUrl = "http://127.0.0.1:5095";
+    public const string DefaultUrl = "http://127.0.0.1:5096";
 
     public static async Task Main(string[] args)
     {
@@ -74,7 +74,7 @@ public static class CourierBridgeServer
                 if (!BridgeState.States.Contains(status)) return Results.BadRequest("unknown status: " + status);
                 if (post.Change == null || !r.KnownOrders.Contains(post.Change.OrderId))
                     return Results.NotFound("order not in the restaurant's snapshot");
-                var e = new CourierEvent(++r.LastEventId, post.Courier ?? new CourierRef(0, "", ""), post.Change with { Status = status });
+                var e = new CourierEvent(++state.LastEventId, post.Courier ?? new CourierRef(0, "", ""), post.Change with { Status = status });
                 r.Events.Add(e);
                 return Results.Ok(new { id = e.Id });
             }
@@ -98,13 +98,16 @@ internal sealed class Restaurant(string code, string licenseKey, string secret)
     public JsonObject? Snapshot { get; set; }
     public HashSet<int> KnownOrders { get; } = new();
     public List<CourierEvent> Events { get; } = new();
-    public long LastEventId { get; set; }
 }
 
 internal sealed class BridgeState
 {
     public static readonly HashSet<string> States = new() { "assigned", "accepted", "on_the_way", "delivered", "closed", "cancelled" };
     private readonly Dictionary<string, Restaurant> _byKey = new();
+
+    /// <summary>One event sequence over all restaurants: the program keeps its one cursor
+    /// (CourierLastEventId) when it registers again under a new restaurant code.</summary>
+    public long LastEventId { get; set; }
 
     /// <summary>One code per licence key; null when the key is known under another secret.</summary>
     public Restaurant? Register(string licenseKey, string secret, string name)

@@ -62,6 +62,9 @@ public sealed class LicenseServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>Ends when the host shuts down (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     private int Count(string deviceId) => _requests.AddOrUpdate(deviceId, 1, (_, n) => n + 1);
 
     private static string Read(JsonElement body, string name) =>

@@ -1,4 +1,5 @@
-// Started by hand: dotnet run --project stubs/LicenseServer -- [port]   (default 5443)
+// Stand-in for the CYLABEX licence server (see LicenseServer.cs), started by hand:
+//   dotnet run --project stubs/LicenseServer -- [port]   (default 5443)
 // Writes its self-signed certificate next to the program so a person can trust it.
 using System.Security.Cryptography.X509Certificates;
 using CYLABEX.Stubs.LicenseServer;
@@ -8,6 +9,4 @@ await using var server = await LicenseServer.StartAsync(port);
 var cer = Path.Combine(AppContext.BaseDirectory, "licenseserver.cer");
 await File.WriteAllBytesAsync(cer, server.Certificate.Export(X509ContentType.Cert));
 Console.WriteLine($"LicenseServer stand-in: {server.Url} (certificate: {cer})");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();

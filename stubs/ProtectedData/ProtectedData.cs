@@ -6,7 +6,6 @@ namespace System.Security.Cryptography;
 public enum DataProtectionScope
 {
     CurrentUser = 0,
-    LocalMachine = 1,
 }
 
 public static class ProtectedData
@@ -14,13 +13,11 @@ public static class ProtectedData
     private const byte Version = 1;
     private const int NonceSize = 12, TagSize = 16, Header = 2 + NonceSize + TagSize;
     private static readonly object Gate = new();
-    private static readonly Dictionary<DataProtectionScope, byte[]> Keys = new();
+    private static byte[]? _key;
 
-    /// <summary>The key files: one for the user, one for the machine (shared by all users).</summary>
-    public static string KeyFile(DataProtectionScope scope) => scope == DataProtectionScope.LocalMachine
-        ? Path.Combine(Path.GetTempPath(), "dpapi-standin", "machine.key")
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolderOption.Create), "dpapi-standin", "user.key");
+    /// <summary>The user's key file.</summary>
+    private static string KeyFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+        Environment.SpecialFolderOption.Create), "dpapi-standin", "user.key");
 
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
@@ -30,7 +27,7 @@ public static class ProtectedData
         blob[1] = (byte)scope;
         var nonce = blob.AsSpan(2, NonceSize);
         RandomNumberGenerator.Fill(nonce);
-        using var aes = new AesGcm(Key(scope), TagSize);
+        using var aes = new AesGcm(Key(), TagSize);
         // The entropy is authenticated data: the same blob opens only with the same entropy.
         aes.Encrypt(nonce, userData, blob.AsSpan(Header), blob.AsSpan(2 + NonceSize, TagSize), optionalEntropy ?? []);
         return blob;
@@ -42,35 +39,29 @@ public static class ProtectedData
         if (encryptedData.Length < Header || encryptedData[0] != Version || encryptedData[1] != (byte)scope)
             throw new CryptographicException("The data is invalid.");
         var plain = new byte[encryptedData.Length - Header];
-        using var aes = new AesGcm(Key(scope), TagSize);
+        using var aes = new AesGcm(Key(), TagSize);
         // A wrong key (another user), entropy or a changed byte fails the tag check here.
         aes.Decrypt(encryptedData.AsSpan(2, NonceSize), encryptedData.AsSpan(Header),
             encryptedData.AsSpan(2 + NonceSize, TagSize), plain, optionalEntropy ?? []);
         return plain;
     }
 
-    private static byte[] Key(DataProtectionScope scope)
+    private static byte[] Key()
     {
         lock (Gate)
         {
-            if (Keys.TryGetValue(scope, out var key)) return key;
-            var file = KeyFile(scope);
+            if (_key != null) return _key;
+            var file = KeyFile;
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             if (!File.Exists(file))
             {
-                // Written aside and moved in without overwrite: a second process that races here
-                // keeps the first key instead of replacing it.
-                var tmp = file + "." + Environment.ProcessId + ".tmp";
-                File.WriteAllBytes(tmp, RandomNumberGenerator.GetBytes(32));
-                if (!OperatingSystem.IsWindows() && scope == DataProtectionScope.CurrentUser)
-                    File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-                try { File.Move(tmp, file); }
-                catch (IOException) { File.Delete(tmp); }
+                File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(32));
+                if (!OperatingSystem.IsWindows())
+                    File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             }
-            key = File.ReadAllBytes(file);
+            var key = File.ReadAllBytes(file);
             if (key.Length != 32) throw new CryptographicException("Key file is damaged: " + file);
-            Keys[scope] = key;
-            return key;
+            return _key = key;
         }
     }
 }

@@ -54,8 +54,11 @@ public sealed class BotApiServer : IAsyncDisposable
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
 
-        app.Map("/bot{token}/{method}", async (HttpContext ctx, string token, string method) =>
+        // "bot" is checked here, not in the route: a "/bot{token}" segment misses a token that contains "bot".
+        app.Map("/{botToken}/{method}", async (HttpContext ctx, string botToken, string method) =>
         {
+            if (!botToken.StartsWith("bot", StringComparison.Ordinal)) return Results.NotFound();
+            var token = botToken[3..];
             try
             {
                 var p = await BotParams.ReadAsync(ctx.Request);

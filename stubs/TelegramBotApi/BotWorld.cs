@@ -267,7 +267,7 @@ public sealed partial class BotWorld
         }
     }
 
-    /// <summary>Every other method: getMe, sendMessage, sendPhoto, sendDocument, editMessageText,
+    /// <summary>Every other method: sendMessage, sendPhoto, sendDocument, editMessageText,
     /// editMessageReplyMarkup, deleteMessage, answerCallbackQuery (names in any case).</summary>
     public JsonNode Call(string token, string method, BotParams p)
     {
@@ -276,8 +276,6 @@ public sealed partial class BotWorld
             var bot = Auth(token);
             switch (method.ToLowerInvariant())
             {
-                case "getme":
-                    return bot.User;
                 case "sendmessage":
                 {
                     var chat = WritableChat(bot, p);
