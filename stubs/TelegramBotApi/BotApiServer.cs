@@ -82,8 +82,9 @@ public sealed class BotApiServer : IAsyncDisposable
         app.MapPost("/test/bots", (JsonObject? b) => Guard(() => world.CreateBot((string?)b?["token"], (string?)b?["username"])));
         app.MapPost("/test/channels", (JsonObject b) => Guard(() => world.CreateChannel((string?)b["title"] ?? "Channel", (string?)b["username"],
             (b["bots"] as JsonArray ?? []).Select(t => (string)t!).ToArray())));
-        app.MapPost("/test/bot{token}/users/{userId:long}/{action}", (string token, long userId, string action, JsonObject? b) => Guard(() =>
+        app.MapPost("/test/{botToken}/users/{userId:long}/{action}", (string botToken, long userId, string action, JsonObject? b) => Guard(() =>
         {
+            var token = TokenOf(botToken);
             b ??= new JsonObject();
             string? S(string k) => b[k]?.ToString();
             return action switch
@@ -97,16 +98,20 @@ public sealed class BotApiServer : IAsyncDisposable
                 _ => throw new ArgumentException("unknown user action " + action),
             };
         }));
-        app.MapGet("/test/bot{token}/chats/{chatId}/messages", (string token, string chatId) =>
-            Guard(() => new JsonArray(world.Messages(token, chatId).ToArray<JsonNode?>())));
-        app.MapGet("/test/bot{token}/callback_answers", (string token) =>
-            Guard(() => new JsonArray(world.CallbackAnswers(token).ToArray<JsonNode?>())));
+        app.MapGet("/test/{botToken}/chats/{chatId}/messages", (string botToken, string chatId) =>
+            Guard(() => new JsonArray(world.Messages(TokenOf(botToken), chatId).ToArray<JsonNode?>())));
+        app.MapGet("/test/{botToken}/callback_answers", (string botToken) =>
+            Guard(() => new JsonArray(world.CallbackAnswers(TokenOf(botToken)).ToArray<JsonNode?>())));
         app.MapGet("/test/files/{fileId}", (string fileId) =>
             world.FileBytes(fileId) is { } data ? Results.Bytes(data, "application/octet-stream") : Results.NotFound());
         return app;
 
         JsonObject Blocked(string token, long userId) { world.BlockBot(token, userId); return new JsonObject(); }
     }
+
+    /// <summary>The token of a "/test/bot&lt;token&gt;/..." segment.</summary>
+    private static string TokenOf(string botToken) => botToken.StartsWith("bot", StringComparison.Ordinal)
+        ? botToken[3..] : throw new ArgumentException("expected bot<token>, got " + botToken);
 
     private static IResult Guard(Func<JsonNode> act)
     {
