@@ -44,10 +44,11 @@ public partial class MainWindow : Window
         // partial refunds can never exceed the amount originally paid.
         var total = Math.Min(Math.Round(Refunds.Amount(menuLine, qtyInt) * paidRatio, 0, MidpointRounding.AwayFromZero), original.Amount - alreadyRefunded);
         if (total <= 0) { Msg.Show("Bu chek bo'yicha to'langan summa to'liq qaytarilgan."); return; }
-        // For a split payment, cash is returned first up to the original cash part and the rest
-        // goes to card. Example: paid 30000 cash and 70000 card, a 50000 refund gives 30000 cash
-        // and 20000 card. A pure card receipt gives zero cash.
-        var cash = original.CashAmount > 0 && original.CardAmount > 0 ? Math.Min(total, original.CashAmount) : original.CashAmount > 0 ? total : 0m;
+        // For a split payment, cash is returned first up to the cash part not yet returned by
+        // earlier refunds (their cash is negative) and the rest goes to card. Example: paid 30000
+        // cash and 70000 card, a 50000 refund gives 30000 cash and 20000 card, and a later refund
+        // goes all to card. A pure card receipt gives zero cash.
+        var cash = original.CashAmount > 0 && original.CardAmount > 0 ? Math.Min(total, original.CashAmount + store.Data.Payments.Where(p => p.RefundOf == original.ReceiptNo && !p.Cancelled).Sum(p => p.CashAmount)) : original.CashAmount > 0 ? total : 0m;
         // With no card part the whole total stays in cash, so cash and card always add up to the
         // total.
         var card = original.CardAmount > 0 ? total - cash : 0m;
@@ -93,7 +94,7 @@ public partial class MainWindow : Window
         {
             // A dot in the time is accepted in place of a colon, so 19.00 reads as 19:00.
             if (!DateTime.TryParseExact(date(), "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ||
-                !TimeSpan.TryParse(time().Replace(".", ":"), out var t)) return "Sana/vaqt xato (masalan 25.05.2026 va 19:00).";
+                !TimeSpan.TryParseExact(time().Replace(".", ":"), @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var t)) return "Sana/vaqt xato (masalan 25.05.2026 va 19:00).";
             var at = d.Date + t;
             // A booking must be at least 30 minutes ahead of the current time; a past or immediate
             // booking is rejected.
@@ -102,7 +103,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         // Validation has already accepted the date and time, so both are parsed again here without
         // checking the result.
-        TimeSpan.TryParse(time().Replace(".", ":"), out var ti);
+        TimeSpan.TryParseExact(time().Replace(".", ":"), @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var ti);
         var reservation = new Reservation
         {
             Id = NextId(store.Data.Reservations, x => x.Id),

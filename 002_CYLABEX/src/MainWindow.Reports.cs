@@ -137,9 +137,9 @@ public partial class MainWindow
             // Range end is exclusive, so one day is taken off to name the file by the last day it
             // includes.
             string title = mode switch { 1 => $"Haftalik_{range.From:yyyyMMdd}_{range.To.AddDays(-1):yyyyMMdd}", 2 => $"Oylik_{DateTime.Now:yyyy_MM}", 3 => $"Hisobot_{range.From:yyyyMMdd}_{range.To.AddDays(-1):yyyyMMdd}", _ => $"Kunlik_{reportDailyDate:yyyy_MM_dd}" };
-            // Amounts are written with "0.##" and the current culture, and an existing file with
-            // the same name is overwritten.
-            string filename = title + ".csv"; var file = Path.Combine(dir, filename); var lines = new List<string> { "Vaqt,Chek,Manba,Tolov,Kassir,Summa,QQS,Fiskal belgi" }; lines.AddRange(rows.Select(x => $"{Csv(x.Time.ToString("dd.MM.yyyy HH:mm"))},{Csv(x.ReceiptNo)},{Csv(x.Reference)},{Csv(x.Type)},{Csv(x.Cashier)},{x.Amount:0.##},{x.VatAmount:0.##},{Csv(x.FiscalSign)}")); File.WriteAllLines(file, lines, System.Text.Encoding.UTF8); Msg.Show("Hisobot saqlandi:\n" + file, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Amounts are written with "0.##" and the invariant culture, so a decimal comma never
+            // splits a field, and an existing file with the same name is overwritten.
+            string filename = title + ".csv"; var file = Path.Combine(dir, filename); var lines = new List<string> { "Vaqt,Chek,Manba,Tolov,Kassir,Summa,QQS,Fiskal belgi" }; lines.AddRange(rows.Select(x => $"{Csv(x.Time.ToString("dd.MM.yyyy HH:mm"))},{Csv(x.ReceiptNo)},{Csv(x.Reference)},{Csv(x.Type)},{Csv(x.Cashier)},{x.Amount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)},{x.VatAmount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)},{Csv(x.FiscalSign)}")); File.WriteAllLines(file, lines, System.Text.Encoding.UTF8); Msg.Show("Hisobot saqlandi:\n" + file, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex) { Msg.Show("Hisobotni eksport qilib bo'lmadi:\n" + ex.Message, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Error); }
     }

@@ -147,7 +147,8 @@ public partial class MainWindow
         // The node settings are saved on their own, before the main store is saved.
         NodeSettingsService.Save(store.Node);
         Audit("SETTINGS_SAVE", "SETTINGS", $"Restoran: {data.RestaurantName}; Xizmat: {data.ServicePercent:N0}%");
-        store.Save();
+        // A failed save has shown its own message, so no success is shown after it.
+        if (!store.Save()) return;
         BrandText.Text = data.RestaurantName;
         LoadSettingsLogoPreview();
         // The language takes effect right after saving, with no restart.

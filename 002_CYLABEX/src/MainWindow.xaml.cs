@@ -107,8 +107,11 @@ namespace CYLABEX
                 image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                 image.StreamSource = ms;
                 // Decode width matches the 420 px limit used when photos are stored, so larger
-                // stored images are not kept in memory at full size.
-                image.DecodePixelWidth = 420;
+                // stored images are not kept in memory at full size; a narrower one keeps its own
+                // width rather than being enlarged.
+                var width = System.Windows.Media.Imaging.BitmapDecoder.Create(ms, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0].PixelWidth;
+                ms.Position = 0;
+                if (width > 420) image.DecodePixelWidth = 420;
                 image.EndInit();
                 // Frozen images can be shared across threads and reused without change tracking.
                 image.Freeze();

@@ -107,6 +107,7 @@ public sealed class AppStoreTests
         var old = DateTime.Now.AddDays(-60);
         Store.Data.Payments.Add(new PaymentRecord { ReceiptNo = "A-60", Time = old, Type = "Naqd", Amount = 50_000 });
         Store.Data.Payments.Add(new PaymentRecord { ReceiptNo = "B-1", Time = DateTime.Now.AddHours(-1), Type = "Naqd", Amount = 20_000 });
+        Store.Data.Payments.Add(new PaymentRecord { ReceiptNo = "C-30", Time = DateTime.Now.AddDays(-30.2), Type = "Naqd", Amount = 30_000 });
         Assert.True(Store.Save());
         Assert.True(new SqliteStateRepository(AppStoreFixture.DbPath).ArchiveOlderThan(DateTime.Now - AppStore.LiveHistory) > 0);
         await Store.RefreshAsync();
@@ -116,6 +117,7 @@ public sealed class AppStoreTests
         Assert.Contains(range, p => p.ReceiptNo == "A-60");
         Assert.Single(range, p => p.ReceiptNo == "B-1");
         Assert.DoesNotContain(Store.PaymentsBetween(DateTime.Now.AddDays(-2), DateTime.Now), p => p.ReceiptNo == "A-60");
+        Assert.Contains(Store.PaymentsBetween(DateTime.Now.AddDays(-30.5), DateTime.Now), p => p.ReceiptNo == "C-30");
     }
 
     [Fact]

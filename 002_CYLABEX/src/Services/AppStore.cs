@@ -414,9 +414,10 @@ public sealed class AppStore
     {
         var live = Data.Payments.Where(p => p.Time >= from && p.Time < to).ToList();
         // Archiving moves records older than LiveHistory, and the timer fires only every 6 hours.
-        // The extra day of margin covers records moved since the last refresh. Example: with a
-        // 30-day window, a range starting 31 or fewer days ago reads only live data.
-        if (from >= DateTime.Now - LiveHistory - TimeSpan.FromDays(1)) return live; // jonli baza yetarli
+        // The extra day of margin reads the archive a day early, so nothing moved near the cutoff
+        // is missed. Example: with a 30-day window, only a range starting 29 or fewer days ago
+        // reads live data alone.
+        if (from >= DateTime.Now - LiveHistory + TimeSpan.FromDays(1)) return live; // jonli baza yetarli
         try
         {
             var archived = IsServer

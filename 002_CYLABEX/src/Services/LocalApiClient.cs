@@ -138,7 +138,10 @@ public sealed class LocalApiClient
             // The wait comes before the first poll, so the first status check is about 250 ms
             // after the job was accepted.
             await Task.Delay(PrintPollInterval, ct).ConfigureAwait(false);
-            using var statusResponse = await _http.GetAsync("api/print/" + Uri.EscapeDataString(state.Id), ct).ConfigureAwait(false);
+            HttpResponseMessage polled;
+            try { polled = await _http.GetAsync("api/print/" + Uri.EscapeDataString(state.Id), ct).ConfigureAwait(false); }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested) { continue; }
+            using var statusResponse = polled;
             if (!statusResponse.IsSuccessStatusCode)
             {
                 continue;
