@@ -252,12 +252,14 @@ public static class WindowsPrinterService
         try
         {
             // The printer name may match either the full name or the short queue name, ignoring
-            // case.
-            queue = server
-                .GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                .FirstOrDefault(q =>
+            // case. The queues not chosen are released here, the chosen one after printing.
+            using var queues = server
+                .GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            queue = queues.FirstOrDefault(q =>
                     string.Equals(q.FullName, printerName, StringComparison.CurrentCultureIgnoreCase) ||
                     string.Equals(q.Name, printerName, StringComparison.CurrentCultureIgnoreCase));
+            foreach (var other in queues)
+                if (!ReferenceEquals(other, queue)) other.Dispose();
         }
         catch (Exception ex)
         {
@@ -272,7 +274,7 @@ public static class WindowsPrinterService
                     : $"Windows printer topilmadi: {printerName}",
                 queueError);
 
-        var printerQueue = queue;
+        using var printerQueue = queue;
         // Refresh ensures the offline, error and paper flags reflect the current state rather than
         // the state at enumeration.
         printerQueue.Refresh();
