@@ -39,7 +39,8 @@ public partial class MainWindow : Window
         var paidRatio = grossAll > 0 ? Math.Min(1m, original.Amount / grossAll) : 1m;
         // Earlier refunds are stored with negative amounts, so the sum is negated to get a
         // positive total already returned; cancelled refunds are left out.
-        var alreadyRefunded = -store.Data.Payments.Where(p => p.RefundOf == original.ReceiptNo && !p.Cancelled).Sum(p => p.Amount);
+        var earlierRefunds = store.Data.Payments.Where(p => p.RefundOf == original.ReceiptNo && !p.Cancelled).ToList();
+        var alreadyRefunded = -earlierRefunds.Sum(p => p.Amount);
         // The rounded amount is capped by what is still unrefunded on this receipt, so repeated
         // partial refunds can never exceed the amount originally paid.
         var total = Math.Min(Math.Round(Refunds.Amount(menuLine, qtyInt) * paidRatio, 0, MidpointRounding.AwayFromZero), original.Amount - alreadyRefunded);
@@ -48,7 +49,7 @@ public partial class MainWindow : Window
         // earlier refunds (their cash is negative) and the rest goes to card. Example: paid 30000
         // cash and 70000 card, a 50000 refund gives 30000 cash and 20000 card, and a later refund
         // goes all to card. A pure card receipt gives zero cash.
-        var cash = original.CashAmount > 0 && original.CardAmount > 0 ? Math.Min(total, original.CashAmount + store.Data.Payments.Where(p => p.RefundOf == original.ReceiptNo && !p.Cancelled).Sum(p => p.CashAmount)) : original.CashAmount > 0 ? total : 0m;
+        var cash = original.CashAmount > 0 && original.CardAmount > 0 ? Math.Min(total, original.CashAmount + earlierRefunds.Sum(p => p.CashAmount)) : original.CashAmount > 0 ? total : 0m;
         // With no card part the whole total stays in cash, so cash and card always add up to the
         // total.
         var card = original.CardAmount > 0 ? total - cash : 0m;
