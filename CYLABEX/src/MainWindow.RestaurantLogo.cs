@@ -7,6 +7,7 @@ using System.Speech.Synthesis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using UiMedia = System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Text.Json;

@@ -1,9 +1,0 @@
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-
-namespace CYLABEX;
-
-public partial class MainWindow
-{
-}
