@@ -333,10 +333,9 @@ public partial class MainWindow : Window
             return;
         }
         var node = store.Node;
-        const int discoveryPort = 5089;
         // Firewall rules are applied on a worker thread so the UI stays responsive.
-        var error = await Task.Run(() => FirewallSetup.Apply(node.ApiPort, discoveryPort, node.WaiterAppPort));
-        Audit("FIREWALL", "SETTINGS", error ?? $"TCP {node.ApiPort}, UDP {discoveryPort}, TCP {node.WaiterAppPort} ochildi");
+        var error = await Task.Run(() => FirewallSetup.Apply(node.ApiPort, LocalApiServer.DiscoveryPort, node.WaiterAppPort));
+        Audit("FIREWALL", "SETTINGS", error ?? $"TCP {node.ApiPort}, UDP {LocalApiServer.DiscoveryPort}, TCP {node.WaiterAppPort} ochildi");
         if (error != null)
             Msg.Show(error, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
         else

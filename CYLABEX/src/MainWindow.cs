@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         store.Data.AuditLog.Add(new AuditRecord { User = store.CurrentUser?.Name ?? "-", Action = action, Entity = entity, Detail = detail });
         // Only the newest 2000 entries are kept. For example, at 2003 entries the oldest 3 are
         // removed.
-        if (store.Data.AuditLog.Count > 2000) store.Data.AuditLog.RemoveRange(0, store.Data.AuditLog.Count - 2000);
+        if (store.Data.AuditLog.Count > ChangeAuthorizer.AuditLogLimit) store.Data.AuditLog.RemoveRange(0, store.Data.AuditLog.Count - ChangeAuthorizer.AuditLogLimit);
     }
 
     /// <summary>Bo'lim admin uchun — kassir/ofitsiant kira olmaydi.</summary>

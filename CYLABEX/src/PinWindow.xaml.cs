@@ -270,12 +270,12 @@ public partial class PinWindow
     {
         // Guards drop input while a login runs, and cap the PIN at four characters, so extra
         // keypresses after the fourth digit are ignored rather than queued.
-        if (_loginBusy || string.IsNullOrEmpty(digit) || _pin.Length >= 4) return;
+        if (_loginBusy || string.IsNullOrEmpty(digit) || _pin.Length >= PinHasher.PinLength) return;
         _pin += digit;
         UpdateDots();
         // Reaching four digits submits at once; no separate Enter or button press is needed for a
         // full PIN.
-        if (_pin.Length == 4) await TryLoginAsync();
+        if (_pin.Length == PinHasher.PinLength) await TryLoginAsync();
     }
 
     void Backspace_Click(object s, RoutedEventArgs e) => RemoveLastDigit();
@@ -295,8 +295,8 @@ public partial class PinWindow
         // Top-row and numpad digits both map to "0"–"9" by their distance from the zero key.
         var digit = e.Key switch
         {
-            >= Key.D0 and <= Key.D9 => ((int)(e.Key - Key.D0)).ToString(),
-            >= Key.NumPad0 and <= Key.NumPad9 => ((int)(e.Key - Key.NumPad0)).ToString(),
+            >= Key.D0 and <= Key.D9 => (e.Key - Key.D0).ToString(),
+            >= Key.NumPad0 and <= Key.NumPad9 => (e.Key - Key.NumPad0).ToString(),
             _ => null
         };
         if (digit is not null)
@@ -338,7 +338,7 @@ public partial class PinWindow
     {
         var primary = (Brush)FindResource("Primary");
         PinDotsPanel.Children.Clear();
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < PinHasher.PinLength; i++)
         {
             var fill = i < _pin.Length;
             var circle = new Ellipse

@@ -406,7 +406,7 @@ public sealed class PreviewSettingsData
 
     public bool TaxVatPayer { get; set; } = false;
 
-    public decimal TaxVatRate { get; set; } = 12;
+    public decimal TaxVatRate { get; set; } = Services.TaxCalculator.DefaultVatRate;
 
     public string TaxCompanyName { get; set; } = "";
 

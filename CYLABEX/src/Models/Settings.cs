@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using CYLABEX.Services;
 
 namespace CYLABEX.Models;
 
@@ -84,7 +85,7 @@ public sealed class AppSettings
     public string TaxPayerTin { get; set; } = "";
     public string TaxFiscalModule { get; set; } = "";
     public bool TaxVatPayer { get; set; }
-    public decimal TaxVatRate { get; set; } = 12m;
+    public decimal TaxVatRate { get; set; } = TaxCalculator.DefaultVatRate;
     public string TaxDefaultMxik { get; set; } = "";
     public string TaxDefaultPackageCode { get; set; } = "";
 

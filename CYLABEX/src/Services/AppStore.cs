@@ -19,7 +19,7 @@ public sealed class AppStore
     public static readonly TimeSpan LiveHistory = TimeSpan.FromDays(30);
 
     public static AppStore Current { get; } = new();
-    public const int CurrentDataVersion = 18;
+    public const int CurrentDataVersion = DataMigrator.CurrentDataVersion;
 
     private readonly string _legacyJson;
     private readonly SqliteStateRepository? _repo;
@@ -361,8 +361,8 @@ public sealed class AppStore
             if (_dataLoaded && Data.Settings.AutoDailyBackup) TryDailyBackup();
             _auth = new PinAuthService(_repo);
             var cert = LanCertificate.LoadOrCreate(Path.Combine(_root, "lan-cert.dat"));
-            // 5089 is the same port passed to DiscoverServerAsync on clients.
-            _apiServer = new LocalApiServer(_repo, Node.ApiPort, Node.ApiKey, null, 5089, _auth, cert, null);
+            // DiscoveryPort is the same port passed to DiscoverServerAsync on clients.
+            _apiServer = new LocalApiServer(_repo, Node.ApiPort, Node.ApiKey, null, LocalApiServer.DiscoveryPort, _auth, cert, null);
             // The first archive run is 30 seconds after startup, then every 6 hours. It reuses the
             // license interval as its period.
             _archiveTimer = new Timer(_ => ArchiveOldHistory(), null, TimeSpan.FromSeconds(30), LicenseRecheckInterval);
@@ -556,7 +556,7 @@ public sealed class AppStore
         try
         {
             // Discovery uses the API key to recognise the server, with a timeout of 1500.
-            var host = LocalApiClient.DiscoverServerAsync(Node.ApiKey, Node.ApiPort, 5089, 1500).GetAwaiter().GetResult();
+            var host = LocalApiClient.DiscoverServerAsync(Node.ApiKey, Node.ApiPort, LocalApiServer.DiscoveryPort, 1500).GetAwaiter().GetResult();
             if (string.IsNullOrWhiteSpace(host)) return false;
             Node.ServerHost = host;
             NodeSettingsService.Save(Node);

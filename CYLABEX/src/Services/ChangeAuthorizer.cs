@@ -330,13 +330,13 @@ public static class ChangeAuthorizer
 
         // The stock histories use their own caps, each with the same head-trim rule as the audit
         // log.
-        if (!IsAppendOnly(stored.StockMovements, incoming.StockMovements, 3000))
+        if (!IsAppendOnly(stored.StockMovements, incoming.StockMovements, StockOps.MenuMovesLimit))
         {
             return "Ombor harakatlari tarixini o'zgartirib bo'lmaydi.";
         }
 
         if (!IsAppendOnly(stored.IngredientStockMovements, incoming.IngredientStockMovements,
-                5000))
+                StockOps.IngredientMovesLimit))
         {
             return "Ingredient harakatlari tarixini o'zgartirib bo'lmaydi.";
         }

@@ -69,7 +69,7 @@ public static class CourierBridgeSync
         {
             RestaurantName = data.Settings.RestaurantName,
             // Open means neither cancelled nor delivered/paid/closed, the same test the order bot uses.
-            Orders = data.Deliveries.Where(d => OrderBotStatus.Stage(d) is >= 0 and < OrderBotStatus.Delivered)
+            Orders = data.Deliveries.Where(d => OrderBotStatus.Stage(d) is >= OrderBotStatus.New and < OrderBotStatus.Delivered)
                 .OrderBy(d => d.Id)
                 .Select(d => new BridgeOrder
                 {

@@ -32,7 +32,7 @@ public sealed class LocalApiClient
     /// <summary>
     /// Server IP manzilini UDP broadcast orqali topadi. API kalit bo'lsa NONCE bo'yicha isbot tekshiriladi.
     /// </summary>
-    public static async Task<string?> DiscoverServerAsync(string? apiKey, int expectedPort, int discoveryPort = 5089, int timeoutMs = 1500)
+    public static async Task<string?> DiscoverServerAsync(string? apiKey, int expectedPort, int discoveryPort = LocalApiServer.DiscoveryPort, int timeoutMs = 1500)
     {
         // Without a key the reply proof cannot be checked, so discovery is not attempted at all.
         if (string.IsNullOrWhiteSpace(apiKey))
@@ -219,9 +219,9 @@ public sealed class LocalApiClient
     public async Task<long> SaveDataAsync(AppData data, CancellationToken ct = default)
     {
         // ExpectedRevision is the revision the data was loaded with, so the server can refuse the
-        // save with 409 Conflict if another terminal saved first; the constant 18 is the client
+        // save with 409 Conflict if another terminal saved first; ClientDataVersion is the client
         // data format checked against CLIENT_OUTDATED and NEWER_DATA_FORMAT.
-        var save = new DataSaveRequest { ExpectedRevision = data.Revision, Data = data, ClientDataVersion = 18 };
+        var save = new DataSaveRequest { ExpectedRevision = data.Revision, Data = data, ClientDataVersion = DataMigrator.CurrentDataVersion };
         using var response = await _http.PostAsJsonAsync("api/data", save, ct).ConfigureAwait(false);
         await EnsureSuccessAsync(response).ConfigureAwait(false);
         var result = await response.Content.ReadFromJsonAsync<RevisionResponse>(cancellationToken: ct).ConfigureAwait(false);

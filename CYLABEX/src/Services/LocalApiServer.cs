@@ -259,7 +259,7 @@ public sealed class LocalApiServer : IAsyncDisposable
             // Versiya nomuvofiqligi: eski CLIENT xato modelida saqlasa — rad (ma'lumot buzilishi olidi).
             if (DataCompatibility.IsClientOutdated(request.ClientDataVersion))
             {
-                AppLog.Warn($"Eski CLIENT saqlashi rad etildi (format {request.ClientDataVersion}, server 18).");
+                AppLog.Warn($"Eski CLIENT saqlashi rad etildi (format {request.ClientDataVersion}, server {DataMigrator.CurrentDataVersion}).");
                 return Results.Json(new
                 {
                     error = "CLIENT_OUTDATED",

@@ -449,7 +449,7 @@ public static class MiniAppOrderParser
         {
             // Only the first 30 rows are read. Rows that are not exactly two positive int32
             // numbers are skipped without error.
-            foreach (var row in items.EnumerateArray().Take(30))
+            foreach (var row in items.EnumerateArray().Take(OrderBotEngine.MaxWebAppLines))
             {
                 if (row.ValueKind == JsonValueKind.Array && row.GetArrayLength() == 2
                     && row[0].ValueKind == JsonValueKind.Number && row[1].ValueKind == JsonValueKind.Number
@@ -457,7 +457,7 @@ public static class MiniAppOrderParser
                 {
                     // Repeated dish ids are summed and capped at 50. For example, [[3,40],[3,20]]
                     // gives 50 of dish 3.
-                    cart[mid] = Math.Min((cart.TryGetValue(mid, out var old) ? old : 0) + qty, 50);
+                    cart[mid] = Math.Min((cart.TryGetValue(mid, out var old) ? old : 0) + qty, OrderBotUi.MaxQtyPerItem);
                 }
             }
         }
@@ -465,8 +465,8 @@ public static class MiniAppOrderParser
         {
             return (null, "Savat bo'sh.");
         }
-        var name = Text(order, "name", 60);
-        if (name.Length < 2)
+        var name = Text(order, "name", OrderBotEngine.MaxNameLength);
+        if (name.Length < OrderBotEngine.MinNameLength)
         {
             return (null, "Ism ko'rsatilmagan.");
         }
@@ -475,14 +475,14 @@ public static class MiniAppOrderParser
         {
             return (null, "Telefon raqam noto'g'ri.");
         }
-        var addr = Text(order, "addr", 200);
+        var addr = Text(order, "addr", OrderBotEngine.MaxAddressLength);
         var lat = Number(order, "lat");
         var lon = Number(order, "lon");
         // A null coordinate fails the range pattern, so a pin needs both values. The exact point
         // 0,0 counts as no pin.
         var hasPin = lat is >= -90 and <= 90 && lon is >= -180 and <= 180 && !(lat == 0 && lon == 0);
         // A text address is only required when there is no usable pin.
-        if (!hasPin && addr.Length < 5)
+        if (!hasPin && addr.Length < OrderBotEngine.MinAddressLength)
         {
             return (null, "Manzil ko'rsatilmagan.");
         }

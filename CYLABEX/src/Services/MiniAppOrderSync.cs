@@ -79,8 +79,8 @@ public sealed class MiniAppOrderSync
         var data = _backend.Load();
         // At most 3 open orders per chat: stages 0 to 3 count as active, so with 3 such deliveries
         // a fourth is refused with a message instead of being placed.
-        if (data != null && data.Deliveries.Count(d => d.TelegramChatId == user.Id && OrderBotStatus.Stage(d) is >= 0 and < 4) >= 3)
-        { await ReplyAsync(botToken, user.Id, $"⏳ Sizda {3} ta faol buyurtma bor. Ular yetkazilgach yangisini bering 🙏", ct).ConfigureAwait(false); return; }
+        if (data != null && data.Deliveries.Count(d => d.TelegramChatId == user.Id && OrderBotStatus.Stage(d) is >= OrderBotStatus.New and < OrderBotStatus.Delivered) >= OrderBotEngine.MaxActiveOrdersPerChat)
+        { await ReplyAsync(botToken, user.Id, $"⏳ Sizda {OrderBotEngine.MaxActiveOrdersPerChat} ta faol buyurtma bor. Ular yetkazilgach yangisini bering 🙏", ct).ConfigureAwait(false); return; }
 
         // Local time is passed here, while signature freshness above is checked against UTC.
         var placed = _backend.PlaceOrder(session, DateTime.Now);

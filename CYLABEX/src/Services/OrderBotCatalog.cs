@@ -20,10 +20,10 @@ public static class OrderBotCatalog
     /// <summary>Savatchaga qo'shish mumkin bo'lgan maksimal miqdor (ko'pi bilan 50).</summary>
     public static int MaxQty(AppData data, MenuItem item)
     {
-        if (!StockOps.IsActive(data.Settings)) return 50;
+        if (!StockOps.IsActive(data.Settings)) return OrderBotUi.MaxQtyPerItem;
         // With stock tracking on, the cap follows remaining stock: StockQty 7 gives 7, 120 gives
         // 50, a negative value gives 0.
-        return Math.Clamp(item.StockQty, 0, 50);
+        return Math.Clamp(item.StockQty, 0, OrderBotUi.MaxQtyPerItem);
     }
 
     /// <summary>Aktiv kategoriyalar (Priority, keyin nom), har biri aktiv + sotiladigan mahsulotlari bilan, A-Z tartiblangan.</summary>

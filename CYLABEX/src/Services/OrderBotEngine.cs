@@ -381,7 +381,7 @@ public sealed class OrderBotEngine
                 if (p.ValueKind != JsonValueKind.Array || p.GetArrayLength() != 2) continue;
                 if (p[0].ValueKind != JsonValueKind.Number || p[1].ValueKind != JsonValueKind.Number) continue;
                 if (p[0].TryGetInt32(out int id) && p[1].TryGetInt32(out int qty) && id > 0 && qty > 0)
-                    list.Add((id, Math.Min(qty, 50)));
+                    list.Add((id, Math.Min(qty, OrderBotUi.MaxQtyPerItem)));
             }
             // A valid envelope whose entries are all skipped returns an empty list, not null, and
             // the caller then reports that nothing is available.
@@ -391,7 +391,7 @@ public sealed class OrderBotEngine
     }
 
     internal static int ActiveOrders(AppData data, BotSession s) => data.Deliveries.Count(d =>
-        d.TelegramChatId == s.ChatId && OrderBotStatus.Stage(d) is >= 0 and < 4);
+        d.TelegramChatId == s.ChatId && OrderBotStatus.Stage(d) is >= OrderBotStatus.New and < OrderBotStatus.Delivered);
 
     private void HandleCallback(List<BotOutgoing> o, BotSession s, BotIncoming u, AppData data)
     {

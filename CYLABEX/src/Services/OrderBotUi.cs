@@ -402,10 +402,10 @@ public static class OrderBotUi
     /// <summary>Buyurtma holati matni mijoz uchun (bot-tracking).</summary>
     public static string StatusLabel(DeliveryOrder d) => OrderBotStatus.Stage(d) switch
     {
-        -1 => "❌ Bekor qilindi",
-        4 => "✅ Yetkazildi",
-        3 => "🛵 Yo'lda",
-        1 or 2 => "👨‍🍳 Tayyorlanmoqda",
+        OrderBotStatus.Cancelled => "❌ Bekor qilindi",
+        OrderBotStatus.Delivered => "✅ Yetkazildi",
+        OrderBotStatus.OnTheWay => "🛵 Yo'lda",
+        OrderBotStatus.CourierAssigned or OrderBotStatus.CourierAccepted => "👨‍🍳 Tayyorlanmoqda",
         _ => "🕐 Qabul qilindi"
     };
 

@@ -372,14 +372,14 @@ public static class WindowsPrinterService
             {
             Text = text.Replace("\r\n", "\n"),
             FontFamily = new FontFamily(string.IsNullOrWhiteSpace(fontFamily) ? "Consolas" : fontFamily),
-            FontSize = Math.Clamp(fontSize, 7, 30),
+            FontSize = Math.Clamp(fontSize, ReceiptVisual.MinFontSize, ReceiptVisual.MaxFontSize),
             Foreground = Brushes.Black,
             Background = string.Equals(background, "LightGray", StringComparison.OrdinalIgnoreCase)
                 ? new SolidColorBrush(Color.FromRgb(245, 245, 245))
                 : Brushes.White,
             FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
             TextWrapping = TextWrapping.Wrap,
-            LineHeight = Math.Clamp(fontSize, 7, 30) *
+            LineHeight = Math.Clamp(fontSize, ReceiptVisual.MinFontSize, ReceiptVisual.MaxFontSize) *
                 (string.Equals(lineSpacing, "Compact", StringComparison.OrdinalIgnoreCase) ? 1.05 :
                  string.Equals(lineSpacing, "Wide", StringComparison.OrdinalIgnoreCase) ? 1.55 : 1.28),
             Width = contentWidth,
