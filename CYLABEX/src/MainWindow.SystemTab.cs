@@ -273,7 +273,7 @@ public partial class MainWindow
     {
         try
         {
-            var file = store.BackupToDocuments();
+            var file = store.CreateBackup();
             Audit("BACKUP", "SYSTEM", file);
             Msg.Show("Backup yaratildi:\n" + file, "CYLABEX");
         }
@@ -296,7 +296,7 @@ public partial class MainWindow
         {
             // A backup of the current database is taken before the restore. If that backup throws,
             // the restore is never attempted, and the data being replaced can still be recovered.
-            store.BackupToDocuments();
+            store.CreateBackup();
             store.RestoreBackup(dlg.FileName);
             RefreshAll();
             Msg.Show("Backup tiklandi.", "CYLABEX");
@@ -382,7 +382,7 @@ public partial class MainWindow
             }
             // Only the server holds the database, so only the server is backed up before
             // installing.
-            if (store.IsServer) store.BackupToDocuments();
+            if (store.IsServer) store.CreateBackup();
             await PrepareWithProgressAsync(manifest); // fon-yuklanganini tekshiradi yoki yuklaydi
 
             // A null result means the prepared files failed verification, and nothing is

@@ -444,17 +444,17 @@ public sealed partial class BotWorld
     /// <summary>Width and height of a PNG or JPEG; null for anything else.</summary>
     private static (int, int)? ImageSize(byte[] d)
     {
-        static int Be(byte[] d, int i, int n) { var v = 0; for (var k = 0; k < n; k++) v = (v << 8) | d[i + k]; return v; }
+        static int ReadBigEndian(byte[] d, int i, int n) { var v = 0; for (var k = 0; k < n; k++) v = (v << 8) | d[i + k]; return v; }
         if (d.Length >= 24 && d[0] == 0x89 && d[1] == (byte)'P' && d[2] == (byte)'N' && d[3] == (byte)'G')
-            return (Be(d, 16, 4), Be(d, 20, 4));
+            return (ReadBigEndian(d, 16, 4), ReadBigEndian(d, 20, 4));
         if (d.Length < 4 || d[0] != 0xFF || d[1] != 0xD8) return null;
         for (var i = 2; i + 9 < d.Length;)
         {
             if (d[i] != 0xFF) return null;
             var marker = d[i + 1];
             if (marker is >= 0xC0 and <= 0xCF && marker is not 0xC4 and not 0xC8 and not 0xCC)
-                return (Be(d, i + 7, 2), Be(d, i + 5, 2));
-            i += 2 + Be(d, i + 2, 2);
+                return (ReadBigEndian(d, i + 7, 2), ReadBigEndian(d, i + 5, 2));
+            i += 2 + ReadBigEndian(d, i + 2, 2);
         }
         return null;
     }

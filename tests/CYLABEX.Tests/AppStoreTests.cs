@@ -123,7 +123,7 @@ public sealed class AppStoreTests
     [Fact]
     public void Backup_ThenRestore_BringsDataBack()
     {
-        var file = Store.BackupToDocuments();
+        var file = Store.CreateBackup();
         Assert.StartsWith(AppPaths.BackupRoot, file);
         var name = Store.Data.Menu[0].Name;
         Store.Data.Menu[0].Name = "O'zgargan";

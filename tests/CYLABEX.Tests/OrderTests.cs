@@ -78,7 +78,7 @@ public class OrderTests
     [InlineData("Yangi", 30, 45, 30, DeliveryUrgency.Late, "30 daq")] // warn above late is clamped to it
     [InlineData("To'landi", 135, 30, 60, DeliveryUrgency.None, "2 soat 15 daq")]
     [InlineData("Yangi", -1, 30, 60, DeliveryUrgency.None, "—")] // no creation time is never rated
-    public void DeliveryUrgency_(string status, int minutesAgo, int warn, int late, DeliveryUrgency urgency, string elapsed)
+    public void DeliveryUrgencyAndElapsedTextFollowTheAge(string status, int minutesAgo, int warn, int late, DeliveryUrgency urgency, string elapsed)
     {
         var now = new DateTime(2026, 1, 10, 18, 0, 0);
         var d = new DeliveryOrder { Status = status, CreatedAt = minutesAgo < 0 ? null : now.AddMinutes(-minutesAgo) };

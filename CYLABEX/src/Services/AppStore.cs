@@ -158,11 +158,11 @@ public sealed class AppStore
             return "Buyurtma boti tokenini kiriting.";
         // Xabarnoma boti bilan bir xil token ikki polling instance'iga olib keladi —
         // Telegram'da bir token uchun faqat bitta getUpdates ulanadi.
-        var related = TelegramSecrets.Unprotect(Node.TelegramBotTokenProtected);
+        var notifierToken = TelegramSecrets.Unprotect(Node.TelegramBotTokenProtected);
         // Compared as plain text because the protected forms of the same token need not be
         // byte-equal.
         var proposed = token ?? TelegramSecrets.Unprotect(Node.OrderBotTokenProtected);
-        if (enabled && proposed != null && string.Equals(proposed, related, StringComparison.Ordinal))
+        if (enabled && proposed != null && string.Equals(proposed, notifierToken, StringComparison.Ordinal))
             return "Buyurtma uchun ALOHIDA bot oching (@BotFather → /newbot). Kanal/hisobot boti bilan bir xil bo'lsa, ikkalasi ham ishlamaydi.";
         if (token != null)
         {
@@ -1053,7 +1053,7 @@ public sealed class AppStore
         return string.Join(Environment.NewLine, lines);
     }
 
-    public string BackupToDocuments()
+    public string CreateBackup()
     {
         if (!IsServer || _repo == null)
             throw new InvalidOperationException("Backup faqat SERVER kompyuterida yaratiladi.");

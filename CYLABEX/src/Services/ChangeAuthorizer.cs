@@ -31,7 +31,7 @@ public static class ChangeAuthorizer
     /// <summary>
     /// Output is compact because the strings are only compared, never shown to anyone.
     /// </summary>
-    private static string J<T>(T value) => System.Text.Json.JsonSerializer.Serialize(value, Json);
+    private static string ToJson<T>(T value) => System.Text.Json.JsonSerializer.Serialize(value, Json);
 
     /// <summary>Roles matter: it is the SERVER's copy of the role that counts, never the body's.</summary>
     public static RoleProfile RoleOf(PosUser actor, AppData stored)
@@ -293,19 +293,19 @@ public static class ChangeAuthorizer
         static Dictionary<string, string> ByKey(IEnumerable<PaymentRecord> payments) =>
             payments
                 .GroupBy(p => p.ReceiptNo + "|" + p.Time.Ticks)
-                .ToDictionary(m => m.Key, n => J(n.ToList()));
+                .ToDictionary(g => g.Key, g => ToJson(g.ToList()));
 
         var storedByKey = ByKey(stored.Payments);
         var incomingByKey = ByKey(incoming.Payments);
 
         foreach (var (key, payload) in storedByKey)
         {
-            if (!incomingByKey.TryGetValue(key, out var now))
+            if (!incomingByKey.TryGetValue(key, out var incomingPayload))
             {
                 return require(false, "to'lovni o'chirish");
             }
 
-            if (payload != now)
+            if (payload != incomingPayload)
             {
                 return require(false, "to'lovni o'zgartirish yoki bekor qilish");
             }
@@ -355,33 +355,32 @@ public static class ChangeAuthorizer
         // Each record is reduced to its serialized JSON, so two records count as equal only when
         // every serialized field matches. Identical records collapse into one entry of the
         // incoming set.
-        var storedHashes = stored.Select(v => J(v)).ToList();
-        var incomingHashes = new HashSet<string>(incoming.Select(v => J(v)));
+        var storedJson = stored.Select(v => ToJson(v)).ToList();
+        var incomingJson = new HashSet<string>(incoming.Select(v => ToJson(v)));
 
-        var matched = 0;
+        var droppedFromHead = 0;
         // The scan assumes a trimmed prefix until the first stored record is found in the incoming
         // copy. After that, any missing stored record means a change or a deletion in the middle
         // or the tail.
-        var tailStarted = true;
-        foreach (var hash in storedHashes)
+        var inTrimmedHead = true;
+        foreach (var json in storedJson)
         {
-            if (incomingHashes.Contains(hash))
+            if (incomingJson.Contains(json))
             {
-                tailStarted = false;
+                inTrimmedHead = false;
                 continue;
             }
 
-            if (!tailStarted)
+            if (!inTrimmedHead)
             {
                 return false; // something after the untouched run was altered or removed
             }
 
             // This counts the leading stored records that are absent from the incoming copy.
-            // Despite its name, "matched" holds the number of dropped head records.
-            matched++; // a record trimmed from the head (cap)
+            droppedFromHead++; // a record trimmed from the head (cap)
         }
 
-        if (matched == 0)
+        if (droppedFromHead == 0)
         {
             return true;
         }
@@ -389,12 +388,12 @@ public static class ChangeAuthorizer
         // Records that are new in the incoming copy are its count minus the stored records it
         // kept. For example, 10 stored, 3 dropped from the head and 12 incoming gives 12 - 7 = 5
         // appended.
-        var appended = incoming.Count - (storedHashes.Count - matched);
+        var appended = incoming.Count - (storedJson.Count - droppedFromHead);
         // A trimmed head is accepted only when the incoming copy has reached the cap and brings at
         // least as many new records as were dropped. With NeverTrim as the cap, incoming.Count can
         // never reach int.MaxValue, so any missing head record fails.
         return incoming.Count >= keepAtLeast
-            ? matched <= appended
+            ? droppedFromHead <= appended
             : false; // the log was shorter even though the kept limit was not reached
     }
 
@@ -402,12 +401,12 @@ public static class ChangeAuthorizer
     /// Equality here is equality of serialized JSON. Property order and the serializer options
     /// affect the result, and two nulls compare equal.
     /// </summary>
-    private static bool Same<T>(T? a, T? b) => J(a) == J(b);
+    private static bool Same<T>(T? a, T? b) => ToJson(a) == ToJson(b);
 
     /// <summary>
     /// The sequences are compared in order, so reordering the same items counts as a change.
     /// </summary>
-    private static bool Same<T>(IEnumerable<T> a, IEnumerable<T> b) => J(a.ToList()) == J(b.ToList());
+    private static bool Same<T>(IEnumerable<T> a, IEnumerable<T> b) => ToJson(a.ToList()) == ToJson(b.ToList());
 
     /// <summary>
     /// Fields left out of these views are not protected by the related Same checks.

@@ -18,8 +18,8 @@ public static class CustomerBook
     public static string NormalizePhone(string? raw)
     {
         // The trimmed raw text is kept only to see whether it starts with '+'.
-        string keepPlus = (raw ?? "").Trim();
-        string d = new string((keepPlus).Where(char.IsAsciiDigit).ToArray());
+        string trimmed = (raw ?? "").Trim();
+        string d = new string(trimmed.Where(char.IsAsciiDigit).ToArray());
         // "998" alone is just the country code, so it counts as no number. For example, "97
         // 123-45-67" has 9 digits and becomes "+998971234567", and "998971234567" becomes the
         // same.
@@ -27,7 +27,7 @@ public static class CustomerBook
         if (d.Length == 9) return "+998" + d;
         if (d.Length == 12 && d.StartsWith("998", StringComparison.Ordinal)) return "+" + d;
         // Xorijiy yoki ichki qisqa raqam — raqam sifatida davom etadi.
-        return (keepPlus.StartsWith('+') ? "+" : "") + d;
+        return (trimmed.StartsWith('+') ? "+" : "") + d;
     }
 
     /// <summary>`+998` + aniq 9 raqam. Bo'sh satr bu yerda "yo'q" — chaqiruvchi alohida ruxsat beradi.</summary>

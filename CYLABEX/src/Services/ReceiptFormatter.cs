@@ -45,22 +45,22 @@ public static class ReceiptFormatter
     }
     public static (string, string) OrderHeader(string reference, string receiptNo)
     {
-        var t = (reference ?? "").Trim();
-        int rn = 0; string dway = "";
+        var text = (reference ?? "").Trim();
+        int number = 0;
         // A reference ending in "#<number>" supplies the order number directly and the text before
         // '#' becomes the display; e.g. "Stol 4 #17" gives ("17", "Stol 4"). The '#' must not be
         // first, so "#17" alone falls through.
-        if (t.LastIndexOf('#') is int i and > 0 && int.TryParse(t[(i + 1)..].Trim(), out rn))
+        if (text.LastIndexOf('#') is int i and > 0 && int.TryParse(text[(i + 1)..].Trim(), out number))
         {
-            return (rn.ToString(), t[..i].Trim());
+            return (number.ToString(), text[..i].Trim());
         }
         // Otherwise the number is the last '-'-separated segment of receiptNo, e.g. "A-2024-0031"
         // gives "31"; if that segment is not an integer the whole receiptNo is shown instead.
-        var rawn = (receiptNo ?? "").Split('-').LastOrDefault() ?? "";
+        var lastSegment = (receiptNo ?? "").Split('-').LastOrDefault() ?? "";
         // Table references ("Stol ...", any case) get a "Zal — " prefix; other references are
         // shown as they are.
-        dway = t.StartsWith("Stol", StringComparison.OrdinalIgnoreCase) ? "Zal — " + t : t;
-        return (int.TryParse(rawn, out rn) ? rn.ToString() : receiptNo ?? "", dway);
+        var display = text.StartsWith("Stol", StringComparison.OrdinalIgnoreCase) ? "Zal — " + text : text;
+        return (int.TryParse(lastSegment, out number) ? number.ToString() : receiptNo ?? "", display);
     }
     public static string CustomerReceipt(CYLABEX.Models.AppSettings settings, string receiptNo, string reference, string cashier, string waiter, string paymentType,
         IReadOnlyList<CYLABEX.Models.OrderLine> lines, decimal subtotal, decimal servicePercent, decimal serviceAmount, decimal total, string headerOverride = null,

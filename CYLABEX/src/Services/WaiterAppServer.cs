@@ -125,15 +125,15 @@ public sealed class WaiterAppServer : IAsyncDisposable
             var (data, user) = Session(context);
             if (user == null) return SessionRequired();
             // Ombor tizimi yoqilgan bo'lsa donali taomlar qoldig'i ko'rsatiladi.
-            var stock = StockOps.IsActive(data.Settings);
+            var showStock = StockOps.IsActive(data.Settings);
             var items = data.Menu.Where(m => m.Active).ToList();
-            var order = data.Categories.Where(c => c.Active).OrderBy(c => c.Priority).Select(c => c.Name).ToList();
+            var categoryOrder = data.Categories.Where(c => c.Active).OrderBy(c => c.Priority).Select(c => c.Name).ToList();
             return Results.Ok(items.GroupBy(m => m.Category)
-                .OrderBy(g => order.IndexOf(g.Key) is var i && i >= 0 ? i : int.MaxValue)
+                .OrderBy(g => categoryOrder.IndexOf(g.Key) is var i && i >= 0 ? i : int.MaxValue)
                 .Select(g => new
                 {
                     category = g.Key,
-                    items = g.Select(m => new { m.Id, m.Name, m.Price, byWeight = m.SoldByWeight, stock = stock && !m.SoldByWeight ? m.StockQty : (int?)null })
+                    items = g.Select(m => new { m.Id, m.Name, m.Price, byWeight = m.SoldByWeight, stock = showStock && !m.SoldByWeight ? m.StockQty : (int?)null })
                 }));
         });
         app.MapPost("/api/tables/{tableNo:int}/lines", async (int tableNo, WaiterOrderRequest? request, HttpContext context) =>
