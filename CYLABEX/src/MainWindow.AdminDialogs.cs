@@ -69,10 +69,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Despite its name this edits price, weight selling, tax codes, printer group and the Russian
-    /// name. The dish name itself is not editable here.
+    /// Edits price, weight selling, tax codes, printer group and the Russian name. The dish name
+    /// itself is not editable here.
     /// </summary>
-    private void ChangePrinterGroup_Click(object s, RoutedEventArgs e)
+    private void EditMenuItem_Click(object s, RoutedEventArgs e)
     {
         var item = SelectedFromList(AdminMenuList, store.Data.Menu, m => m.Id, "Taomni tanlang.");
         if (item == null)

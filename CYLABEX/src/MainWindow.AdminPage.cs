@@ -16,7 +16,7 @@ namespace CYLABEX
         // ===== ADMIN BOSHQARUVI =====
         private void RefreshAdmin()
         {
-            AdminUsersList.ItemsSource = store.Data.Users.Select(u => new { u.Id, u.Name, Pin = u.MustChangePin ? LocalizationService.T("PIN: almashtirilishi kerak") : "PIN: ••••", Role = CurrentUserRole(u) }).ToList();
+            AdminUsersList.ItemsSource = store.Data.Users.Select(u => new { u.Id, u.Name, Pin = u.MustChangePin ? LocalizationService.T("PIN: almashtirilishi kerak") : "PIN: ••••", Role = UserRoleName(u) }).ToList();
             AdminUsersCount.Text = $"{store.Data.Users.Count} ta";
             AdminMenuList.ItemsSource = store.Data.Menu.Select(m => new { m.Id, m.Name, Category = m.Category + " • " + m.PrinterGroup, Price = m.SoldByWeight ? Money(m.Price) + " / kg" : Money(m.Price), Status = m.Active ? "ACTIVE" : "STOP" }).ToList();
             AdminMenuCount.Text = $"{store.Data.Menu.Count} ta taom";
@@ -45,7 +45,7 @@ namespace CYLABEX
         /// A custom RoleName takes priority; the built-in Role enum name is used only when RoleName
         /// is blank.
         /// </summary>
-        private string CurrentUserRole(PosUser u) => string.IsNullOrWhiteSpace(u.RoleName) ? u.Role.ToString() : u.RoleName;
+        private string UserRoleName(PosUser u) => string.IsNullOrWhiteSpace(u.RoleName) ? u.Role.ToString() : u.RoleName;
         private void DeleteEmployee_Click(object s, RoutedEventArgs e)
         {
             if (AdminUsersList.SelectedItem == null) { Msg.Show("Avval xodimni tanlang."); return; }
@@ -58,7 +58,7 @@ namespace CYLABEX
             if (store.CurrentUser?.Id == u.Id) { Msg.Show("Hozir tizimga kirgan xodimni o'chirib bo'lmaydi."); return; }
             // Role is compared case-insensitively and falls back to the enum name, so the last
             // user counted as Admin by either path cannot be removed.
-            if (CurrentUserRole(u).Equals("Admin", StringComparison.OrdinalIgnoreCase) && store.Data.Users.Count(x => CurrentUserRole(x).Equals("Admin", StringComparison.OrdinalIgnoreCase)) <= 1)
+            if (UserRoleName(u).Equals("Admin", StringComparison.OrdinalIgnoreCase) && store.Data.Users.Count(x => UserRoleName(x).Equals("Admin", StringComparison.OrdinalIgnoreCase)) <= 1)
             { Msg.Show("Oxirgi Admin xodimini o'chirib bo'lmaydi."); return; }
             if (Msg.Show(u.Name + " xodimi o'chirilsinmi?", "CYLABEX", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             // The audit entry is written before removal while the name is still known, and only

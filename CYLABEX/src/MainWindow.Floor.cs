@@ -49,7 +49,7 @@ public partial class MainWindow
         return null;
     }
 
-    private static string R(string text) => LocalizationService.T(text);
+    private static string Translate(string text) => LocalizationService.T(text);
 
     /// <summary>
     /// QQS of a payment as stored with it: only a VAT payer with tax receipts on has one, the same
@@ -588,7 +588,7 @@ public partial class MainWindow
         var options = new List<(string Title, int TableNo, string Mode)> { (LocalizationService.T("Saboy (olib ketish)"), 0, "Saboy") };
         if (LicenseGate.Allows(PlanFeature.Delivery)) options.Add((LocalizationService.T("Dastavka (yetkazib berish)"), 0, "Dastavka"));
         options.AddRange(store.Data.TableDefinitions.Where(t => t.Active && store.FindTable(t.Number) == null).OrderBy(t => t.HallId).ThenBy(t => t.Number)
-            .Select(t => ($"{TableTitle(t.Number)} ({R(store.Data.Halls.FirstOrDefault(h => h.Id == t.HallId)?.Name ?? "Zal yo'q")})", t.Number, "Table")));
+            .Select(t => ($"{TableTitle(t.Number)} ({Translate(store.Data.Halls.FirstOrDefault(h => h.Id == t.HallId)?.Name ?? "Zal yo'q")})", t.Number, "Table")));
         var dialog = new FormDialog("Yangi buyurtma", "Bo'sh stol yoki olib ketish", "OCHISH") { Owner = this };
         var choice = dialog.AddChoice("Buyurtma", options, o => o.Title);
         if (dialog.ShowDialog() != true) return;

@@ -104,12 +104,12 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         // Validation has already accepted the date and time, so both are parsed again here without
         // checking the result.
-        TimeSpan.TryParseExact(time().Replace(".", ":"), @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var ti);
+        TimeSpan.TryParseExact(time().Replace(".", ":"), @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var timeOfDay);
         var reservation = new Reservation
         {
             Id = NextId(store.Data.Reservations, x => x.Id),
             TableNo = table().Number,
-            Time = DateTime.ParseExact(date(), "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture).Date + ti,
+            Time = DateTime.ParseExact(date(), "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture).Date + timeOfDay,
             Name = name(), Phone = string.IsNullOrWhiteSpace(phone()) ? "" : CustomerBook.NormalizePhone(phone()),
             Guests = (int)guests(), Note = note(), CreatedBy = store.CurrentUser?.Name ?? ""
         };
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         var suppliers = store.Data.Purchases.Select(p => p.Supplier).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToList();
         var dialog = new FormDialog("Omborga kirim", "Xarid qilingan mahsulot qoldiqqa qo'shiladi, o'rtacha tannarx yangilanadi.", "KIRIM QILISH") { Owner = this };
         var supplier = dialog.AddEditableChoice("Yetkazib beruvchi", suppliers, suppliers.FirstOrDefault() ?? "");
-        var ing = dialog.AddChoice("Mahsulot", ingredients, i => $"{i.Name} ({ILabel(i)}) — {LocalizationService.T("qoldiq")} {i.StockQty:0.###}, {LocalizationService.T("tannarx")} {Money(i.CostPrice)}");
+        var ing = dialog.AddChoice("Mahsulot", ingredients, i => $"{i.Name} ({IngredientUnit(i)}) — {LocalizationService.T("qoldiq")} {i.StockQty:0.###}, {LocalizationService.T("tannarx")} {Money(i.CostPrice)}");
         var qty = dialog.AddNumber("Miqdor", 1, 0.001m, 1000000, false);
         var unitPrice = dialog.AddNumber("1 birlik narxi (so'm)", 0, 0, 100000000, true);
         if (dialog.ShowDialog() != true) return;
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         var user = SelectedFromList(AdminUsersList, store.Data.Users, u => u.Id, "Avval xodimni tanlang.");
         if (user == null) return;
         var dialog = new FormDialog("Xodim roli", user.Name, "SAQLASH") { Owner = this };
-        var roleCombo = dialog.AddChoice("Rol", store.Data.Roles, r => r.Name, store.Data.Roles.FirstOrDefault(r => r.Name.Equals(CurrentUserRole(user), StringComparison.OrdinalIgnoreCase)));
+        var roleCombo = dialog.AddChoice("Rol", store.Data.Roles, r => r.Name, store.Data.Roles.FirstOrDefault(r => r.Name.Equals(UserRoleName(user), StringComparison.OrdinalIgnoreCase)));
         if (dialog.ShowDialog() != true) return;
         var role = roleCombo();
         user.RoleName = role.Name;

@@ -1031,7 +1031,7 @@ public partial class MainWindow
             LayoutRow(
                 LayoutButton("Qo'shish", AddMenuItem_Click),
                 LayoutButton("Yoqish / o'chirish", ToggleMenuItem_Click),
-                LayoutButton("Printer guruhi", ChangePrinterGroup_Click),
+                LayoutButton("Printer guruhi", EditMenuItem_Click),
                 LayoutButton("Rasm tanlash", ChooseMenuItemImage_Click),
                 LayoutButton("O'chirish", DeleteMenuItem_Click)),
             AdminMenuList = new ListView());

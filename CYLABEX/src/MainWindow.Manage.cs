@@ -39,7 +39,7 @@ public partial class MainWindow
     private string UnitSymbol(int unitId) => store.Data.Units.FirstOrDefault(u => u.Id == unitId)?.Symbol ?? "";
 
     /// <summary>An ingredient's unit as the stock dialogs show it, e.g. "kg".</summary>
-    private string ILabel(Ingredient ingredient) => UnitSymbol(ingredient.UnitId);
+    private string IngredientUnit(Ingredient ingredient) => UnitSymbol(ingredient.UnitId);
 
     /// <summary>Shows the refusal, if any, and says whether there was one.</summary>
     private static bool Refused(string? refusal)

@@ -90,7 +90,7 @@ public partial class MainWindow
             .OrderBy(t => t.HallId).ThenBy(t => t.Number).ToList();
         if (free.Count == 0) { Msg.Show("Bo'sh stol yo'q."); return; }
         var dialog = new FormDialog("Stolni ko'chirish", $"Stol {current.TableNo} buyurtmasi qaysi stolga o'tkazilsin?", "KO'CHIRISH") { Owner = this };
-        var target = dialog.AddChoice("Bo'sh stol", free, t => $"{t.Name} ({R(store.Data.Halls.FirstOrDefault(h => h.Id == t.HallId)?.Name ?? "Zal yo'q")})");
+        var target = dialog.AddChoice("Bo'sh stol", free, t => $"{t.Name} ({Translate(store.Data.Halls.FirstOrDefault(h => h.Id == t.HallId)?.Name ?? "Zal yo'q")})");
         if (dialog.ShowDialog() != true) return;
         int from = current.TableNo;
         // Moving only changes the order's TableNo, so the open order keeps its lines, payments and
@@ -137,10 +137,10 @@ public partial class MainWindow
         if (selectedTable == null && selectedDelivery == null) { Msg.Show("Avval buyurtmani tanlang."); return; }
         // For a table the discount base is subtotal plus that hall's service charge; for a
         // delivery it is the delivery Total as it stands.
-        decimal subtotal = selectedTable != null ? selectedTable.Subtotal + OrderMath.Service(selectedTable.Subtotal, ServicePercentFor(selectedTable)) : selectedDelivery!.Total;
+        decimal discountBase = selectedTable != null ? selectedTable.Subtotal + OrderMath.Service(selectedTable.Subtotal, ServicePercentFor(selectedTable)) : selectedDelivery!.Total;
         decimal currentDiscount = selectedTable?.DiscountAmount ?? selectedDelivery!.DiscountAmount;
         string what = selectedTable != null ? $"Stol {selectedTable.TableNo}" : $"{selectedDelivery!.Type} #{selectedDelivery.Id}";
-        var dialog = new FormDialog("Chegirma", what + " — jami " + Money(subtotal) + (currentDiscount > 0 ? ", hozirgi chegirma " + Money(currentDiscount) : ""), "QO'LLASH") { Owner = this };
+        var dialog = new FormDialog("Chegirma", what + " — jami " + Money(discountBase) + (currentDiscount > 0 ? ", hozirgi chegirma " + Money(currentDiscount) : ""), "QO'LLASH") { Owner = this };
         var kind = dialog.AddChoice("Chegirma turi", DiscountKinds, k => k);
         // A value of 0 stores a zero discount, which clears any earlier one.
         var value = dialog.AddNumber("Qiymati", 0m, 0m, 100000000m, false, "Foiz: 0–100. Summa: so'mda. 0 — chegirmani olib tashlash.");
@@ -149,12 +149,12 @@ public partial class MainWindow
         // only by the field maximum.
         dialog.Validate = () => kind() == DiscountKinds[0] && value() > 100 ? "Foiz 100 dan oshmasligi kerak." : null;
         if (dialog.ShowDialog() != true) return;
-        decimal discount = OrderMath.Discount(subtotal, value(), kind() == DiscountKinds[0]);
+        decimal discount = OrderMath.Discount(discountBase, value(), kind() == DiscountKinds[0]);
         if (selectedTable != null)
         {
             // The new total after discount may not drop below what has already been paid. For
             // example, with a 100,000 total and 80,000 paid, a 30,000 discount is refused.
-            if (selectedTable.PaidAmount > subtotal - discount) { Msg.Show("Bu chegirma bilan jami allaqachon to'langan summadan kam bo'lib qoladi."); return; }
+            if (selectedTable.PaidAmount > discountBase - discount) { Msg.Show("Bu chegirma bilan jami allaqachon to'langan summadan kam bo'lib qoladi."); return; }
             selectedTable.DiscountAmount = discount; selectedTable.DiscountReason = reason();
         }
         else { selectedDelivery!.DiscountAmount = discount; selectedDelivery.DiscountReason = reason(); }

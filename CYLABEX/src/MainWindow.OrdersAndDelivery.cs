@@ -320,14 +320,14 @@ public partial class MainWindow
         BeginTakeawayOrDelivery(deliveryMode);
     }
 
-    private DeliveryOrder? SelectedDeliveryRow()
+    private DeliveryOrder? SelectedDeliveryOrder()
     {
         return (DeliveryList.SelectedItem as DeliveryRow)?.Order;
     }
 
     private void DeliveryDone_Click(object s, RoutedEventArgs e)
     {
-        var d = SelectedDeliveryRow();
+        var d = SelectedDeliveryOrder();
         if (d == null)
         {
             Msg.Show("Buyurtmani tanlang.");
@@ -348,7 +348,7 @@ public partial class MainWindow
 
     private void DeliveryCancel_Click(object s, RoutedEventArgs e)
     {
-        var d = SelectedDeliveryRow();
+        var d = SelectedDeliveryOrder();
         if (d == null)
         {
             Msg.Show("Buyurtmani tanlang.");
@@ -392,7 +392,7 @@ public partial class MainWindow
     {
         // The selected order is remembered by Id, because the rows are rebuilt and the old row
         // objects are replaced.
-        var selectedId = SelectedDeliveryRow()?.Id;
+        var selectedId = SelectedDeliveryOrder()?.Id;
         var now = DateTime.Now;
         var rows = store.Data.Deliveries.Where(x => x.Type == deliveryMode).OrderByDescending(x => x.Id).Select(d => new DeliveryRow(d, now, store.Data.Settings)).ToList();
         DeliveryList.ItemsSource = rows;
@@ -401,7 +401,7 @@ public partial class MainWindow
 
     private void DeliveryEdit_Click(object s, RoutedEventArgs e)
     {
-        var d = SelectedDeliveryRow();
+        var d = SelectedDeliveryOrder();
         if (d == null)
         {
             Msg.Show("Buyurtmani tanlang.");
@@ -431,7 +431,7 @@ public partial class MainWindow
 
     private void DeliveryCourierSlip_Click(object s, RoutedEventArgs e)
     {
-        var d = SelectedDeliveryRow();
+        var d = SelectedDeliveryOrder();
         if (d == null)
         {
             Msg.Show("Buyurtmani tanlang.");

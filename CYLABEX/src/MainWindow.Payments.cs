@@ -105,11 +105,11 @@ public partial class MainWindow
     {
         // The debt customer set by DebtPay_Click is used only for a "Nasiya" payment, and is
         // cleared here in every case so it cannot leak into a later payment.
-        if (payment.Type == "Nasiya" && pendingDebtCustomer is { } debtWho)
+        if (payment.Type == "Nasiya" && pendingDebtCustomer is { } debtCustomer)
         {
-            payment.Phone = debtWho.Item1;
-            payment.Customer = debtWho.Item2;
-            CustomerBook.Remember(store.Data, debtWho.Item1, debtWho.Item2, null, DateTime.Now);
+            payment.Phone = debtCustomer.Phone;
+            payment.Customer = debtCustomer.Name;
+            CustomerBook.Remember(store.Data, debtCustomer.Phone, debtCustomer.Name, null, DateTime.Now);
         }
         pendingDebtCustomer = null;
         decimal percent = store.Data.Settings.BonusPercent;

@@ -149,12 +149,12 @@ public partial class MainWindow
     private void FiscalSign_Click(object s, RoutedEventArgs e)
     {
         if (ReportPaymentsList.SelectedItem is not PaymentRecord r) { Msg.Show("Avval to'lovni tanlang."); return; }
-        var vat = new PromptDialog("Fiskal belgi", r.ReceiptNo + " — " + Money(r.Amount) + ". Fiskal belgini kiriting:", r.FiscalSign) { Owner = this };
-        if (vat.ShowDialog() != true) return;
+        var signPrompt = new PromptDialog("Fiskal belgi", r.ReceiptNo + " — " + Money(r.Amount) + ". Fiskal belgini kiriting:", r.FiscalSign) { Owner = this };
+        if (signPrompt.ShowDialog() != true) return;
         // Input is trimmed before the 64-character limit is checked; an empty value is allowed and
         // clears the sign.
-        string val = vat.Value.Trim(); if (val.Length > 64) { Msg.Show("Fiskal belgi juda uzun (64 belgigacha)."); return; }
+        string sign = signPrompt.Value.Trim(); if (sign.Length > 64) { Msg.Show("Fiskal belgi juda uzun (64 belgigacha)."); return; }
         // The report refreshes only when saving succeeds.
-        r.FiscalSign = val; Audit("FISCAL_SIGN", "PAYMENT", r.ReceiptNo + ": " + val); if (store.Save()) RefreshReports();
+        r.FiscalSign = sign; Audit("FISCAL_SIGN", "PAYMENT", r.ReceiptNo + ": " + sign); if (store.Save()) RefreshReports();
     }
 }

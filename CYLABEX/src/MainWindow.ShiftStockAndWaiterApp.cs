@@ -297,14 +297,14 @@ public partial class MainWindow : Window
         WaiterAppEnabledInput.IsChecked = s.WaiterAppEnabled;
         WaiterCanBillInput.IsChecked = s.WaiterCanPrintBill;
         WaiterAppStatusText.Text = store.WaiterAppStatus;
-        var ip = store.WaiterAppUrls.FirstOrDefault();
+        var firstUrl = store.WaiterAppUrls.FirstOrDefault();
         WaiterAppUrlText.Text = !store.IsServer
             ? "Bu sozlama SERVER kompyuterida ko'rinadi."
-            : ip == null ? "Kompyuter tarmoqqa (Wi-Fi/LAN) ulanmagan."
+            : firstUrl == null ? "Kompyuter tarmoqqa (Wi-Fi/LAN) ulanmagan."
             : string.Join("\n", store.WaiterAppUrls);
         // The QR code encodes the first URL only and is shown only while the waiter app is
         // enabled.
-        WaiterAppQrImage.Source = ip != null && s.WaiterAppEnabled ? QrImage(ip) : null;
+        WaiterAppQrImage.Source = firstUrl != null && s.WaiterAppEnabled ? QrImage(firstUrl) : null;
         WaiterAppEnabledInput.IsEnabled = store.IsServer;
     }
 

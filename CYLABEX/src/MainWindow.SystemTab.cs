@@ -17,11 +17,11 @@ public partial class MainWindow
         // this method runs before any field is assigned, so a failed check leaves the stored
         // settings unchanged.
         if (taxRead is null) return;
-        var ex = taxRead.Value;
-        // Both percentages must lie between 0 and 50 inclusive. Short-circuiting means bp is only
-        // parsed after wc has passed.
-        if (!NumberParser.TryParseDecimal(WaiterCommissionInput.Text, out var wc) || wc < 0 || wc > 50 ||
-            !NumberParser.TryParseDecimal(BonusPercentInput.Text, out var bp) || bp < 0 || bp > 50)
+        var tax = taxRead.Value;
+        // Both percentages must lie between 0 and 50 inclusive. Short-circuiting means bonusPercent
+        // is only parsed after waiterCommission has passed.
+        if (!NumberParser.TryParseDecimal(WaiterCommissionInput.Text, out var waiterCommission) || waiterCommission < 0 || waiterCommission > 50 ||
+            !NumberParser.TryParseDecimal(BonusPercentInput.Text, out var bonusPercent) || bonusPercent < 0 || bonusPercent > 50)
         { Msg.Show("Ofitsiant foizi va bonus foizi 0 dan 50 gacha bo'lishi kerak.", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         var rName = RestaurantNameInput.Text.Trim();
         if (string.IsNullOrWhiteSpace(rName)) { Msg.Show("Restoran nomini kiriting.", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
@@ -38,7 +38,7 @@ public partial class MainWindow
         if (!int.TryParse(ReceiptCopiesInput.Text, out var recCopies) || recCopies < 1 || recCopies > 5)
         { Msg.Show("Chek nusxasi 1 dan 5 gacha bo'lishi kerak.", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         // The port must lie within the valid TCP range of 1 to 65535.
-        if (!int.TryParse(ApiPortInput.Text, out var settApiPort) || settApiPort is < 1 or > 65535)
+        if (!int.TryParse(ApiPortInput.Text, out var apiPort) || apiPort is < 1 or > 65535)
         { Msg.Show("API port noto'g'ri.", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
         data.RestaurantName = rName;
@@ -66,16 +66,16 @@ public partial class MainWindow
         data.ReceiptPhone = ReceiptPhoneInput.Text.Trim();
         data.CourierBridgeEnabled = CourierBridgeEnabledInput.IsChecked == true;
         data.CourierBridgeUrl = CourierBridgeUrlInput.Text.Trim();
-        data.TaxEnabled = ex.enabled;
-        data.TaxCompanyName = ex.company;
-        data.TaxPayerTin = ex.stir;
-        data.TaxFiscalModule = ex.module;
-        data.TaxVatPayer = ex.vatPayer;
-        data.TaxVatRate = ex.vatRate;
-        data.TaxDefaultMxik = ex.mxik;
-        data.TaxDefaultPackageCode = ex.package;
-        data.WaiterCommissionPercent = wc;
-        data.BonusPercent = bp;
+        data.TaxEnabled = tax.enabled;
+        data.TaxCompanyName = tax.company;
+        data.TaxPayerTin = tax.stir;
+        data.TaxFiscalModule = tax.module;
+        data.TaxVatPayer = tax.vatPayer;
+        data.TaxVatRate = tax.vatRate;
+        data.TaxDefaultMxik = tax.mxik;
+        data.TaxDefaultPackageCode = tax.package;
+        data.WaiterCommissionPercent = waiterCommission;
+        data.BonusPercent = bonusPercent;
         data.QuickNotes = QuickNotesInput.Text.Trim();
         data.ReceiptAddress = ReceiptAddressInput.Text.Trim();
         data.ReceiptShowRestaurantName = ReceiptShowRestaurantInput.IsChecked == true;
@@ -140,7 +140,7 @@ public partial class MainWindow
         store.Node.Mode = NodeModeInput.SelectedIndex == 1 ? "Client" : "Server";
         // An empty host means this machine's loopback address.
         store.Node.ServerHost = string.IsNullOrWhiteSpace(ServerHostInput.Text) ? "127.0.0.1" : ServerHostInput.Text.Trim();
-        store.Node.ApiPort = settApiPort;
+        store.Node.ApiPort = apiPort;
         store.Node.AutoDiscover = AutoDiscoverInput.IsChecked == true;
         // The trailing slash is removed, so "host/" and "host" are stored the same way.
         store.Node.UpdateBaseUrl = UpdateUrlInput.Text.Trim().TrimEnd('/');

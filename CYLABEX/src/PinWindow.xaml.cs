@@ -472,21 +472,21 @@ public partial class PinWindow
                 return false;
             }
             var first = dlg.Value;
-            var strength = PinHasher.ValidateStrength(first);
-            if (strength is not null)
+            var strengthError = PinHasher.ValidateStrength(first);
+            if (strengthError is not null)
             {
-                Services.Msg.Show(strength, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Services.Msg.Show(strengthError, "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
                 continue;
             }
-            var dlg2 = new PromptDialog("Yangi PIN", "PINni qayta kiriting:", "") { Owner = this };
-            if (dlg2.ShowDialog() != true)
+            var confirmDialog = new PromptDialog("Yangi PIN", "PINni qayta kiriting:", "") { Owner = this };
+            if (confirmDialog.ShowDialog() != true)
             {
                 ErrorText.Text = LocalizationService.T("PIN almashtirilmaguncha kirib bo'lmaydi.");
                 return false;
             }
             // The PIN must be typed twice and match; a weak or mismatched PIN restarts the loop
             // from the first prompt.
-            if (dlg2.Value != first)
+            if (confirmDialog.Value != first)
             {
                 Services.Msg.Show("PINlar mos kelmadi.", "CYLABEX", MessageBoxButton.OK, MessageBoxImage.Warning);
                 continue;
