@@ -296,16 +296,15 @@ public partial class MainWindow
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 VerticalContentAlignment = VerticalAlignment.Top
             };
-            var menu = item;
-            tile.Click += (_, _) => AddMenuItem(menu);
+            tile.Click += (_, _) => AddMenuItem(item);
             Action<int> setQty = qty =>
             {
-                var line = draftLines.FirstOrDefault(l => l.MenuItemId == menu.Id);
+                var line = draftLines.FirstOrDefault(l => l.MenuItemId == item.Id);
                 badge.Text = line == null ? "" : line.ByWeight ? WeightInput.FormatKg(qty) : "×" + qty;
                 badgeBox.Visibility = line == null ? Visibility.Collapsed : Visibility.Visible;
             };
-            setQty(draftLines.FirstOrDefault(l => l.MenuItemId == menu.Id)?.Qty ?? 0);
-            menuQtySetters[menu.Id] = setQty;
+            setQty(draftLines.FirstOrDefault(l => l.MenuItemId == item.Id)?.Qty ?? 0);
+            menuQtySetters[item.Id] = setQty;
             MenuWrap.Children.Add(tile);
         }
     }
@@ -577,8 +576,7 @@ public partial class MainWindow
         CashDynamicPaymentsPanel.Children.Clear();
         foreach (var type in store.Data.PaymentTypes.Where(p => p.Active && !IsFixedPaymentType(p.Name)).OrderBy(p => p.Id))
         {
-            var chosen = type;
-            CashDynamicPaymentsPanel.Children.Add(LayoutButton(chosen.Name, (_, _) => PayRemainder(chosen.Name, chosen.Method)));
+            CashDynamicPaymentsPanel.Children.Add(LayoutButton(type.Name, (_, _) => PayRemainder(type.Name, type.Method)));
         }
     }
 

@@ -161,7 +161,7 @@ public partial class MainWindow
         // Built from the unsaved inputs, so the preview reflects edits before they are saved.
         // Combo boxes are read by index: for paper width index 1 is 58mm and anything else,
         // including no selection, is 80mm.
-        var settings = new AppSettings
+        return new AppSettings
         {
             RestaurantName = string.IsNullOrWhiteSpace(RestaurantNameInput.Text) ? "CYLABEX Restaurant" : RestaurantNameInput.Text.Trim(),
             ReceiptPaperWidth = ReceiptPaperWidthInput.SelectedIndex == 1 ? "58mm" : "80mm",
@@ -186,8 +186,6 @@ public partial class MainWindow
             ReceiptBackground = ReceiptBackgroundInput.SelectedIndex == 1 ? "LightGray" : "White",
             ReceiptLogoSize = ReceiptLogoSizeInput.SelectedIndex == 0 ? "Small" : (ReceiptLogoSizeInput.SelectedIndex == 2 ? "Large" : "Medium")
         };
-
-        return settings;
     }
 
     private string BuildReceiptPreviewText()

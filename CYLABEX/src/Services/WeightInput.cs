@@ -47,6 +47,6 @@ public static class WeightInput
     /// Grams are shown as kilograms with up to three decimals and a comma separator, for example
     /// 1250 gives "1,25 kg" and 500 gives "0,5 kg".
     /// </summary>
-    public static string FormatKg(int grams) => ((decimal)grams / 1000m)
+    public static string FormatKg(int grams) => (grams / 1000m)
         .ToString("0.###", CultureInfo.InvariantCulture).Replace('.', ',') + " kg";
 }
