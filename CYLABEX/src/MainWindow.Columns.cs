@@ -8,7 +8,7 @@ namespace CYLABEX;
 public partial class MainWindow
 {
     /// <summary>
-    /// The code-built lists that the kept code fills with anonymous rows (employees, dishes, audit,
+    /// The code-built lists that are filled with anonymous rows (employees, dishes, audit,
     /// cancelled orders, stock, shift payments, search) get one column per property of the row,
     /// headed by the property's name, whenever rows arrive; the report chat shows its title.
     /// </summary>

@@ -3,7 +3,7 @@ namespace CYLABEX.Services;
 using CYLABEX.Models;
 
 /// <summary>
-/// Bron DIZAYN §3.4: bron qilingan stol → ogohlantirish.
+/// Bron: bron qilingan stol → ogohlantirish.
 /// Kechikishda 30 daqiqa davomida ogohlantirish qoladi.
 /// </summary>
 public static class ReservationBook

@@ -3,7 +3,7 @@ namespace CYLABEX.Services;
 using CYLABEX.Models;
 
 /// <summary>
-/// Smena hisoboti (yopilishda) (DIZAYN §3.18): savdo jami, turlar bo'yicha,
+/// Smena hisoboti (yopilishda): savdo jami, turlar bo'yicha,
 /// bekor qilingan, o'rtacha chek, kassaga kirim/chiqim, kutilgan naqd.
 /// </summary>
 public sealed record ShiftReportData(

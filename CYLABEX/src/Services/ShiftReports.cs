@@ -5,7 +5,7 @@ using CYLABEX.Models;
 namespace CYLABEX.Services;
 
 /// <summary>
-/// Smena yoki kun uchun to'liq hisobot — endi "X ta to'lov" emas, balki qanday summa, qaysi turda,
+/// Smena yoki kun uchun to'liq hisobot: qanday summa, qaysi turda,
 /// nechta chek, o'rtacha chek va kassa holati qayd qilinadi. Hisob-kitob yagona joyda, chek va xabarlar
 /// bir xil son ko'rsatsin deb.
 /// </summary>

@@ -3,7 +3,7 @@ namespace CYLABEX.Services;
 using CYLABEX.Models;
 
 /// <summary>
-/// Omborxona tannarxi: ingredient o'rtacha kirim narxi (OrtachaKirim, keltirishda),
+/// Omborxona tannarxi: ingredient o'rtacha kirim narxi (AverageCost, keltirishda),
 /// taom tannarxi = retsept bo'yicha miqdor × narx (yo'qotish bilan).
 /// </summary>
 public static class StockCost

@@ -40,9 +40,8 @@ public static class BarChart
         // peak, even if other bars have the same values.
         var peak = ReportChart.Peak(bars);
 
-        // KEEP every bar — amounts, ordering, gaps and the largest bar are all correct. Only the
-        // TEXT is decimated so captions don't overlap: a "This year" chart has 365 bars and would
-        // otherwise print 365 labels.
+        // Every bar is drawn; only the captions are thinned so they don't overlap: a "This year"
+        // chart has 365 bars and would otherwise print 365 labels.
         int labelEvery = (int)System.Math.Ceiling(bars.Count / (double)MaxLabels);
 
         for (var i = 0; i < bars.Count; i++)

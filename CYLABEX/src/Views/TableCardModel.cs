@@ -13,8 +13,7 @@ public sealed record TableCardModel(
     int    ItemCount,
     bool   IsMine,
     // The raw elapsed minutes behind `Elapsed`, so the renderer can draw a progress RING for a busy
-    // table without ever parsing the display string back into a number. Defaults to 0 so every
-    // existing construction keeps working.
+    // table without ever parsing the display string back into a number.
     int    ElapsedMinutes = 0,
     // A booking summary (time, guest, party size) when the table is booked, otherwise null. A table
     // that's busy NOW can still be reserved for later.
