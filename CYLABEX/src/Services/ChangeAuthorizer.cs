@@ -96,24 +96,24 @@ public static class ChangeAuthorizer
 
         // Every check below returns the first violation it finds, so only one message is reported
         // even when several areas changed.
-        string? What(bool allowed, string what) =>
+        string? Require(bool allowed, string what) =>
             allowed ? null : $"\"{actor.Name}\" ({r.Name}) uchun ruxsat yo'q: {what}.";
 
         // Users and roles are fully locked for non-admins. Only the fields in UserView are
         // compared, so other user fields may change freely.
         if (!Same(stored.Users.Select(UserView), incoming.Users.Select(UserView)))
         {
-            return What(false, "xodimlarni o'zgartirish");
+            return Require(false, "xodimlarni o'zgartirish");
         }
 
         if (!Same(stored.Roles, incoming.Roles))
         {
-            return What(false, "rollarni o'zgartirish");
+            return Require(false, "rollarni o'zgartirish");
         }
 
         if (!Same(stored.Menu.Select(MenuView), incoming.Menu.Select(MenuView)))
         {
-            return What(false, "taom nomi / narxi / kategoriyasini o'zgartirish");
+            return Require(false, "taom nomi / narxi / kategoriyasini o'zgartirish");
         }
 
         // This view holds only Id and Active, so stopping or enabling a dish needs CanStock. Name,
@@ -121,12 +121,12 @@ public static class ChangeAuthorizer
         if (!Same(stored.Menu.Select(m => new { m.Id, m.Active }),
                   incoming.Menu.Select(m => new { m.Id, m.Active })) && !r.CanStock)
         {
-            return What(r.CanStock, "taomni STOP qilish / yoqish");
+            return Require(r.CanStock, "taomni STOP qilish / yoqish");
         }
 
         if (!Same(stored.Categories, incoming.Categories))
         {
-            return What(false, "kategoriyalarni o'zgartirish");
+            return Require(false, "kategoriyalarni o'zgartirish");
         }
 
         if (!Same(stored.IngredientCategories, incoming.IngredientCategories) ||
@@ -134,93 +134,93 @@ public static class ChangeAuthorizer
             !Same(stored.Recipes, incoming.Recipes) ||
             !Same(stored.Ingredients.Select(IngredientView), incoming.Ingredients.Select(IngredientView)))
         {
-            return What(false, "ombor ma'lumotnomalarini (ingredient, birlik, retsept) o'zgartirish");
+            return Require(false, "ombor ma'lumotnomalarini (ingredient, birlik, retsept) o'zgartirish");
         }
 
         if (!Same(stored.PaymentTypes, incoming.PaymentTypes))
         {
-            return What(false, "to'lov turlarini o'zgartirish");
+            return Require(false, "to'lov turlarini o'zgartirish");
         }
 
         if (!Same(stored.Halls, incoming.Halls) ||
             !Same(stored.TableDefinitions, incoming.TableDefinitions))
         {
-            return What(false, "zal va stollarni o'zgartirish");
+            return Require(false, "zal va stollarni o'zgartirish");
         }
 
         if (!Same(stored.Couriers.Select(CourierView), incoming.Couriers.Select(CourierView)))
         {
-            return What(false, "kuryerlarni o'zgartirish");
+            return Require(false, "kuryerlarni o'zgartirish");
         }
 
         if (!Same(stored.Customers, incoming.Customers) && !(r.CanOrder || r.CanCashier))
         {
-            return What(r.CanOrder || r.CanCashier, "mijozlar bazasini o'zgartirish");
+            return Require(r.CanOrder || r.CanCashier, "mijozlar bazasini o'zgartirish");
         }
 
         if (!CustomerDiscountsUnchanged(stored, incoming))
         {
-            return What(false, "mijoz kartasi chegirmasini belgilash");
+            return Require(false, "mijoz kartasi chegirmasini belgilash");
         }
 
         if (!Same(stored.Reservations, incoming.Reservations) && !(r.CanOrder || r.CanCashier))
         {
-            return What(r.CanOrder || r.CanCashier, "stol bron qilish");
+            return Require(r.CanOrder || r.CanCashier, "stol bron qilish");
         }
 
         // Append-only money and stock histories: a push may ADD entries (cashier recording a
         // repayment / opening books), but may not quietly change or delete one.
         if (!IsAppendOnly(stored.DebtPayments, incoming.DebtPayments, NeverTrim))
         {
-            return What(false, "nasiya to'lovlarini o'zgartirish yoki o'chirish");
+            return Require(false, "nasiya to'lovlarini o'zgartirish yoki o'chirish");
         }
 
         // Append-only was checked above, so a changed count here can only mean appended
         // repayments.
         if (incoming.DebtPayments.Count != stored.DebtPayments.Count && !r.CanCashier)
         {
-            return What(r.CanCashier, "nasiya qarzini qabul qilish");
+            return Require(r.CanCashier, "nasiya qarzini qabul qilish");
         }
 
         if (!IsAppendOnly(stored.Purchases, incoming.Purchases, NeverTrim))
         {
-            return What(false, "kirim hujjatlarini o'zgartirish yoki o'chirish");
+            return Require(false, "kirim hujjatlarini o'zgartirish yoki o'chirish");
         }
 
         if (incoming.Purchases.Count != stored.Purchases.Count && !r.CanStock)
         {
-            return What(r.CanStock, "omborga kirim");
+            return Require(r.CanStock, "omborga kirim");
         }
 
         // QR calls: the calls themselves may not be changed; hall staff may only mark them as handled.
         if (!Same(stored.QrCalls.Select(QrCallView), incoming.QrCalls.Select(QrCallView)))
         {
-            return What(false, "QR menyu chaqiruvlarini o'zgartirish");
+            return Require(false, "QR menyu chaqiruvlarini o'zgartirish");
         }
 
         // At this point the call content is known to be unchanged, so any remaining difference is
         // in fields outside QrCallView, such as the handled state.
         if (!Same(stored.QrCalls, incoming.QrCalls) && !(r.CanOrder || r.CanCashier || r.CanKitchen))
         {
-            return What(r.CanOrder || r.CanCashier || r.CanKitchen, "QR chaqiruvni bajarildi deb belgilash");
+            return Require(r.CanOrder || r.CanCashier || r.CanKitchen, "QR chaqiruvni bajarildi deb belgilash");
         }
 
         if (stored.QrLastEventId != incoming.QrLastEventId)
         {
-            return What(false, "QR menyu holatini o'zgartirish");
+            return Require(false, "QR menyu holatini o'zgartirish");
         }
 
         if (!Same(stored.Settings, incoming.Settings) && !r.CanSettings)
         {
-            return What(r.CanSettings, "sozlamalarni o'zgartirish");
+            return Require(r.CanSettings, "sozlamalarni o'zgartirish");
         }
 
         if (!Same(stored.Shift, incoming.Shift) && !r.CanShift)
         {
-            return What(r.CanShift, "smenani ochish / yopish");
+            return Require(r.CanShift, "smenani ochish / yopish");
         }
 
-        var paymentProblem = CheckPayments(stored, incoming, r, What);
+        var paymentProblem = CheckPayments(stored, incoming, r, Require);
         if (paymentProblem != null)
         {
             return paymentProblem;
@@ -228,18 +228,18 @@ public static class ChangeAuthorizer
 
         if (!IsAppendOnly(stored.CashMovements, incoming.CashMovements, NeverTrim))
         {
-            return What(false, "kassa harakatlarini o'zgartirish yoki o'chirish");
+            return Require(false, "kassa harakatlarini o'zgartirish yoki o'chirish");
         }
 
         if (incoming.CashMovements.Count != stored.CashMovements.Count && !r.CanShift)
         {
-            return What(r.CanShift, "kassaga kirim / chiqim");
+            return Require(r.CanShift, "kassaga kirim / chiqim");
         }
 
         // Any change to an order's discount needs the discount right.
         if (!DiscountsUnchanged(stored, incoming) && !r.CanDiscount)
         {
-            return What(r.CanDiscount, "chegirma berish");
+            return Require(r.CanDiscount, "chegirma berish");
         }
 
         if ((!Same(stored.Tables, incoming.Tables) ||
@@ -247,7 +247,7 @@ public static class ChangeAuthorizer
              !Same(stored.CancelledOrders, incoming.CancelledOrders)) &&
             !(r.CanOrder || r.CanCashier || r.CanKitchen))
         {
-            return What(r.CanOrder || r.CanCashier || r.CanKitchen, "buyurtmalarni o'zgartirish");
+            return Require(r.CanOrder || r.CanCashier || r.CanKitchen, "buyurtmalarni o'zgartirish");
         }
 
         return LogsAreAppendOnly(stored, incoming);

@@ -18,31 +18,31 @@ public static class DataMigrator
     {
         // Set by every step that alters data, so true means the data now differs from what was
         // loaded.
-        bool c = false;
+        bool changed = false;
         // Null collections are replaced first so every later step can read Count and enumerate
         // without null checks. Settings must exist before Language is defaulted.
-        if (data.Categories == null) { data.Categories = new(); c = true; }
-        if (data.IngredientCategories == null) { data.IngredientCategories = new(); c = true; }
-        if (data.Units == null) { data.Units = new(); c = true; }
-        if (data.Ingredients == null) { data.Ingredients = new(); c = true; }
-        if (data.Recipes == null) { data.Recipes = new(); c = true; }
-        if (data.PaymentTypes == null) { data.PaymentTypes = new(); c = true; }
-        if (data.Users == null) { data.Users = new(); c = true; }
-        if (data.Menu == null) { data.Menu = new(); c = true; }
-        if (data.Halls == null) { data.Halls = new(); c = true; }
-        if (data.TableDefinitions == null) { data.TableDefinitions = new(); c = true; }
-        if (data.Roles == null) { data.Roles = new(); c = true; }
-        if (data.Tables == null) { data.Tables = new(); c = true; }
-        if (data.Deliveries == null) { data.Deliveries = new(); c = true; }
-        if (data.Payments == null) { data.Payments = new(); c = true; }
-        if (data.CashMovements == null) { data.CashMovements = new(); c = true; }
-        if (data.StockMovements == null) { data.StockMovements = new(); c = true; }
-        if (data.IngredientStockMovements == null) { data.IngredientStockMovements = new(); c = true; }
-        if (data.AuditLog == null) { data.AuditLog = new(); c = true; }
-        if (data.CancelledOrders == null) { data.CancelledOrders = new(); c = true; }
-        if (data.Settings == null) { data.Settings = new(); c = true; }
-        if (data.Shift == null) { data.Shift = new(); c = true; }
-        if (data.QrCalls == null) { data.QrCalls = new(); c = true; }
+        if (data.Categories == null) { data.Categories = new(); changed = true; }
+        if (data.IngredientCategories == null) { data.IngredientCategories = new(); changed = true; }
+        if (data.Units == null) { data.Units = new(); changed = true; }
+        if (data.Ingredients == null) { data.Ingredients = new(); changed = true; }
+        if (data.Recipes == null) { data.Recipes = new(); changed = true; }
+        if (data.PaymentTypes == null) { data.PaymentTypes = new(); changed = true; }
+        if (data.Users == null) { data.Users = new(); changed = true; }
+        if (data.Menu == null) { data.Menu = new(); changed = true; }
+        if (data.Halls == null) { data.Halls = new(); changed = true; }
+        if (data.TableDefinitions == null) { data.TableDefinitions = new(); changed = true; }
+        if (data.Roles == null) { data.Roles = new(); changed = true; }
+        if (data.Tables == null) { data.Tables = new(); changed = true; }
+        if (data.Deliveries == null) { data.Deliveries = new(); changed = true; }
+        if (data.Payments == null) { data.Payments = new(); changed = true; }
+        if (data.CashMovements == null) { data.CashMovements = new(); changed = true; }
+        if (data.StockMovements == null) { data.StockMovements = new(); changed = true; }
+        if (data.IngredientStockMovements == null) { data.IngredientStockMovements = new(); changed = true; }
+        if (data.AuditLog == null) { data.AuditLog = new(); changed = true; }
+        if (data.CancelledOrders == null) { data.CancelledOrders = new(); changed = true; }
+        if (data.Settings == null) { data.Settings = new(); changed = true; }
+        if (data.Shift == null) { data.Shift = new(); changed = true; }
+        if (data.QrCalls == null) { data.QrCalls = new(); changed = true; }
 
         // 1) Bo'sh spravochniklar (eski format)
         if (data.Units.Count == 0) { data.Units.AddRange(new[]
@@ -51,15 +51,15 @@ public static class DataMigrator
             new UnitDefinition { Id = 2, Name = "Gramm", Symbol = "gr" },
             new UnitDefinition { Id = 3, Name = "Litr", Symbol = "l" },
             new UnitDefinition { Id = 4, Name = "Dona", Symbol = "dona" }
-        }); c = true; }
-        if (data.IngredientCategories.Count == 0) { data.IngredientCategories.Add(new IngredientCategory { Id = 1, Name = "Asosiy ingredientlar" }); c = true; }
+        }); changed = true; }
+        if (data.IngredientCategories.Count == 0) { data.IngredientCategories.Add(new IngredientCategory { Id = 1, Name = "Asosiy ingredientlar" }); changed = true; }
         if (data.PaymentTypes.Count == 0) { data.PaymentTypes.AddRange(new[]
         {
             new PaymentTypeDefinition { Id = 1, Name = "Naqd", Method = "Naqd", Account = "Naqd kassa" },
             new PaymentTypeDefinition { Id = 2, Name = "Karta", Method = "Karta", Account = "Naqdsiz hisob" },
             new PaymentTypeDefinition { Id = 3, Name = "Click", Method = "Naqd pulsiz", Account = "Naqdsiz hisob" },
             new PaymentTypeDefinition { Id = 4, Name = "Payme", Method = "Naqd pulsiz", Account = "Naqdsiz hisob" }
-        }); c = true; }
+        }); changed = true; }
 
         // 2) Kategoriyalar: alohida spravochnik yo'q bo'lsa, Menu'dan keltirib olinadi
         if (data.Categories.Count == 0 && data.Menu.Count > 0)
@@ -76,7 +76,7 @@ public static class DataMigrator
                     PrinterGroup = data.Menu.First(x => x.Category == n).PrinterGroup });
                 nid++;
             }
-            c = true;
+            changed = true;
         }
 
         // 3) Zal + 1..24 stol
@@ -84,17 +84,17 @@ public static class DataMigrator
         {
             // Halls[0] used for the tables below always exists, because it is added here whenever
             // the list is empty.
-            data.Halls.Add(new HallDefinition { Id = 1, Name = "Asosiy zal", Active = true }); c = true;
+            data.Halls.Add(new HallDefinition { Id = 1, Name = "Asosiy zal", Active = true }); changed = true;
         }
         if (data.TableDefinitions.Count == 0)
         {
             // Id and Number are equal for the generated tables 1 to 24.
             for (int i = 1; i <= 24; i++) data.TableDefinitions.Add(new TableDefinition { Id = i, Number = i, Name = $"Stol {i}", HallId = data.Halls[0].Id, Active = true });
-            c = true;
+            changed = true;
         }
 
         // 4) Roller: yo'q bo'lsa, klassik ruxsatlardan kelib chiqib yaratiladi
-        if (data.Roles.Count == 0) { data.Roles.AddRange(DefaultRoles()); c = true; }
+        if (data.Roles.Count == 0) { data.Roles.AddRange(DefaultRoles()); changed = true; }
         // RoleName is derived from the old enum so that users match the Admin, Kassir and
         // Ofitsiant names of DefaultRoles.
         foreach (var u in data.Users)
@@ -102,7 +102,7 @@ public static class DataMigrator
             if (string.IsNullOrWhiteSpace(u.RoleName))
             {
                 u.RoleName = u.Role == UserRole.Admin ? "Admin" : (u.Role == UserRole.Cashier ? "Kassir" : "Ofitsiant");
-                c = true;
+                changed = true;
             }
         }
         // Versiya 13: to'lov/skidka ruxsatlari — eski rol'larda yo'q edi, qayta beramiz.
@@ -125,7 +125,7 @@ public static class DataMigrator
             }
             var cashierRole = data.Roles.FirstOrDefault(r => r.Name.Equals("Kassir", StringComparison.OrdinalIgnoreCase));
             if (cashierRole != null) { cashierRole.CanDiscount = true; cashierRole.CanEditServicePercent = true; cashierRole.CanFinance = true; }
-            c = true;
+            changed = true;
         }
 
         // 5) PIN → xesh (ochiq PIN o'chiriladi; noto'g'ri format — PIN emas)
@@ -147,34 +147,34 @@ public static class DataMigrator
             }
             // The plaintext PIN is always cleared here, whether or not it was hashed.
             u.Pin = null;
-            c = true;
+            changed = true;
         }
 
         // 6) Har bir qatorga holat va bo'limlar
         foreach (var t in data.Tables)
         {
-            if (t.Lines == null) { t.Lines = new List<OrderLine>(); c = true; }
+            if (t.Lines == null) { t.Lines = new List<OrderLine>(); changed = true; }
             // Lines without a kitchen status are treated as new.
-            foreach (var l in t.Lines) if (string.IsNullOrWhiteSpace(l.KitchenStatus)) { l.KitchenStatus = "YANGI"; c = true; }
+            foreach (var l in t.Lines) if (string.IsNullOrWhiteSpace(l.KitchenStatus)) { l.KitchenStatus = "YANGI"; changed = true; }
         }
         foreach (var d in data.Deliveries)
         {
-            if (d.Lines == null) { d.Lines = new List<OrderLine>(); c = true; }
-            foreach (var l in d.Lines) if (string.IsNullOrWhiteSpace(l.KitchenStatus)) { l.KitchenStatus = "YANGI"; c = true; }
+            if (d.Lines == null) { d.Lines = new List<OrderLine>(); changed = true; }
+            foreach (var l in d.Lines) if (string.IsNullOrWhiteSpace(l.KitchenStatus)) { l.KitchenStatus = "YANGI"; changed = true; }
         }
         foreach (var m in data.Menu)
         {
             // A blank printer group routes to Bar when the category name contains "Ichimlik" (any
             // case), and to Kitchen otherwise.
-            if (string.IsNullOrWhiteSpace(m.PrinterGroup)) { m.PrinterGroup = m.Category.Contains("Ichimlik", StringComparison.OrdinalIgnoreCase) ? "Bar" : "Kitchen"; c = true; }
+            if (string.IsNullOrWhiteSpace(m.PrinterGroup)) { m.PrinterGroup = m.Category.Contains("Ichimlik", StringComparison.OrdinalIgnoreCase) ? "Bar" : "Kitchen"; changed = true; }
         }
         foreach (var p in data.Payments)
         {
-            if (p.Lines == null) { p.Lines = new List<OrderLine>(); c = true; }
+            if (p.Lines == null) { p.Lines = new List<OrderLine>(); changed = true; }
             // A payment with a table number is classified as Table, and one without as Delivery.
-            if (string.IsNullOrWhiteSpace(p.SourceType)) { p.SourceType = p.TableNo.HasValue ? "Table" : "Delivery"; c = true; }
+            if (string.IsNullOrWhiteSpace(p.SourceType)) { p.SourceType = p.TableNo.HasValue ? "Table" : "Delivery"; changed = true; }
         }
-        if (string.IsNullOrWhiteSpace(data.Settings.Language)) { data.Settings.Language = "uz-Latn"; c = true; }
+        if (string.IsNullOrWhiteSpace(data.Settings.Language)) { data.Settings.Language = "uz-Latn"; changed = true; }
 
         // Hamma funksiya mavjud ma'lumotga moslanib bo'ldi — amaldagi versiya yoziladi.
         if (data.DataVersion < CurrentDataVersion)
@@ -182,9 +182,9 @@ public static class DataMigrator
             // Written last, after every step has adapted the data. A version already above
             // CurrentDataVersion is left as it is.
             data.DataVersion = CurrentDataVersion;
-            c = true;
+            changed = true;
         }
-        return c;
+        return changed;
     }
 
     // Taniqli standart PINlar ham xeshlanadi, lekin keyingi kirishda o'zgartirish so'raladi.
