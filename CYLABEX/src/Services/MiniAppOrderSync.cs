@@ -79,7 +79,7 @@ public sealed class MiniAppOrderSync
         var data = _backend.Load();
         // At most 3 open orders per chat: stages 0 to 3 count as active, so with 3 such deliveries
         // a fourth is refused with a message instead of being placed.
-        if (data != null && data.Deliveries.Count(d => d.TelegramChatId == user.Id && OrderBotStatus.Stage(d) is >= OrderBotStatus.New and < OrderBotStatus.Delivered) >= OrderBotEngine.MaxActiveOrdersPerChat)
+        if (data != null && OrderBotEngine.ActiveOrders(data, session) >= OrderBotEngine.MaxActiveOrdersPerChat)
         { await ReplyAsync(botToken, user.Id, $"⏳ Sizda {OrderBotEngine.MaxActiveOrdersPerChat} ta faol buyurtma bor. Ular yetkazilgach yangisini bering 🙏", ct).ConfigureAwait(false); return; }
 
         // Local time is passed here, while signature freshness above is checked against UTC.
